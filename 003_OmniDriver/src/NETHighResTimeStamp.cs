@@ -1,0 +1,106 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace OmniDriver
+{
+    public partial class NETHighResTimeStamp : IDisposable
+    {
+        unsafe OmniDriver.HighResTimeStamp* _pHighResTimeStamp;
+
+
+        public unsafe NETHighResTimeStamp(OmniDriver.HighResTimeStamp* pUnmanagedHighResTimeStamp)
+        {
+            // Each timestamp wrapper owns a private copy, so comparisons read the copies captured
+            // at construction time.
+            _pHighResTimeStamp = (OmniDriver.HighResTimeStamp*)Marshal.AllocHGlobal(sizeof(OmniDriver.HighResTimeStamp)).ToPointer();
+            *_pHighResTimeStamp = new OmniDriver.HighResTimeStamp();
+            _pHighResTimeStamp->Copy(pUnmanagedHighResTimeStamp);
+        }
+
+        public unsafe NETHighResTimeStamp()
+        {
+            _pHighResTimeStamp = (OmniDriver.HighResTimeStamp*)Marshal.AllocHGlobal(sizeof(OmniDriver.HighResTimeStamp)).ToPointer();
+            *_pHighResTimeStamp = new OmniDriver.HighResTimeStamp();
+
+        }
+
+        public unsafe OmniDriver.HighResTimeStamp* getPointerToUnmanagedObject() { return _pHighResTimeStamp; }
+
+        /// <summary>
+        /// The native millisecond value is truncated to int by this cast, and large values can
+        /// wrap.
+        /// </summary>
+        public unsafe int getTimeMillis()
+        {
+            return (int)_pHighResTimeStamp->getTimeMillis();
+        }
+
+        /// <summary>
+        /// Reads the other wrapper's private pointer directly; that wrapper must not be disposed
+        /// yet, or this dereferences freed memory.
+        /// </summary>
+        public unsafe double getNanoTimeDeltaSince(NETHighResTimeStamp then)
+        {
+            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
+            return _pHighResTimeStamp->getNanoTimeDeltaSince(*param0);
+        }
+
+        public unsafe double getMicroTimeDeltaSince(NETHighResTimeStamp then)
+        {
+            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
+            return _pHighResTimeStamp->getMicroTimeDeltaSince(*param0);
+        }
+
+        public unsafe double getMilliTimeDeltaSince(NETHighResTimeStamp then)
+        {
+            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
+            return _pHighResTimeStamp->getMilliTimeDeltaSince(*param0);
+        }
+
+        public unsafe double getSecondsTimeDeltaSince(NETHighResTimeStamp then)
+        {
+            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
+            return _pHighResTimeStamp->getSecondsTimeDeltaSince(*param0);
+        }
+
+        /// <summary>
+        /// The instance's own timestamp is not used as an operand; only the two arguments are
+        /// passed, dereferenced by value.
+        /// </summary>
+        public unsafe double getNanoTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
+        {
+            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
+            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
+            return _pHighResTimeStamp->getNanoTimeDelta(*param0, *param1);
+        }
+
+        public unsafe double getMicroTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
+        {
+            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
+            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
+            return _pHighResTimeStamp->getMicroTimeDelta(*param0, *param1);
+        }
+
+        public unsafe double getMilliTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
+        {
+            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
+            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
+            return _pHighResTimeStamp->getMilliTimeDelta(*param0, *param1);
+        }
+
+        public unsafe double getSecondsTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
+        {
+            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
+            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
+            return _pHighResTimeStamp->getSecondsTimeDelta(*param0, *param1);
+        }
+
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+    }
+}
