@@ -10,6 +10,8 @@ namespace Stubs
         {
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "serial":
+                    return SerialModels.Run(args);
                 default:
                     Console.Error.WriteLine("usage: Stubs.exe <device> [options]");
                     return 2;
