@@ -164,6 +164,7 @@ namespace CommsLibrary
                     {
                         case "SetColor":
                             thisResource.SetColor(paramStr[1]);
+                            ok = true;
                             break;
                             
                         case "MorphColor":
@@ -174,6 +175,7 @@ namespace CommsLibrary
                             transitionTime = Convert.ToInt32(paramStr[2]);
                             blinkNumber = Convert.ToInt32(paramStr[3]);
                             thisResource.Morph(paramStr[1], transitionTime, blinkNumber);
+                            ok = true;
                             break;
                     }
                 }

@@ -112,7 +112,7 @@ namespace CommsLibrary
 
         public EtherPort()
         {
-            TypeOfDevice = Device.DeviceType.EthernetLaser;
+            TypeOfDevice = DeviceType.EthernetLaser;
             DeviceInstance = 0;
         }
 

@@ -371,7 +371,7 @@ namespace CommsLibrary
 
             /// <summary>
             /// The following variables are declared as members of the FMII Notification Class because
-            /// they are not passed as an argument from FieldMax II Com Server
+            /// it implements the callback data interface too; the event data arrives in CallbackData
             /// </summary>
             private string m_CallbackEvent;
             private string m_CallbackMessage;
@@ -404,7 +404,7 @@ namespace CommsLibrary
                     indexString = selectedDeviceIndex.ToString();
                     selectedDevice = m_DeviceList.Item(ref indexString);
 
-                    FieldMaxIIDevice.DeviceList.Add(this.SerialNumber, this.DeviceIndex);
+                    FieldMaxIIDevice.DeviceList.Add(CallbackData.SerialNumber, CallbackData.DeviceIndex);
                     this.aDeviceWasFound = true;
                 }
 

@@ -1,5 +1,4 @@
 using System;
-using Thorlabs.BP2.CommsObjects;
 using System.IO.Ports;
 
 namespace CommsLibrary

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Timers;
 
-using Thorlabs.BP2.CommsObjects;
 
 namespace CommsLibrary
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Thorlabs.BP2.CommsObjects;
 using System.Collections;
 
 using System.IO.Ports;

@@ -22,7 +22,7 @@ namespace CommsLibrary
 
         public USBCom()
         {
-            TypeOfDevice = Device.DeviceType.USBLaser;
+            TypeOfDevice = DeviceType.USBLaser;
             DeviceInstance = 0;
 
             /// Attach to all the events in Cypress USBPort
