@@ -248,6 +248,12 @@ namespace OmniDriver{
         _pLS450Coefficients->seto2_K2_2(o2);
         }
 
+        private unsafe void ReleaseUnmanagedObject() 
+{
+            NativeMethods.OperatorDelete(_pLS450Coefficients);
+            _pLS450Coefficients = null;
+        }
+
         /// <summary>
         /// Releases the native object only on an explicit Dispose. When called with false, as from
         /// a finalizer, it does nothing, so an undisposed instance keeps its native memory.

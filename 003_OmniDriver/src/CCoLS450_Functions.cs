@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoLS450_Functions : IDisposable{
@@ -83,6 +84,14 @@ namespace OmniDriver{
         public unsafe void loadLS450CoefficientsFromEEPROM() 
 {
         _pLS450_Functions->loadLS450CoefficientsFromEEPROM();
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pLS450_Functions);
+                _pLS450_Functions = null;
+            }
         }
 
         /// <summary>

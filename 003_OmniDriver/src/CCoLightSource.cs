@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoLightSource : IDisposable{
@@ -85,6 +86,14 @@ namespace OmniDriver{
         public unsafe double getLightSourceIntensity(int param0, int param1) 
 {
         return _pLightSource->getLightSourceIntensity(param0, param1);
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pLightSource);
+                _pLightSource = null;
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoNonlinearityCorrectionProvider : IDisposable{
@@ -52,6 +53,14 @@ namespace OmniDriver{
         return _pNonlinearityCorrectionProvider;
         }
 
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pNonlinearityCorrectionProvider);
+                _pNonlinearityCorrectionProvider = null;
+            }
+        }
 
         /// <summary>
         /// Finalization is suppressed once the native object has been released explicitly.

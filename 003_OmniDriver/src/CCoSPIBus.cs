@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoSPIBus : IDisposable{
@@ -49,6 +50,14 @@ namespace OmniDriver{
         return _pSPIBus;
         }
 
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pSPIBus);
+                _pSPIBus = null;
+            }
+        }
 
         public void Dispose(){
             Dispose(true);

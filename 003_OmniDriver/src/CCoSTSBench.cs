@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoSTSBench : IDisposable{
@@ -66,6 +67,14 @@ namespace OmniDriver{
         public unsafe short hasShutter() 
 {
         return _pSTSBench->hasShutter();
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pSTSBench);
+                _pSTSBench = null;
+            }
         }
 
         /// <summary>

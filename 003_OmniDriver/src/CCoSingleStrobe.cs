@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoSingleStrobe : IDisposable{
@@ -94,6 +95,14 @@ namespace OmniDriver{
         public unsafe double getSingleStrobeCountsToMicros(int param0) 
 {
         return _pSingleStrobe->getSingleStrobeCountsToMicros(param0);
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pSingleStrobe);
+                _pSingleStrobe = null;
+            }
         }
 
         /// <summary>

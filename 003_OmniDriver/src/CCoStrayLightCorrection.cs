@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoStrayLightCorrection : IDisposable{
@@ -64,6 +65,14 @@ namespace OmniDriver{
         public unsafe void setStrayLight(double param0, int param1) 
 {
         _pStrayLightCorrection->setStrayLight(param0, param1);
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pStrayLightCorrection);
+                _pStrayLightCorrection = null;
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoUV_VIS_LightSource : IDisposable{
@@ -126,6 +127,14 @@ namespace OmniDriver{
         public unsafe int getLampIntensityIncrement() 
 {
         return _pUV_VIS_LightSource->getLampIntensityIncrement();
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pUV_VIS_LightSource);
+                _pUV_VIS_LightSource = null;
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoVersion : IDisposable{
@@ -50,6 +51,14 @@ namespace OmniDriver{
         return _pVersion;
         }
 
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pVersion);
+                _pVersion = null;
+            }
+        }
 
         public void Dispose(){
             Dispose(true);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace OmniDriver{
     public partial class CCoWavelengthCalibrationProvider : IDisposable{
@@ -50,6 +51,14 @@ namespace OmniDriver{
         return _pWavelengthCalibrationProvider;
         }
 
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+{
+            if(c){
+                NativeMethods.OperatorDelete(_pWavelengthCalibrationProvider);
+                _pWavelengthCalibrationProvider = null;
+            }
+        }
 
         /// <summary>
         /// Suppresses finalization after the explicit release.

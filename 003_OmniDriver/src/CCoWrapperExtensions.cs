@@ -116,6 +116,12 @@ namespace OmniDriver{
         _pWrapperExtensions->disableRawSpectrumMode();
         }
 
+        private unsafe void ReleaseUnmanagedObject() 
+{
+            NativeMethods.OperatorDelete(_pWrapperExtensions);
+            _pWrapperExtensions = null;
+        }
+
         /// <summary>
         /// Releases the native object only on an explicit Dispose. The finalizer path does nothing.
         /// </summary>

@@ -65,6 +65,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pCurrentOut));
+                _pCurrentOut = null;
+            }
+        }
+
         /// <summary>
         /// Suppressing finalization after Dispose(true) keeps a finalizer from releasing the
         /// unmanaged block a second time.

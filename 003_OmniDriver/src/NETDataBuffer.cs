@@ -75,6 +75,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pDataBuffer));
+                _pDataBuffer = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -46,6 +46,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pDetector));
+                _pDetector = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -35,6 +35,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pDetectorTemperature));
+                _pDetectorTemperature = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -56,6 +56,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pExternalTriggerDelay));
+                _pExternalTriggerDelay = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -97,6 +97,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pGPIO));
+                _pGPIO = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -51,6 +51,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pHighGainMode));
+                _pHighGainMode = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -96,6 +96,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pHighResTimeStamp));
+                _pHighResTimeStamp = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

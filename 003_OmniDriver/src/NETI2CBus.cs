@@ -24,6 +24,15 @@ namespace OmniDriver
 
         public unsafe OmniDriver.I2CBus* getPointerToUnmanagedObject() { return _pI2CBus; }
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pI2CBus));
+                _pI2CBus = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

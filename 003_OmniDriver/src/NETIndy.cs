@@ -176,6 +176,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pIndy));
+                _pIndy = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -44,6 +44,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pIrradianceCalibrationFactor));
+                _pIrradianceCalibrationFactor = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

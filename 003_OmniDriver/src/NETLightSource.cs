@@ -63,6 +63,15 @@ namespace OmniDriver
         }
 
 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        {
+            if (c)
+            {
+                Marshal.FreeHGlobal(new IntPtr(_pLightSource));
+                _pLightSource = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);
