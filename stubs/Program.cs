@@ -12,6 +12,10 @@ namespace Stubs
             {
                 case "serial":
                     return SerialModels.Run(args);
+                case "ether":
+                    return VirtualEtherLaser.Run(args);
+                case "wavescan":
+                    return VirtualWaveScan.Run(args);
                 default:
                     Console.Error.WriteLine("usage: Stubs.exe <device> [options]");
                     return 2;

@@ -113,7 +113,7 @@ namespace CommsLibrary
         {
             get 
             { 
-                return DateTime.Now; 
+                return this.lastQuery; 
             }
             set
             {
