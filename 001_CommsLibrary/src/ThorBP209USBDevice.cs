@@ -402,6 +402,7 @@ namespace CommsLibrary
                                 Connected = false;
                                 Close();
                             }
+                            break;
                         }
                         else
                         {
