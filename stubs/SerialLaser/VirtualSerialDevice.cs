@@ -22,11 +22,14 @@ namespace Stubs
         /// <summary>Reads lines from the port until it closes.</summary>
         public void Run(string portPath)
         {
-            port = new FileStream(portPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            // Reading and writing use their own streams: a write on a stream that has read ahead
+            // drops the bytes read ahead.
+            port = new FileStream(portPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+            Stream input = new FileStream(portPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             StringBuilder line = new StringBuilder();
             bool lastWasCR = false;
             int b;
-            while ((b = port.ReadByte()) >= 0)
+            while ((b = input.ReadByte()) >= 0)
             {
                 char c = (char)b;
                 if (c == '\n' && lastWasCR)
