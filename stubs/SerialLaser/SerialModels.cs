@@ -9,6 +9,10 @@ namespace Stubs
         public static readonly Dictionary<string, Func<VirtualSerialDevice>> Models =
             new Dictionary<string, Func<VirtualSerialDevice>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "laser", () => new LineLaser() },
+            { "macallan", () => new MacallanLaser() },
+            { "chameleon", () => new ChameleonLaser() },
+            { "psp2010", () => new Psp2010Supply() },
         };
 
         public static int Run(string[] args)
