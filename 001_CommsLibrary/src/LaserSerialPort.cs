@@ -174,9 +174,8 @@ namespace CommsLibrary
                         promptText = laserPort.ReadLine();
                         promptText = promptText.TrimEnd(null);
 
-                        // Echo and prompt are turned off again so that replies hold only the
-                        // command echo and the value; "?C" is the check that the reply parses.
-                        WriteLine("E=0");
+                        // The prompt is turned off again so that replies hold only the command
+                        // echo and the value; "?C" is the check that the reply parses.
                         WriteLine("PROMPT=0");
                         float f = float.NaN;
                         GetParam("?C", out f);
@@ -243,6 +242,7 @@ namespace CommsLibrary
             else
             {
                 Connected = false;
+                IsOpen = false;
                 laserPort.Close();
             }
         }
