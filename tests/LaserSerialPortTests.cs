@@ -113,9 +113,13 @@ namespace Tests
             using (VirtualSerialLaser laser = new VirtualSerialLaser("laser"))
             {
                 LaserSerialPort port = Open(laser);
+                string echo;
+                Assert.True(port.GetParam("?E", out echo));
+                Assert.Equal("0", echo);
                 port.Close();
                 Assert.False(port.Connected);
                 Assert.Equal("?PROMPT 1\r\nLASER>", Ask(laser.PortName, "?PROMPT"));
+                Assert.StartsWith("?E 1", Ask(laser.PortName, "?E"));
 
                 port.Open();
                 int disconnections = 0;

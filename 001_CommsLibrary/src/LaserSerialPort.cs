@@ -174,8 +174,9 @@ namespace CommsLibrary
                         promptText = laserPort.ReadLine();
                         promptText = promptText.TrimEnd(null);
 
-                        // The prompt is turned off again so that replies hold only the command
-                        // echo and the value; "?C" is the check that the reply parses.
+                        // Echo and prompt are turned off again so that replies hold only the
+                        // command echo and the value; "?C" is the check that the reply parses.
+                        WriteLine("E=0");
                         WriteLine("PROMPT=0");
                         float f = float.NaN;
                         GetParam("?C", out f);

@@ -5,6 +5,11 @@ namespace Stubs
 {
     public class ChameleonLaser : LineLaser
     {
+        protected override bool HeadsAnswersWithCommand
+        {
+            get { return false; }
+        }
+
         protected override string Model
         {
             get { return "CHAMELEON"; }

@@ -1,9 +1,10 @@
 // Stand-in for a laser on a serial port that LaserSerialPort drives (there is none on this
 // machine), run by `mono Stubs.exe serial laser PORT`; also the line dialect that the Chameleon and
 // Macallan models build on. Each line sent is echoed as typed (E=1) and answered on the same line
-// from the parameter table: `?NAME` reads a parameter, `NAME=value` sets it (`?P 1.25`). The line
-// ends with ETX (EOT=1) and CR LF, and the prompt follows (PROMPT=1). E, PROMPT, EOT and the baud
-// rate B are parameters of the table too; `?SV` answers the model and firmware version.
+// from the parameter table: `?NAME` reads a parameter, `NAME=value` sets it (`?P 1.25`). This
+// laser heads every answer with its command even with E=0; the models built on it only while
+// E=1. The line ends with ETX (EOT=1) and CR LF, and the prompt follows (PROMPT=1). E, PROMPT, EOT
+// and the baud rate B are parameters of the table too; `?SV` answers the model and firmware version.
 using System;
 using System.Text;
 
@@ -40,6 +41,12 @@ namespace Stubs
             get { return " "; }
         }
 
+        /// <summary>Whether every answer is headed by its command, whatever E says.</summary>
+        protected virtual bool HeadsAnswersWithCommand
+        {
+            get { return true; }
+        }
+
         protected bool IsOn(string name)
         {
             return Table.Find(name).Value == "1";
@@ -48,7 +55,7 @@ namespace Stubs
         protected override void OnLine(string line)
         {
             // The characters were echoed as they came, so the echo setting before the command counts.
-            bool echo = IsOn("E");
+            bool echo = IsOn("E") || HeadsAnswersWithCommand;
             string answer = Answer(line.Trim());
             StringBuilder text = new StringBuilder();
             if (echo)

@@ -13,6 +13,11 @@ namespace Stubs
 {
     public class MacallanLaser : LineLaser
     {
+        protected override bool HeadsAnswersWithCommand
+        {
+            get { return false; }
+        }
+
         private const string Password = "SERVICE_PASSWORD";
         private bool service;
         private bool askingPassword;
