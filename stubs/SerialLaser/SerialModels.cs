@@ -9,6 +9,9 @@ namespace Stubs
         public static readonly Dictionary<string, Func<VirtualSerialDevice>> Models =
             new Dictionary<string, Func<VirtualSerialDevice>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "fidelity", () => new FidelityLaser() },
+            { "rapidseed", () => new RapidSeedLaser() },
+            { "talisker", () => new TaliskerLaser() },
         };
 
         public static int Run(string[] args)

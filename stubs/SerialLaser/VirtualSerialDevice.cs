@@ -1,7 +1,7 @@
 // Stand-in for a laser or power supply on a serial port (there is none on this machine): the
 // base of the virtual serial devices. `mono Stubs.exe serial MODEL PORT` runs one on the far end
 // of a socat pty pair; the driver opens the near end. The device reads the bytes it is sent,
-// splits them into lines (CR, LF or CR LF) and answers each line from its own state.
+// splits them into lines (CR, LF, CR LF or ETX) and answers each line from its own state.
 using System;
 using System.IO;
 using System.Text;
@@ -12,6 +12,9 @@ namespace Stubs
     {
         public const char ETX = '\x03';
         private Stream port;
+        // Mono's FileStream shares one buffer between reads and writes; replies go out through
+        // their own stream so that bytes read ahead are not sent back.
+        private Stream output;
 
         /// <summary>The parameter table that queries read and settings change.</summary>
         public ParameterTable Table { get; } = new ParameterTable();
@@ -22,7 +25,8 @@ namespace Stubs
         /// <summary>Reads lines from the port until it closes.</summary>
         public void Run(string portPath)
         {
-            port = new FileStream(portPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            port = new FileStream(portPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            output = new FileStream(portPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             StringBuilder line = new StringBuilder();
             bool lastWasCR = false;
             int b;
@@ -35,7 +39,7 @@ namespace Stubs
                     continue;
                 }
                 lastWasCR = c == '\r';
-                if (c == '\r' || c == '\n')
+                if (c == '\r' || c == '\n' || c == ETX)
                 {
                     OnLine(line.ToString());
                     line.Clear();
@@ -50,8 +54,8 @@ namespace Stubs
         protected void Write(string text)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
-            port.Write(bytes, 0, bytes.Length);
-            port.Flush();
+            output.Write(bytes, 0, bytes.Length);
+            output.Flush();
         }
     }
 }
