@@ -355,7 +355,7 @@ namespace CommsLibrary
                                 // ReadByte returns true when no byte arrived within 200 ms, so
                                 // PortBusy stays true while the controller is silent.
                                 PortBusy = ReadByte(out incomingByte);
-                                if ((incomingByte != 0x03))
+                                if ((incomingByte != 0x03) && !PortBusy)
                                 {
                                     oneByte += (char)incomingByte;
                                 }
@@ -687,7 +687,7 @@ namespace CommsLibrary
                 WriteLine("?SYS:SV");
                 Thread.Sleep(standardDelay);
                 lastReply = this.laserPort.ReadExisting();
-                // "BTL>" means the bootloader is already active and "RAPIDNX>" means the main
+                // "BTL>" means the bootloader is already active and "FIDELITY>" means the main
                 // firmware. If neither prompt appears, the call fails.
                 if (lastReply.Contains("BTL>"))
                 {
@@ -700,10 +700,10 @@ namespace CommsLibrary
                         WriteLine("RUN=1");
                         Thread.Sleep(waitForResetTime);
                         lastReply = this.laserPort.ReadExisting();
-                        ok = lastReply.Contains("RAPIDNX>");
+                        ok = lastReply.Contains("FIDELITY>");
                     }
                 }
-                else if (lastReply.Contains("RAPIDNX>"))
+                else if (lastReply.Contains("FIDELITY>"))
                 {
                     if (BootLoaderOn)
                     {
