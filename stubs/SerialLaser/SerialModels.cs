@@ -13,6 +13,9 @@ namespace Stubs
             { "macallan", () => new MacallanLaser() },
             { "chameleon", () => new ChameleonLaser() },
             { "psp2010", () => new Psp2010Supply() },
+            { "fidelity", () => new FidelityLaser() },
+            { "rapidseed", () => new RapidSeedLaser() },
+            { "talisker", () => new TaliskerLaser() },
         };
 
         public static int Run(string[] args)
