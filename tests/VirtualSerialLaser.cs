@@ -15,10 +15,11 @@ namespace Tests
         private readonly Process socat;
         private Process device;
         private readonly string devicePort;
+        private readonly string dir;
 
         public VirtualSerialLaser(string model, string portName = null)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "vlaser-" + Process.GetCurrentProcess().Id + "-" + Interlocked.Increment(ref count));
+            dir = Path.Combine(Path.GetTempPath(), "vlaser-" + Process.GetCurrentProcess().Id + "-" + Interlocked.Increment(ref count));
             Directory.CreateDirectory(dir);
             PortName = portName ?? Path.Combine(dir, "laser");
             devicePort = Path.Combine(dir, "device");
@@ -68,6 +69,7 @@ namespace Tests
                 socat.Kill();
                 socat.WaitForExit();
             }
+            Directory.Delete(dir, true);
         }
     }
 }
