@@ -1,183 +1,44 @@
+using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.Linq;
 using CommsLibrary;
 using Stubs;
-using Xunit;
 
 namespace Tests
 {
-    public class TaliskerCompactPortTests
+    public class TaliskerCompactPortTests : EtxPortTests<TaliskerCompactPort>
     {
-        private static TaliskerCompactPort Open(VirtualSerialLaser laser)
+        protected override string Model { get { return "talisker"; } }
+        protected override string OtherModel { get { return "rapidseed"; } }
+        protected override string Prompt { get { return "RAPIDNX>"; } }
+        protected override string Version { get { return "RAPIDNX FW 2.6.2 STANDBY"; } }
+
+        protected override TaliskerCompactPort Create(string portName)
         {
-            TaliskerCompactPort port = new TaliskerCompactPort(laser.PortName);
-            port.Open();
-            Assert.True(port.Connected);
-            return port;
+            return new TaliskerCompactPort(portName);
         }
 
-        [Fact]
-        public void OpenFindsTheLaserByItsPromptAndAWrongPromptLeavesThePortClosed()
+        protected override bool SwitchBootLoader(TaliskerCompactPort port, bool on)
         {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                Assert.True(port.IsOpen);
-                Assert.Equal("RAPIDNX>", port.PromptText);
-                port.Close();
-
-                laser.StartDevice("rapidseed");
-                port.Open();
-                Assert.False(port.Connected);
-                Assert.False(port.IsOpen);
-            }
+            return port.SwitchBootLoader(on);
         }
 
-        [Fact]
-        public void QueriesReadTheLaserAndSettingsChangeIt()
+        protected override bool SwitchSeedBootLoader(TaliskerCompactPort port, bool on)
         {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                string text;
-                int hours;
-                float power;
-                Assert.True(port.GetParam("?SYS:SV", out text));
-                Assert.Equal("RAPIDNX FW 2.6.2 STANDBY", text);
-                Assert.True(port.GetParam("?HOURS", out hours));
-                Assert.Equal(1234, hours);
-                Assert.True(port.GetParam("?T", out power));
-                Assert.Equal(22.4f, power);
-
-                Assert.True(port.SendCommand("P=5"));
-                // The acknowledgement of P=5 comes back unread.
-                Thread.Sleep(100);
-                Assert.True(port.GetParam("?P", out power));
-                Assert.Equal(5f, power);
-                Assert.True(port.Transaction("P=50", out text));
-                Assert.Equal("RANGE ERROR", text);
-                port.Close();
-            }
+            return port.SwitchSeedBootLoader(on);
         }
 
-        [Fact]
-        public void ZeroAndEmptyRepliesFollowTheParseRules()
+        protected override void OnDisconnection(TaliskerCompactPort port, Action handler)
         {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                int value;
-                float power;
-                Assert.True(port.GetParam("?FAULT", out value));
-                Assert.Equal(0, value);
-                Assert.True(port.GetParam("?FAULT", out power));
-                Assert.Equal(0f, power);
-                // A setting is acknowledged by its echo, a TAB and no value.
-                Assert.False(port.GetParam("WV=1040", out value));
-                Assert.True(port.GetParam("?WV", out value));
-                Assert.Equal(1040, value);
-                port.Close();
-            }
+            port.DisconnectionEvent += (sender, args) => handler();
         }
 
-        [Fact]
-        public void ParameterTableGivesNamesAccessRangesAndValues()
+        protected override bool GetTable(TaliskerCompactPort port, out Dictionary<string, Row> table)
         {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                Dictionary<string, TaliskerCompactPort.ParamLineSplit> table;
-                Assert.True(port.GetParam(EtxLaser.TableQuery, out table));
-                Assert.Equal(9, table.Count);
-                Assert.Contains("P", table.Keys);
-                Assert.Contains("B", table.Keys);
-                Assert.False(table["WV"].ReadOnly);
-                Assert.Equal("680-1080", table["WV"].Range);
-                Assert.Equal("800", table["WV"].ActualValue);
-                Assert.True(table["HOURS"].ReadOnly);
-                Assert.Equal("Operating hours", table["HOURS"].Description);
-                port.Close();
-            }
-        }
-
-        [Fact]
-        public void BootLoaderSwitchesOnAndOff()
-        {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                string version;
-                Assert.True(port.SwitchBootLoader(true));
-                Assert.True(port.GetParam("?SYS:SV", out version));
-                Assert.Equal("BOOTLOADER 1.02", version);
-                Assert.True(port.SwitchBootLoader(false));
-                Assert.True(port.GetParam("?SYS:SV", out version));
-                Assert.Equal("RAPIDNX FW 2.6.2 STANDBY", version);
-                port.Close();
-            }
-        }
-
-        [Fact]
-        public void SeedBootLoaderNeedsServiceAccessAndSwitchesOnAndOff()
-        {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                string reply;
-                float power;
-                Assert.False(port.SwitchSeedBootLoader(true));
-                port.Transaction("SYS:ACCESS=SERVICE", out reply);
-                port.Transaction(EtxLaser.ServicePassword, out reply);
-                Assert.True(port.SwitchSeedBootLoader(true));
-                Assert.True(port.SwitchSeedBootLoader(false));
-                Assert.True(port.GetParam("?P", out power));
-                Assert.Equal(1.25f, power);
-                port.Close();
-            }
-        }
-
-        [Fact]
-        public void CloseRestoresEchoPromptAndRateAndASilentLaserRaisesDisconnection()
-        {
-            using (VirtualSerialLaser laser = new VirtualSerialLaser("talisker"))
-            {
-                TaliskerCompactPort port = Open(laser);
-                port.SendCommand("SYS:PROMPT=0");
-                port.SendCommand("SYS:ECHO=0");
-                port.SendCommand("B=19200");
-                port.BaudRate = 19200;
-                port.Close();
-                Assert.False(port.IsOpen);
-                Assert.Equal(9600, port.BaudRate);
-                Assert.Equal("?B\t9600\x03\r\nRAPIDNX>", RawLaser.Ask(laser.PortName, "?B"));
-
-                port.Open();
-                bool lost = false;
-                port.DisconnectionEvent += (sender, args) => lost = true;
-                laser.StopDevice();
-                string reply;
-                Assert.False(port.GetParam("?P", out reply));
-                Assert.True(lost);
-                Assert.False(port.Connected);
-                port.Close();
-            }
-        }
-
-        [Fact]
-        public void MutexKeepsOtherThreadsOutUntilReleased()
-        {
-            TaliskerCompactPort port = new TaliskerCompactPort("COM1");
-            Assert.True(port.GetMutex());
-            bool other = true;
-            Thread thread = new Thread(() => other = port.GetMutex());
-            thread.Start();
-            thread.Join();
-            Assert.False(other);
-            port.ReleaseMutex();
-            thread = new Thread(() => { other = port.GetMutex(); port.ReleaseMutex(); });
-            thread.Start();
-            thread.Join();
-            Assert.True(other);
+            Dictionary<string, TaliskerCompactPort.ParamLineSplit> rows;
+            bool ok = port.GetParam(EtxLaser.TableQuery, out rows);
+            table = rows.ToDictionary(r => r.Key, r => new Row { ReadOnly = r.Value.ReadOnly, Range = r.Value.Range, Value = r.Value.ActualValue, Description = r.Value.Description });
+            return ok;
         }
     }
 }
