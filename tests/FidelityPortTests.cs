@@ -56,6 +56,10 @@ namespace Tests
                 Assert.Equal(5f, power);
                 Assert.True(port.Transaction("P=50", out text));
                 Assert.Equal("RANGE ERROR", text);
+                port.ReadExisting();
+                port.WriteLine("?HOURS");
+                Assert.Equal('1', port.ReadByte());
+                Assert.Equal("234", port.ReadLine());
                 port.Close();
             }
         }
@@ -108,8 +112,6 @@ namespace Tests
             {
                 FidelityPort port = Open(laser);
                 string version;
-                // The modes are told apart by the prompt, which Open turned off.
-                port.SendCommand("OS:PROMPT=1");
                 Assert.True(port.SwitchBootLoader(true));
                 Assert.True(port.GetParam("?SYS:SV", out version));
                 Assert.Equal("BOOTLOADER 1.02", version);

@@ -433,7 +433,7 @@ namespace CommsLibrary
             {
                 Monitor.Enter(this, ref lockWasTaken);
                 {
-                    laserPort.ReadLine();
+                    result = laserPort.ReadLine();
 
                 }
             }
@@ -491,7 +491,7 @@ namespace CommsLibrary
 
         public int ReadByte()
         {
-            return 0;
+            return laserPort.ReadByte();
         }
         public string ReadExisting()
         {
@@ -678,6 +678,10 @@ namespace CommsLibrary
 
             try
             {
+                // Open turns the prompt off; it is turned back on, as in Open, so that the ?SYS:SV
+                // reply below ends with the prompt that tells the firmware.
+                WriteLine("OS:PROMPT=1");
+                Thread.Sleep(standardDelay);
                 // Clears stale input so the ?SYS:SV reply below is read on its own.
                 lastReply = this.laserPort.ReadExisting();
                 WriteLine("SYS:DL=0");
