@@ -46,7 +46,8 @@ namespace Tests
                 float power;
                 Assert.True(port.GetParam("?P", out power));
                 Assert.Equal(2.5f, power);
-                Assert.False(port.Transaction("?P", out text));
+                Assert.True(port.Transaction("?P", out text));
+                Assert.Equal("2.5", text);
                 port.Close();
             }
         }

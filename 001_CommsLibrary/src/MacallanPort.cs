@@ -393,12 +393,11 @@ namespace CommsLibrary
         #region Simple queries of the laser using the Transaction and RawTransaction, GetParam methods
 
         /// <summary>
-        /// Always fails and returns an empty reply; RawTransaction does the real query work.
+        /// Sends a query or instruction through RawTransaction and returns its reply.
         /// </summary>
         public bool Transaction(string cmd, out string reply)
         {
-            reply = string.Empty;
-            return false;
+            return RawTransaction(cmd, out reply);
         }// end Transaction()
 
         /// <summary>
