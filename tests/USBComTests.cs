@@ -122,6 +122,33 @@ namespace Tests
         }
 
         [Fact]
+        public void ALaserUnpluggedBeforeItsRemovalMessageFailsQueriesWithoutHoldingTheMutex()
+        {
+            VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C8);
+            USBCom usb = new USBCom();
+            try
+            {
+                usb.Open();
+                string reply;
+                Assert.True(usb.Transaction("?UPTIME", out reply));
+                laser.Unplug();
+                bool other = true;
+                Thread thread = new Thread(() => { string otherReply; other = usb.Transaction("?P", out otherReply); });
+                thread.IsBackground = true;
+                thread.Start();
+                Assert.False(usb.Transaction("?P", out reply));
+                Assert.True(thread.Join(30000));
+                Assert.False(other);
+            }
+            finally
+            {
+                Message removal = Message.Create(IntPtr.Zero, 0x0219, new IntPtr(0x8004), IntPtr.Zero);
+                usb.ParseMessages(ref removal);
+                usb.Close();
+            }
+        }
+
+        [Fact]
         public void ParseMessagesReportsTheLaserArrivingAndLeaving()
         {
             USBCom usb = new USBCom();

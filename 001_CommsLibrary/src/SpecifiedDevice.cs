@@ -32,7 +32,16 @@ namespace CommsLibrary
         {
             SpecifiedOutputReport oRep = new SpecifiedOutputReport(this);
             oRep.SendData(data);
-            Write(oRep);
+            try
+            {
+                Write(oRep);
+            }
+            catch (HIDDeviceException)
+            {
+                // A device that is gone fails the write without throwing: the caller gets no
+                // reply, and the removal message closes the port.
+                return;
+            }
             if (DataSend != null)
             {
                 DataSend(this, new DataSendEventArgs(data));
