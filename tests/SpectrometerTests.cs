@@ -1,5 +1,7 @@
 using System;
+using System.Threading.Tasks;
 using CommsLibrary;
+using OmniDriver;
 using Xunit;
 
 namespace Tests
@@ -79,6 +81,29 @@ namespace Tests
             Assert.Equal(usb4000.peakCount.ToString(), count);
             usb4000.Close();
             Assert.False(usb4000.IsOpen);
+        }
+
+        [Fact]
+        public void GetSpectrumEndsWithoutAReportWhenTheDarkPixelIsLit()
+        {
+            USB2000SpectrometerDevice.GetDevices();
+            USB2000SpectrometerDevice usb4000 = new USB2000SpectrometerDevice("USB4F08231");
+            usb4000.Open();
+            bool reported = false;
+            usb4000.SpectrometerDataAvailable += (x, y, name, peak, index, count) => reported = true;
+            double line = SimulatedSpectrometers.LineNanometres[1];
+            // The line falls on pixel 20, the dark reference: every other pixel lies far below it.
+            SimulatedSpectrometers.LineNanometres[1] = SimulatedSpectrometers.Wavelength(1, 20);
+            try
+            {
+                Assert.True(Task.Run(() => usb4000.GetSpectrum()).Wait(10000));
+                Assert.False(reported);
+            }
+            finally
+            {
+                SimulatedSpectrometers.LineNanometres[1] = line;
+                usb4000.Close();
+            }
         }
     }
 }

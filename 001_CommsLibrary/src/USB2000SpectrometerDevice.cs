@@ -224,8 +224,8 @@ namespace CommsLibrary
                         if (spectrum[ind] < min)
                             min = spectrum[ind];
                     }
-                    // A spectrum whose minimum is below -4000 after dark subtraction is discarded,
-                    // and the loop repeats with the same settings.
+                    // A spectrum whose minimum is below -4000 after dark subtraction is discarded:
+                    // the search ends, and neither its peak nor the spectrum is reported.
                     if (min >= -4000)
                     {
                         peakIndex = maxIndex;
@@ -265,6 +265,11 @@ namespace CommsLibrary
                         {
                             satisfied = true;
                         }
+                    }
+                    else
+                    {
+                        wl = null;
+                        break;
                     }
                 }
 

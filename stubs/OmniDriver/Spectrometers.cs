@@ -8,7 +8,8 @@ using System;
 
 namespace OmniDriver
 {
-    static class SimulatedSpectrometers
+    /// <summary>The attached spectrometers; the laser line each one sees may be moved.</summary>
+    public static class SimulatedSpectrometers
     {
         public const int Count = 2;
 
