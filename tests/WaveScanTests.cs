@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using CommsLibrary;
 using Xunit;
 
@@ -50,6 +53,28 @@ namespace Tests
             Assert.False(wavescan.IsOpen);
             float peak;
             Assert.False(wavescan.GetParam("PeakWavelength", out peak));
+        }
+
+        [Fact]
+        public void AProgramThatClosesWithoutReplyingListsNoDeviceAndOpenFails()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 51123);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            listener.Start();
+            Task.Run(() => { while (true) listener.AcceptTcpClient().Close(); });
+            try
+            {
+                WaveScanSpectrometerDevice.GetDevices();
+                Assert.Empty(WaveScanSpectrometerDevice.DeviceList);
+
+                WaveScanSpectrometerDevice wavescan = new WaveScanSpectrometerDevice("WS-0815");
+                wavescan.Open();
+                Assert.False(wavescan.IsOpen);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }

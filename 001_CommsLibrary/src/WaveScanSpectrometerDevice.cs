@@ -136,7 +136,7 @@ namespace CommsLibrary
                 devicePresenceStreamWriter = new StreamWriter(devicePresenceNetworkStream);
                 devicePresenceStreamWriter.WriteLine("system:device?");
                 devicePresenceStreamWriter.Flush();
-                deviceType = devicePresenceStreamReader.ReadLine();
+                deviceType = devicePresenceStreamReader.ReadLine() ?? string.Empty;
             }
             catch (Exception)
             {
@@ -150,7 +150,7 @@ namespace CommsLibrary
                 {
                     devicePresenceStreamWriter.WriteLine("system:snumber?");
                     devicePresenceStreamWriter.Flush();
-                    serialNumber = devicePresenceStreamReader.ReadLine();
+                    serialNumber = devicePresenceStreamReader.ReadLine() ?? "";
                 }
                 catch
                 {
@@ -183,7 +183,7 @@ namespace CommsLibrary
                 clientStreamWriter = new StreamWriter(clientNetworkStream);
                 clientStreamWriter.WriteLine("system:device?");
                 clientStreamWriter.Flush();
-                deviceType = clientStreamReader.ReadLine();
+                deviceType = clientStreamReader.ReadLine() ?? string.Empty;
             }
             catch
             {
