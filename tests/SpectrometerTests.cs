@@ -81,6 +81,8 @@ namespace Tests
             Assert.Equal(usb4000.peakCount.ToString(), count);
             usb4000.Close();
             Assert.False(usb4000.IsOpen);
+
+            Assert.False(new USB2000SpectrometerDevice("USB2X99999").Connected);
         }
 
         [Fact]

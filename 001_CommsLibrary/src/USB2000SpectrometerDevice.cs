@@ -139,6 +139,7 @@ namespace CommsLibrary
             // If the wrapper has been locked open by another instance?
             catch (Exception)
             {
+                wrapper = null;
                 Connected = false;
             }
 
@@ -146,10 +147,11 @@ namespace CommsLibrary
 
 
             // Looks up the serial number in the static list, so GetDevices must be called before
-            // construction.
+            // construction. An unknown serial number or a wrapper that could not be created leaves
+            // the device not connected.
             this.DeviceName = deviceSN;
 
-            Connected = true;
+            Connected = Connected && wrapper != null;
         }
         /// <summary>
         /// Acquires a spectrum, adjusting the integration time if auto_integrate is set, and reports the peak.
