@@ -205,6 +205,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                         Close();
+                        wl = null;
                         break;
                     }
 
@@ -331,7 +332,8 @@ namespace CommsLibrary
         /// <returns></returns>
         public override bool GetParam(string function, out float param)
         {
-            // Each call takes a fresh spectrum. The name is matched by substring in the order
+            // Each call takes a fresh spectrum, and returns false if the device is not open or the
+            // acquisition failed and closed it. The name is matched by substring in the order
             // PeakWavelength, PeakIndex, PeakCount. An unknown name still returns true with NaN.
             param = float.NaN;
             GetSpectrum();
@@ -348,12 +350,13 @@ namespace CommsLibrary
                 param = peakCount;
             }
 
-            return true;
+            return IsOpen;
         }
 
         public override bool GetParam(string function, out int param)
         {
-            // Each call takes a fresh spectrum. An unknown name still returns true with -1. The
+            // Each call takes a fresh spectrum, and returns false if the device is not open or the
+            // acquisition failed and closed it. An unknown name still returns true with -1. The
             // wavelength is truncated to a whole number.
             param = -1;
             GetSpectrum();
@@ -370,12 +373,13 @@ namespace CommsLibrary
                 param = peakCount;
             }
 
-            return true;
+            return IsOpen;
         }
 
         public override bool GetParam(string function, out string param)
         {
-            // Each call takes a fresh spectrum. An unknown name still returns true with an empty
+            // Each call takes a fresh spectrum, and returns false if the device is not open or the
+            // acquisition failed and closed it. An unknown name still returns true with an empty
             // string.
             param = String.Empty;
             GetSpectrum();
@@ -392,7 +396,7 @@ namespace CommsLibrary
                 param = peakCount.ToString();
             }
 
-            return true;
+            return IsOpen;
         }
         
     }
