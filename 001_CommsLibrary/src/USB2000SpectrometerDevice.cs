@@ -276,9 +276,9 @@ namespace CommsLibrary
                     }
                 }
 
-                // Scales the spectrum so the peak reads 800. A maximum of 0 gives an infinite
-                // factor instead of an exception.
-                double mult = 800 / max;
+                // Scales the spectrum so the peak reads 800. A maximum of 0, with no pixel above
+                // the dark level, leaves it unscaled.
+                double mult = max > 0 ? 800 / max : 1;
                 for (int pixelIndex = 0; pixelIndex < pixels; pixelIndex++)
                     spectrum[pixelIndex] = spectrum[pixelIndex] * mult;
                 if (wl != null)
