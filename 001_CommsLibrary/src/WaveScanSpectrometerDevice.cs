@@ -107,7 +107,8 @@ namespace CommsLibrary
             DeviceName = deviceSN;
             base.DeviceList = deviceList;
 
-            // Set true whatever DeviceName found; Open later decides it from the device reply.
+            // Set true whatever DeviceName found; Open later decides it from the connection to the
+            // program.
             Connected = true;
         }
 
@@ -192,10 +193,11 @@ namespace CommsLibrary
                 IsOpen = false;
                 this.clientSocket.Close();
                 // appears to give a timeout exception on insertiong of an exception into the method
+                return;
             }
 
-            // Connected is set true even when the connection in the try block failed; IsOpen below
-            // is the flag that reflects the device check.
+            // Reached only when the connection in the try block worked; IsOpen below is the flag
+            // that reflects the device check.
             Connected = true;
             if (deviceType.ToUpper().Contains("WAVESCAN USB"))
             {
