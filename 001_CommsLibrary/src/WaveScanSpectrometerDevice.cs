@@ -158,8 +158,15 @@ namespace CommsLibrary
                     // If the serial query fails, the device is still listed under an empty name.
                     serialNumber = "";
                 }
-                // Written but not flushed, and the socket is closed straight after.
+                // Sent before the socket is closed; a program that has already gone needs none.
                 devicePresenceStreamWriter.WriteLine("exit");
+                try
+                {
+                    devicePresenceStreamWriter.Flush();
+                }
+                catch
+                {
+                }
                 // At most one spectrometer is listed, at index 0.
                 deviceList.Add(serialNumber, 0);
             }
