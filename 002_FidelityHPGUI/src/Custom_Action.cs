@@ -109,6 +109,7 @@ namespace FidelityHPGUI
             // Detection rests on the ProductName text starting with "Windows 10"; any other name,
             // including later releases, counts as an earlier version.
             string productName = (string)reg.GetValue("ProductName");
+            reg.Close();
 
             return productName.StartsWith("Windows 10");
         }
