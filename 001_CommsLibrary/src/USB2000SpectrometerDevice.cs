@@ -139,6 +139,7 @@ namespace CommsLibrary
             // If the wrapper has been locked open by another instance?
             catch (Exception)
             {
+                wrapper = null;
                 Connected = false;
             }
 
@@ -146,10 +147,11 @@ namespace CommsLibrary
 
 
             // Looks up the serial number in the static list, so GetDevices must be called before
-            // construction.
+            // construction. An unknown serial number or a wrapper that could not be created leaves
+            // the device not connected.
             this.DeviceName = deviceSN;
 
-            Connected = true;
+            Connected = Connected && wrapper != null;
         }
         /// <summary>
         /// Acquires a spectrum, adjusting the integration time if auto_integrate is set, and reports the peak.
@@ -203,6 +205,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                         Close();
+                        wl = null;
                         break;
                     }
 
@@ -224,8 +227,8 @@ namespace CommsLibrary
                         if (spectrum[ind] < min)
                             min = spectrum[ind];
                     }
-                    // A spectrum whose minimum is below -4000 after dark subtraction is discarded,
-                    // and the loop repeats with the same settings.
+                    // A spectrum whose minimum is below -4000 after dark subtraction is discarded:
+                    // the search ends, and neither its peak nor the spectrum is reported.
                     if (min >= -4000)
                     {
                         peakIndex = maxIndex;
@@ -266,11 +269,16 @@ namespace CommsLibrary
                             satisfied = true;
                         }
                     }
+                    else
+                    {
+                        wl = null;
+                        break;
+                    }
                 }
 
-                // Scales the spectrum so the peak reads 800. A maximum of 0 gives an infinite
-                // factor instead of an exception.
-                double mult = 800 / max;
+                // Scales the spectrum so the peak reads 800. A maximum of 0, with no pixel above
+                // the dark level, leaves it unscaled.
+                double mult = max > 0 ? 800 / max : 1;
                 for (int pixelIndex = 0; pixelIndex < pixels; pixelIndex++)
                     spectrum[pixelIndex] = spectrum[pixelIndex] * mult;
                 if (wl != null)
@@ -324,7 +332,8 @@ namespace CommsLibrary
         /// <returns></returns>
         public override bool GetParam(string function, out float param)
         {
-            // Each call takes a fresh spectrum. The name is matched by substring in the order
+            // Each call takes a fresh spectrum, and returns false if the device is not open or the
+            // acquisition failed and closed it. The name is matched by substring in the order
             // PeakWavelength, PeakIndex, PeakCount. An unknown name still returns true with NaN.
             param = float.NaN;
             GetSpectrum();
@@ -341,12 +350,13 @@ namespace CommsLibrary
                 param = peakCount;
             }
 
-            return true;
+            return IsOpen;
         }
 
         public override bool GetParam(string function, out int param)
         {
-            // Each call takes a fresh spectrum. An unknown name still returns true with -1. The
+            // Each call takes a fresh spectrum, and returns false if the device is not open or the
+            // acquisition failed and closed it. An unknown name still returns true with -1. The
             // wavelength is truncated to a whole number.
             param = -1;
             GetSpectrum();
@@ -363,12 +373,13 @@ namespace CommsLibrary
                 param = peakCount;
             }
 
-            return true;
+            return IsOpen;
         }
 
         public override bool GetParam(string function, out string param)
         {
-            // Each call takes a fresh spectrum. An unknown name still returns true with an empty
+            // Each call takes a fresh spectrum, and returns false if the device is not open or the
+            // acquisition failed and closed it. An unknown name still returns true with an empty
             // string.
             param = String.Empty;
             GetSpectrum();
@@ -385,7 +396,7 @@ namespace CommsLibrary
                 param = peakCount.ToString();
             }
 
-            return true;
+            return IsOpen;
         }
         
     }

@@ -107,7 +107,8 @@ namespace CommsLibrary
             DeviceName = deviceSN;
             base.DeviceList = deviceList;
 
-            // Set true whatever DeviceName found; Open later decides it from the device reply.
+            // Set true whatever DeviceName found; Open later decides it from the connection to the
+            // program.
             Connected = true;
         }
 
@@ -136,7 +137,7 @@ namespace CommsLibrary
                 devicePresenceStreamWriter = new StreamWriter(devicePresenceNetworkStream);
                 devicePresenceStreamWriter.WriteLine("system:device?");
                 devicePresenceStreamWriter.Flush();
-                deviceType = devicePresenceStreamReader.ReadLine();
+                deviceType = devicePresenceStreamReader.ReadLine() ?? string.Empty;
             }
             catch (Exception)
             {
@@ -150,15 +151,22 @@ namespace CommsLibrary
                 {
                     devicePresenceStreamWriter.WriteLine("system:snumber?");
                     devicePresenceStreamWriter.Flush();
-                    serialNumber = devicePresenceStreamReader.ReadLine();
+                    serialNumber = devicePresenceStreamReader.ReadLine() ?? "";
                 }
                 catch
                 {
                     // If the serial query fails, the device is still listed under an empty name.
                     serialNumber = "";
                 }
-                // Written but not flushed, and the socket is closed straight after.
+                // Sent before the socket is closed; a program that has already gone needs none.
                 devicePresenceStreamWriter.WriteLine("exit");
+                try
+                {
+                    devicePresenceStreamWriter.Flush();
+                }
+                catch
+                {
+                }
                 // At most one spectrometer is listed, at index 0.
                 deviceList.Add(serialNumber, 0);
             }
@@ -183,7 +191,7 @@ namespace CommsLibrary
                 clientStreamWriter = new StreamWriter(clientNetworkStream);
                 clientStreamWriter.WriteLine("system:device?");
                 clientStreamWriter.Flush();
-                deviceType = clientStreamReader.ReadLine();
+                deviceType = clientStreamReader.ReadLine() ?? string.Empty;
             }
             catch
             {
@@ -192,10 +200,11 @@ namespace CommsLibrary
                 IsOpen = false;
                 this.clientSocket.Close();
                 // appears to give a timeout exception on insertiong of an exception into the method
+                return;
             }
 
-            // Connected is set true even when the connection in the try block failed; IsOpen below
-            // is the flag that reflects the device check.
+            // Reached only when the connection in the try block worked; IsOpen below is the flag
+            // that reflects the device check.
             Connected = true;
             if (deviceType.ToUpper().Contains("WAVESCAN USB"))
             {
