@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OpenReadsThePromptAndASilentLaserLeavesThePortClosed()
+        public void OpenReadsThePromptAndASilentOrForeignLaserLeavesThePortClosed()
         {
             using (VirtualSerialLaser laser = new VirtualSerialLaser("laser"))
             {
@@ -54,6 +54,12 @@ namespace Tests
                 port.Close();
 
                 laser.StopDevice();
+                port.Open();
+                Assert.False(port.Connected);
+                Assert.False(port.IsOpen);
+
+                // A laser of another dialect answers lines but not "?C" headed by its command.
+                laser.StartDevice("chameleon");
                 port.Open();
                 Assert.False(port.Connected);
                 Assert.False(port.IsOpen);

@@ -176,12 +176,12 @@ namespace CommsLibrary
 
                         // Echo and prompt are turned off again so that replies hold only the
                         // command echo and the value; "?C" is the check that the reply parses.
+                        // Transaction sends nothing unless Connected, so it is set for the check.
                         WriteLine("E=0");
                         WriteLine("PROMPT=0");
+                        Connected = true;
                         float f = float.NaN;
-                        GetParam("?C", out f);
-
-                        if (!float.IsNaN(f))
+                        if (GetParam("?C", out f) && !float.IsNaN(f))
                         {
                             success = Connected = true;
                         }

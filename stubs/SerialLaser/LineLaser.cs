@@ -22,6 +22,7 @@ namespace Stubs
             Table.Add("PROMPT", false, "Prompt after each reply", 0, 1, "1");
             Table.Add("EOT", false, "ETX at the end of each reply", 0, 1, "0");
             Table.Add("B", false, "Baud rate", 1200, 115200, "19200");
+            Table.Add("C", true, "Diode current (A)", 0, 50, "12.5");
         }
 
         /// <summary>The model name: the prompt is this name and '>'.</summary>
