@@ -57,6 +57,8 @@ namespace Tests
                 port.Open();
                 Assert.False(port.Connected);
                 Assert.False(port.IsOpen);
+                // 9600 and then 19200 were tried; the next rate of the table is left set.
+                Assert.Equal(38400, port.BaudRate);
 
                 // A laser of another dialect answers lines but not "?C" headed by its command.
                 laser.StartDevice("chameleon");

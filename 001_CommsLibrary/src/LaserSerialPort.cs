@@ -231,6 +231,7 @@ namespace CommsLibrary
                         default:
                             break;
                     }
+                    laserPort.BaudRate = baud;
                 }
             }
             if (success)
