@@ -75,6 +75,8 @@ namespace Tests
                 Assert.False(psu.IsOpen);
                 float volts;
                 Assert.False(psu.GetParam("ReadVoltage", out volts));
+                psu.Close();
+                Assert.False(psu.IsOpen);
             });
         }
     }

@@ -181,8 +181,11 @@ namespace CommsLibrary
 
         public override void Close()
         {
-            thePort.Close();
-            this.IsOpen = thePort.IsOpen;
+            if (thePort != null)
+            {
+                thePort.Close();
+                this.IsOpen = thePort.IsOpen;
+            }
         }
 
         /// <summary>
