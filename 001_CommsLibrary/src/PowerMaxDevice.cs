@@ -144,6 +144,8 @@ namespace CommsLibrary
                 }
                 else
                 {
+                    // A port that does not answer as a PowerMax is closed again.
+                    this.Close();
                     this.IsOpen = false;
                 }
             }
