@@ -123,20 +123,17 @@ namespace CommsLibrary
                 thePort.NewLine = "\r";
                 thePort.ReadTimeout = meterTimeout; // timeout
                 
-                // If the port is already open, no type query is sent, s stays empty and IsOpen
-                // becomes false.
-                if (!thePort.IsOpen)
+                // A port that is already open is not opened again, but still gets the type query.
+                try
                 {
-                    try
-                    {
+                    if (!thePort.IsOpen)
                         thePort.Open();
-                        thePort.WriteLine("dt?"); //  device type in HEX 
-                        s = thePort.ReadLine();
-                    }
-                    catch
-                    {
-                        this.IsOpen = false;
-                    }
+                    thePort.WriteLine("dt?"); //  device type in HEX 
+                    s = thePort.ReadLine();
+                }
+                catch
+                {
+                    this.IsOpen = false;
                 }
                 if (s.Contains("PowerMax USB"))
                 {
