@@ -151,6 +151,8 @@ namespace CommsLibrary
         {
             if (DeviceList.ContainsKey(DeviceName))
             {
+                // The port of an earlier Open is released before it is replaced.
+                Close();
                 thePort = new SerialPort(
                     ComPortList[DeviceName],
                         2400,
