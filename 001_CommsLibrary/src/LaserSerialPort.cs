@@ -66,8 +66,7 @@ namespace CommsLibrary
             set 
             { 
                 // The port is closed and reopened with a 200 ms pause before the new rate takes
-                // effect; a failed reopen is swallowed, so IsOpen may still be true while the port
-                // is shut.
+                // effect; after a failed reopen IsOpen is false.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -79,6 +78,7 @@ namespace CommsLibrary
                     }
                     catch (Exception)
                     { }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
