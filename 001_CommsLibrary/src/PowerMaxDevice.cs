@@ -101,11 +101,18 @@ namespace CommsLibrary
                         // unless the type reply matched.
                         if (devicePresent && st.Contains("PowerMax USB"))
                         {
-                            serialPort.WriteLine("sn?"); // serial number 
-                            st = serialPort.ReadLine();
-                            // A serial number seen twice throws on Add and ends the scan.
-                            deviceList.Add(st, count++); // Serial No. as key
-                            ComPortList.Add(st, serialPort);
+                            // A port whose serial number does not come, or was seen already, is
+                            // skipped.
+                            try
+                            {
+                                serialPort.WriteLine("sn?"); // serial number 
+                                st = serialPort.ReadLine();
+                                deviceList.Add(st, count++); // Serial No. as key
+                                ComPortList.Add(st, serialPort);
+                            }
+                            catch
+                            {
+                            }
                         }
                         // The port object is stored closed; Open reopens it.
                         serialPort.Close();
