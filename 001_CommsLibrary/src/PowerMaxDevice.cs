@@ -241,7 +241,7 @@ namespace CommsLibrary
             {
                 LastQuery = DateTime.Now;
 
-                // The lock is static, so power reads on all meters are serialised.
+                // The lock is static, so power and wavelength reads on all meters are serialised.
                 lock (readOnlyObject)
                 {
                     try
@@ -306,28 +306,31 @@ namespace CommsLibrary
             {
                 LastQuery = DateTime.Now;
 
-                try
+                lock (readOnlyObject)
                 {
-                    thePort.WriteLine("wv?"); // Wavelength in nm
-                    reply = thePort.ReadLine();
-                }
-                catch
-                {
-                    try   // give it a second chance 
+                    try
                     {
-                        thePort.WriteLine("dt?"); //  device type in HEX 
+                        thePort.WriteLine("wv?"); // Wavelength in nm
                         reply = thePort.ReadLine();
                     }
                     catch
                     {
-                        // Cannot read it 
-                        reply = string.Empty;
-                    }
-                    finally
-                    {
-                        if (!(reply.Contains("PowerMax USB")))
+                        try   // give it a second chance 
                         {
-                            this.Close();
+                            thePort.WriteLine("dt?"); //  device type in HEX 
+                            reply = thePort.ReadLine();
+                        }
+                        catch
+                        {
+                            // Cannot read it 
+                            reply = string.Empty;
+                        }
+                        finally
+                        {
+                            if (!(reply.Contains("PowerMax USB")))
+                            {
+                                this.Close();
+                            }
                         }
                     }
                 }
