@@ -43,9 +43,10 @@ namespace CommsLibrary
                 if (connectionScope != null)
                 {
                     using (comPortSearcher)
+                    using (ManagementObjectCollection comPorts = comPortSearcher.Get())
                     {
                         String caption = null;
-                        foreach (ManagementObject obj in comPortSearcher.Get())
+                        foreach (ManagementObject obj in comPorts)
                         {
                             if (obj != null)
                             {
@@ -78,6 +79,7 @@ namespace CommsLibrary
                                         }
                                     }
                                 }
+                                obj.Dispose();
                             }
                         }
                     }

@@ -66,7 +66,7 @@ namespace System.Management
         public string QueryString { get; private set; }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
@@ -74,6 +74,30 @@ namespace System.Management
         {
             get { return properties.TryGetValue(propertyName, out object value) ? value : null; }
             set { properties[propertyName] = value; }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>The objects that a query found.</summary>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
+    {
+        private readonly List<ManagementObject> objects = new List<ManagementObject>();
+
+        public IEnumerator<ManagementObject> GetEnumerator()
+        {
+            return objects.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -92,11 +116,11 @@ namespace System.Management
         /// Runs the query on the scope, connecting it first if needed. This machine keeps no device
         /// inventory, so no object matches.
         /// </summary>
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             if (!scope.IsConnected)
                 scope.Connect();
-            return new List<ManagementObject>();
+            return new ManagementObjectCollection();
         }
 
         public void Dispose()
