@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OpenReadsThePromptAndASilentLaserLeavesThePortClosed()
+        public void OpenReadsThePromptAndASilentOrForeignLaserLeavesThePortClosed()
         {
             using (VirtualSerialLaser laser = new VirtualSerialLaser("laser"))
             {
@@ -54,6 +54,14 @@ namespace Tests
                 port.Close();
 
                 laser.StopDevice();
+                port.Open();
+                Assert.False(port.Connected);
+                Assert.False(port.IsOpen);
+                // 9600 and then 19200 were tried; the next rate of the table is left set.
+                Assert.Equal(38400, port.BaudRate);
+
+                // A laser of another dialect answers lines but not "?C" headed by its command.
+                laser.StartDevice("chameleon");
                 port.Open();
                 Assert.False(port.Connected);
                 Assert.False(port.IsOpen);

@@ -66,8 +66,7 @@ namespace CommsLibrary
             set 
             { 
                 // The port is closed and reopened with a 200 ms pause before the new rate takes
-                // effect; a failed reopen is swallowed, so IsOpen may still be true while the port
-                // is shut.
+                // effect; after a failed reopen IsOpen is false.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -79,6 +78,7 @@ namespace CommsLibrary
                     }
                     catch (Exception)
                     { }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
@@ -176,12 +176,12 @@ namespace CommsLibrary
 
                         // Echo and prompt are turned off again so that replies hold only the
                         // command echo and the value; "?C" is the check that the reply parses.
+                        // Transaction sends nothing unless Connected, so it is set for the check.
                         WriteLine("E=0");
                         WriteLine("PROMPT=0");
+                        Connected = true;
                         float f = float.NaN;
-                        GetParam("?C", out f);
-
-                        if (!float.IsNaN(f))
+                        if (GetParam("?C", out f) && !float.IsNaN(f))
                         {
                             success = Connected = true;
                         }
@@ -231,6 +231,7 @@ namespace CommsLibrary
                         default:
                             break;
                     }
+                    laserPort.BaudRate = baud;
                 }
             }
             if (success)

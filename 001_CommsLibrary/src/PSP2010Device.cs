@@ -151,6 +151,8 @@ namespace CommsLibrary
         {
             if (DeviceList.ContainsKey(DeviceName))
             {
+                // The port of an earlier Open is released before it is replaced.
+                Close();
                 thePort = new SerialPort(
                     ComPortList[DeviceName],
                         2400,
@@ -181,8 +183,11 @@ namespace CommsLibrary
 
         public override void Close()
         {
-            thePort.Close();
-            this.IsOpen = thePort.IsOpen;
+            if (thePort != null)
+            {
+                thePort.Close();
+                this.IsOpen = thePort.IsOpen;
+            }
         }
 
         /// <summary>

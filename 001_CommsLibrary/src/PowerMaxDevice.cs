@@ -101,11 +101,18 @@ namespace CommsLibrary
                         // unless the type reply matched.
                         if (devicePresent && st.Contains("PowerMax USB"))
                         {
-                            serialPort.WriteLine("sn?"); // serial number 
-                            st = serialPort.ReadLine();
-                            // A serial number seen twice throws on Add and ends the scan.
-                            deviceList.Add(st, count++); // Serial No. as key
-                            ComPortList.Add(st, serialPort);
+                            // A port whose serial number does not come, or was seen already, is
+                            // skipped.
+                            try
+                            {
+                                serialPort.WriteLine("sn?"); // serial number 
+                                st = serialPort.ReadLine();
+                                deviceList.Add(st, count++); // Serial No. as key
+                                ComPortList.Add(st, serialPort);
+                            }
+                            catch
+                            {
+                            }
                         }
                         // The port object is stored closed; Open reopens it.
                         serialPort.Close();
@@ -123,20 +130,17 @@ namespace CommsLibrary
                 thePort.NewLine = "\r";
                 thePort.ReadTimeout = meterTimeout; // timeout
                 
-                // If the port is already open, no type query is sent, s stays empty and IsOpen
-                // becomes false.
-                if (!thePort.IsOpen)
+                // A port that is already open is not opened again, but still gets the type query.
+                try
                 {
-                    try
-                    {
+                    if (!thePort.IsOpen)
                         thePort.Open();
-                        thePort.WriteLine("dt?"); //  device type in HEX 
-                        s = thePort.ReadLine();
-                    }
-                    catch
-                    {
-                        this.IsOpen = false;
-                    }
+                    thePort.WriteLine("dt?"); //  device type in HEX 
+                    s = thePort.ReadLine();
+                }
+                catch
+                {
+                    this.IsOpen = false;
                 }
                 if (s.Contains("PowerMax USB"))
                 {
@@ -144,6 +148,8 @@ namespace CommsLibrary
                 }
                 else
                 {
+                    // A port that does not answer as a PowerMax is closed again.
+                    this.Close();
                     this.IsOpen = false;
                 }
             }
@@ -235,7 +241,7 @@ namespace CommsLibrary
             {
                 LastQuery = DateTime.Now;
 
-                // The lock is static, so power reads on all meters are serialised.
+                // The lock is static, so power and wavelength reads on all meters are serialised.
                 lock (readOnlyObject)
                 {
                     try
@@ -300,28 +306,31 @@ namespace CommsLibrary
             {
                 LastQuery = DateTime.Now;
 
-                try
+                lock (readOnlyObject)
                 {
-                    thePort.WriteLine("wv?"); // Wavelength in nm
-                    reply = thePort.ReadLine();
-                }
-                catch
-                {
-                    try   // give it a second chance 
+                    try
                     {
-                        thePort.WriteLine("dt?"); //  device type in HEX 
+                        thePort.WriteLine("wv?"); // Wavelength in nm
                         reply = thePort.ReadLine();
                     }
                     catch
                     {
-                        // Cannot read it 
-                        reply = string.Empty;
-                    }
-                    finally
-                    {
-                        if (!(reply.Contains("PowerMax USB")))
+                        try   // give it a second chance 
                         {
-                            this.Close();
+                            thePort.WriteLine("dt?"); //  device type in HEX 
+                            reply = thePort.ReadLine();
+                        }
+                        catch
+                        {
+                            // Cannot read it 
+                            reply = string.Empty;
+                        }
+                        finally
+                        {
+                            if (!(reply.Contains("PowerMax USB")))
+                            {
+                                this.Close();
+                            }
                         }
                     }
                 }
