@@ -43,6 +43,8 @@ namespace Tests
             BlinkStickLEDDevice unknown = new BlinkStickLEDDevice("BS009999-3.0");
             Assert.False(unknown.Connected);
             Assert.Equal("", unknown.DeviceName);
+            unknown.Open();
+            Assert.False(unknown.IsOpen);
             Assert.False(unknown.SendCommand("SetColor:red"));
 
             LedStick[] sticks = LedStick.Attached.ToArray();

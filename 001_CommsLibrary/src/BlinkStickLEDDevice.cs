@@ -109,8 +109,8 @@ namespace CommsLibrary
                 foreach (BlinkStick stick in sticks)
                 {
                     // Matching is by substring, so the first stick whose serial contains
-                    // DeviceName is the one opened.
-                    if (stick.Serial.Contains(DeviceName))
+                    // DeviceName is the one opened. An empty DeviceName matches no stick.
+                    if (DeviceName.Length > 0 && stick.Serial.Contains(DeviceName))
                     {
                         try
                         {
