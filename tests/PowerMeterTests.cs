@@ -21,6 +21,9 @@ namespace Tests
             {
                 ThorPM100USBDevice.GetDevices();
                 Assert.Equal(new[] { "P0012345", "P0020002" }, ThorPM100USBDevice.DeviceList.Keys);
+                ThorPM100USBDevice stray = new ThorPM100USBDevice("P0099999");
+                stray.Open();
+                Assert.False(stray.IsOpen);
                 ThorPM100USBDevice pm = new ThorPM100USBDevice("P0020002");
                 Assert.Equal(2, pm.DeviceInstance);
                 pm.Open();

@@ -169,8 +169,8 @@ namespace CommsLibrary
                 foreach (string s in instruments)
                 {
                     // Substring match on the device name; the first resource that matches is
-                    // opened and the search ends.
-                    if (s.Contains(DeviceName))
+                    // opened and the search ends. An empty device name matches no resource.
+                    if (DeviceName.Length > 0 && s.Contains(DeviceName))
                     {
                         try
                         {
