@@ -49,6 +49,10 @@ namespace Tests
 
             LedStick[] sticks = LedStick.Attached.ToArray();
             BlinkStickLEDDevice led = new BlinkStickLEDDevice(sticks[0].Serial);
+            sticks[0].InUse = true;
+            led.Open();
+            Assert.False(led.IsOpen || led.Connected);
+            sticks[0].InUse = false;
             led.Open();
             try
             {

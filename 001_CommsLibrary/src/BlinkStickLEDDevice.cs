@@ -115,15 +115,13 @@ namespace CommsLibrary
                         try
                         {
                             thisResource = stick;
-                            stick.OpenDevice();
+                            Connected = IsOpen = stick.OpenDevice();
                         }
                         catch
                         {
                             Connected = false;
                             IsOpen = false;
                         }
-                        Connected = true;
-                        IsOpen = true;
                         break;
                     }
                     else

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Threading;
 using Stubs;
 
@@ -43,6 +44,8 @@ namespace BlinkStickDotNet
 
         public bool OpenDevice()
         {
+            if (stick.InUse)
+                throw new IOException("The stick is in use by another program: " + stick.Serial);
             opened = stick.IsPlugged;
             return opened;
         }
@@ -121,6 +124,9 @@ namespace Stubs
         }
 
         public string Serial { get; private set; }
+
+        /// <summary>Held open by another program, so opening it here fails.</summary>
+        public bool InUse { get; set; }
 
         public bool IsPlugged
         {
