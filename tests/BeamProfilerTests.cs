@@ -78,6 +78,12 @@ namespace Tests
             BP209Function unknown = new BP209Function("M00999999");
             unknown.Open();
             Assert.False(unknown.IsOpen || unknown.Connected);
+            attached[0].MaxDrumSpeed = 5;
+            BP209Function slow = new BP209Function(attached[0].Serial);
+            slow.Open();
+            attached[0].MaxDrumSpeed = 20;
+            Assert.False(slow.IsOpen);
+            slow.Dispose();
 
             BP209Function profiler = new BP209Function(attached[0].Serial);
             ManualResetEventSlim closed = new ManualResetEventSlim();

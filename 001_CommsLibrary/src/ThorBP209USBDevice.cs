@@ -385,6 +385,8 @@ namespace CommsLibrary
                                     Thread.Sleep(100);
                                     bp2Device.set_reference_position(3, 4, -100.0);
 
+                                    Connected = true;
+                                    IsOpen = true;
                                     ThreadRunning = true;
                                     ThreadPool.QueueUserWorkItem(new WaitCallback(ScanThread));
                                 }
@@ -393,9 +395,6 @@ namespace CommsLibrary
                                     Connected = true;
                                     IsOpen = false;
                                 }
-
-                                Connected = true;
-                                IsOpen = true;
                             }
                             else
                             {

@@ -38,6 +38,8 @@ namespace Thorlabs.BP2._64
     {
         /// <summary>VISA status of a resource that is not (or no longer) present.</summary>
         private const int VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011);
+        /// <summary>Instrument driver status of a second parameter out of range.</summary>
+        private const int VI_ERROR_PARAMETER2 = unchecked((int)0xBFFC0002);
 
         private BeamProfiler profiler;
 
@@ -69,6 +71,8 @@ namespace Thorlabs.BP2._64
 
         public int set_drum_speed_ex(double speed, out ushort deviceStatus, out double actualSpeed)
         {
+            if (speed > Device().MaxDrumSpeed)
+                throw new ExternalException("Drum speed out of range: " + speed, VI_ERROR_PARAMETER2);
             Device().SetDrumSpeed(speed);
             deviceStatus = Device().Status;
             actualSpeed = Device().DrumSpeed;
@@ -175,6 +179,8 @@ namespace Stubs
         /// <summary>Peak intensity in percent of full scale at unit gain; above 100 saturates.</summary>
         public double PeakIntensity { get; set; } = 60;
         public double SpinUpRate { get; set; } = 20;
+        /// <summary>The fastest the drum turns, in Hz; a faster speed is refused.</summary>
+        public double MaxDrumSpeed { get; set; } = 20;
 
         public bool IsOpen { get; private set; }
         public bool PositionCorrection { get; set; }
