@@ -194,12 +194,15 @@ namespace CommsLibrary
                 ScanForData.StopTimer();
                 FieldMax2Listener = null;
                 ScanForData = null;
+                IsOpen = false;
+                return;
             }
 
             ThisDevice = NotifyMe.selectedDevice;
-            ThisDevice.RestartBatch();
+            if (ThisDevice != null)
+                ThisDevice.RestartBatch();
 
-            IsOpen = true;
+            IsOpen = (ThisDevice != null);
         }
 
         ///
