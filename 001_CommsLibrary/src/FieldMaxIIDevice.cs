@@ -18,12 +18,12 @@ namespace CommsLibrary
         private static Dictionary<string, int> deviceList = new Dictionary<string, int>();
         private static ArrayList functionList = new ArrayList { "ReadPower", "ReadWavelength" };
 
-        private cFM2Listener FieldMax2Listener;
-        private _IFM2Listener ThisListener;
-        private cFM2ScanUSBForChange ScanUSBForChange;
+        private static cFM2Listener FieldMax2Listener;
+        private static _IFM2Listener ThisListener;
+        private static cFM2ScanUSBForChange ScanUSBForChange;
         private cFM2ScanForData ScanForData;
         private _IFM2Device ThisDevice;
-        private cFM2Notify NotifyMe;
+        private static cFM2Notify NotifyMe;
         private string deviceName = "";
         private double readPower;
         private int meterTimeout = 200;
@@ -62,9 +62,9 @@ namespace CommsLibrary
                 DateTime starting = DateTime.Now;
                 try
                 {
-                    this.FieldMax2Listener = (cFM2Listener)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("BFD85FB2-3589-4287-B5AD-D5A517F4084A")));
-                    this.ThisListener = (_IFM2Listener)this.FieldMax2Listener;
-                    this.ScanUSBForChange = (cFM2ScanUSBForChange)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("65D8524D-9DAB-41EE-A323-4A3086F246E3")));
+                    FieldMax2Listener = (cFM2Listener)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("BFD85FB2-3589-4287-B5AD-D5A517F4084A")));
+                    ThisListener = (_IFM2Listener)FieldMax2Listener;
+                    ScanUSBForChange = (cFM2ScanUSBForChange)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("65D8524D-9DAB-41EE-A323-4A3086F246E3")));
                     this.ScanForData = (cFM2ScanForData)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("A7A17FB7-0372-4AA3-966D-ACEFBF7266EF")));
                 }
                 catch (COMException comException)
@@ -77,7 +77,7 @@ namespace CommsLibrary
                     NotifyMe = new cFM2Notify();
 
                     //// Create the listener interface (Hook Our Listener into the FieldMaxII listener)
-                    this.FieldMax2Listener.DeviceEvents = NotifyMe;
+                    FieldMax2Listener.DeviceEvents = NotifyMe;
                     try
                     {
                         ScanUSBForChange.CheckTimer(ref ThisListener);
