@@ -220,6 +220,7 @@ namespace CommsLibrary
         /// <param name="param">reads a 32-bit integer from the device command</param>
         public override bool GetParam(string function, out int param)
         {
+            bool success = false;
             float ftemp = Single.NaN;
 
             param = 0;
@@ -228,19 +229,19 @@ namespace CommsLibrary
             switch (function)
             {
                 case "ReadPower":
-                    this.ReadPower(out ftemp);
+                    success = this.ReadPower(out ftemp);
                     param = (int)ftemp;
                     LastReply = DateTime.Now;
                     break;
                 case "ReadWavelength":
-                    this.ReadWavelength(out ftemp);
+                    success = this.ReadWavelength(out ftemp);
                     param = (int)ftemp;
                     LastReply = DateTime.Now;
                     break;
                 default:
                     break;
             }
-            return true;
+            return success;
         }
 
         /// <summary>
@@ -279,6 +280,7 @@ namespace CommsLibrary
         /// <param name="param">reads the power of of the FieldMax power meter in W</param>
         public override bool GetParam(string function, out string param)
         {
+            bool success = false;
             float power = Single.NaN;
             param = "";
             LastQuery = DateTime.Now;
@@ -286,19 +288,19 @@ namespace CommsLibrary
             switch (function)
             {
                 case "ReadPower":
-                    this.ReadPower(out power);
+                    success = this.ReadPower(out power);
                     param = power.ToString();
                     LastReply = DateTime.Now;
                     break;
                 case "ReadWavelength":
-                    this.ReadWavelength(out power);
+                    success = this.ReadWavelength(out power);
                     param = power.ToString();
                     LastReply = DateTime.Now;
                     break;
                 default:
                     break;
             }
-            return true;
+            return success;
         }
 
         //************************************************************************//
