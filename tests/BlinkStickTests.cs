@@ -46,6 +46,7 @@ namespace Tests
             unknown.Open();
             Assert.False(unknown.IsOpen);
             Assert.False(unknown.SendCommand("SetColor:red"));
+            unknown.Close();
 
             LedStick[] sticks = LedStick.Attached.ToArray();
             BlinkStickLEDDevice led = new BlinkStickLEDDevice(sticks[0].Serial);

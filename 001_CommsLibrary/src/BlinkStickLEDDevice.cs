@@ -140,7 +140,8 @@ namespace CommsLibrary
 
         public override void Close()
         {
-            thisResource.CloseDevice();
+            if (thisResource != null)
+                thisResource.CloseDevice();
         }
 
         /// <summary>
