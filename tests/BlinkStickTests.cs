@@ -46,6 +46,7 @@ namespace Tests
             unknown.Open();
             Assert.False(unknown.IsOpen);
             Assert.False(unknown.SendCommand("SetColor:red"));
+            Assert.False(unknown.GetParam("ReadColor", out string none));
             unknown.Close();
 
             LedStick[] sticks = LedStick.Attached.ToArray();

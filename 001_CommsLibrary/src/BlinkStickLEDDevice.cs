@@ -195,7 +195,7 @@ namespace CommsLibrary
 
             if (function.Contains("ReadColor"))
             {
-                ok = thisResource.GetColor(out red, out green, out blue);
+                ok = thisResource != null && thisResource.GetColor(out red, out green, out blue);
 
                 if (ok && thisResource.Connected)
                 {
