@@ -32,6 +32,7 @@ namespace Tests
             Assert.Equal(other, sticks[0].Color);
             Assert.False(led.SendCommand("Blink:red"));
             led.Close();
+            Assert.False(led.IsOpen);
             Assert.False(led.GetParam("ReadColor", out colour));
             Assert.Equal("", colour);
         }

@@ -142,6 +142,7 @@ namespace CommsLibrary
         {
             if (thisResource != null)
                 thisResource.CloseDevice();
+            IsOpen = false;
         }
 
         /// <summary>
