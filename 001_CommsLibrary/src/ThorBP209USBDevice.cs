@@ -109,7 +109,7 @@ namespace CommsLibrary
 
         public override void Close()
         {
-            if (DriverPresent)
+            if (DriverPresent && baseDevice != null)
             {
                 baseDevice.Close();
             }
