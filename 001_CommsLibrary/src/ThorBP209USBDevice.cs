@@ -92,6 +92,7 @@ namespace CommsLibrary
 
                 baseDevice.Open();
                 base.IsOpen = baseDevice.IsOpen;
+                Connected = baseDevice.Connected;
                 if (DriverPresent)
                     baseDevice.ConnectedChanged += new BP209Function.ConnectedChangedSignature(baseDevice_ConnectedChanged);
                 if(DriverPresent)
