@@ -336,7 +336,7 @@ namespace CommsLibrary
 
                     foreach (bp2_device deviceRescourceName in deviceInfo)
                     {
-                        if (deviceRescourceName.ResourceString.Contains(deviceName))
+                        if (deviceName.Length > 0 && deviceRescourceName.ResourceString.Contains(deviceName))
                         {
                             try
                             {
