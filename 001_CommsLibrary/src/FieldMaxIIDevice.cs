@@ -409,7 +409,7 @@ namespace CommsLibrary
                     indexString = selectedDeviceIndex.ToString();
                     selectedDevice = m_DeviceList.Item(ref indexString);
 
-                    FieldMaxIIDevice.DeviceList.Add(CallbackData.SerialNumber, CallbackData.DeviceIndex);
+                    FieldMaxIIDevice.DeviceList[CallbackData.SerialNumber] = CallbackData.DeviceIndex;
                     this.aDeviceWasFound = true;
                 }
 
