@@ -182,6 +182,8 @@ namespace CommsLibrary
                 return;
             }
 
+            if (ScanForData != null)
+                ScanForData.StopTimer();
             ScanForData = (cFM2ScanForData)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("A7A17FB7-0372-4AA3-966D-ACEFBF7266EF")));
 
             try
@@ -210,7 +212,12 @@ namespace CommsLibrary
         /// Closes the Fieldmax II communications driver
         /// </summary>
         ///
-        public override void Close() { IsOpen = false; }
+        public override void Close()
+        {
+            if (ScanForData != null)
+                ScanForData.StopTimer();
+            IsOpen = false;
+        }
 
         /// <summary>
         /// This function returns the integer parameter of the interface function call in the param argument
