@@ -280,10 +280,11 @@ namespace CommsLibrary
         {
             deviceList.Clear();
             deviceInfo.Clear();
+            TLBP2 tempBP2 = null;
             try
             {
                 int result;
-                TLBP2 tempBP2 = new TLBP2(IntPtr.Zero);
+                tempBP2 = new TLBP2(IntPtr.Zero);
                 if (tempBP2 != null)
                 {
                     // find connected devices
@@ -305,6 +306,8 @@ namespace CommsLibrary
                                     deviceList.Add(items[3], i);
                                 }
                             }
+                            tempBP2.Dispose();
+                            tempBP2 = null;
                         }
                         else
                         {
@@ -319,7 +322,11 @@ namespace CommsLibrary
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                if (tempBP2 != null)
+                    tempBP2.Dispose();
+            }
         }
 
 
