@@ -193,7 +193,7 @@ namespace CommsLibrary
 
         private bool ReadXCentroid(out float centroid)
         {
-            if (DriverPresent)
+            if (DriverPresent && baseDevice != null)
                 centroid = baseDevice.XCentroid;
             else
                 centroid = 0f;
@@ -202,7 +202,7 @@ namespace CommsLibrary
 
         private bool ReadYCentroid(out float centroid)
         {
-            if (DriverPresent)
+            if (DriverPresent && baseDevice != null)
                 centroid = baseDevice.YCentroid;
             else
                 centroid = 0f;
