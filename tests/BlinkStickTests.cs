@@ -32,6 +32,7 @@ namespace Tests
             Assert.Equal(other, sticks[0].Color);
             Assert.False(led.SendCommand("Blink:red"));
             led.Close();
+            Assert.False(led.IsOpen);
             Assert.False(led.GetParam("ReadColor", out colour));
             Assert.Equal("", colour);
         }
@@ -43,10 +44,18 @@ namespace Tests
             BlinkStickLEDDevice unknown = new BlinkStickLEDDevice("BS009999-3.0");
             Assert.False(unknown.Connected);
             Assert.Equal("", unknown.DeviceName);
+            unknown.Open();
+            Assert.False(unknown.IsOpen);
             Assert.False(unknown.SendCommand("SetColor:red"));
+            Assert.False(unknown.GetParam("ReadColor", out string none));
+            unknown.Close();
 
             LedStick[] sticks = LedStick.Attached.ToArray();
             BlinkStickLEDDevice led = new BlinkStickLEDDevice(sticks[0].Serial);
+            sticks[0].InUse = true;
+            led.Open();
+            Assert.False(led.IsOpen || led.Connected);
+            sticks[0].InUse = false;
             led.Open();
             try
             {

@@ -109,21 +109,19 @@ namespace CommsLibrary
                 foreach (BlinkStick stick in sticks)
                 {
                     // Matching is by substring, so the first stick whose serial contains
-                    // DeviceName is the one opened.
-                    if (stick.Serial.Contains(DeviceName))
+                    // DeviceName is the one opened. An empty DeviceName matches no stick.
+                    if (DeviceName.Length > 0 && stick.Serial.Contains(DeviceName))
                     {
                         try
                         {
                             thisResource = stick;
-                            stick.OpenDevice();
+                            Connected = IsOpen = stick.OpenDevice();
                         }
                         catch
                         {
                             Connected = false;
                             IsOpen = false;
                         }
-                        Connected = true;
-                        IsOpen = true;
                         break;
                     }
                     else
@@ -142,7 +140,9 @@ namespace CommsLibrary
 
         public override void Close()
         {
-            thisResource.CloseDevice();
+            if (thisResource != null)
+                thisResource.CloseDevice();
+            IsOpen = false;
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace CommsLibrary
 
             if (function.Contains("ReadColor"))
             {
-                ok = thisResource.GetColor(out red, out green, out blue);
+                ok = thisResource != null && thisResource.GetColor(out red, out green, out blue);
 
                 if (ok && thisResource.Connected)
                 {

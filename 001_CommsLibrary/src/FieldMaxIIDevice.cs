@@ -18,12 +18,12 @@ namespace CommsLibrary
         private static Dictionary<string, int> deviceList = new Dictionary<string, int>();
         private static ArrayList functionList = new ArrayList { "ReadPower", "ReadWavelength" };
 
-        private cFM2Listener FieldMax2Listener;
-        private _IFM2Listener ThisListener;
-        private cFM2ScanUSBForChange ScanUSBForChange;
+        private static cFM2Listener FieldMax2Listener;
+        private static _IFM2Listener ThisListener;
+        private static cFM2ScanUSBForChange ScanUSBForChange;
         private cFM2ScanForData ScanForData;
         private _IFM2Device ThisDevice;
-        private cFM2Notify NotifyMe;
+        private static cFM2Notify NotifyMe;
         private string deviceName = "";
         private double readPower;
         private int meterTimeout = 200;
@@ -62,9 +62,9 @@ namespace CommsLibrary
                 DateTime starting = DateTime.Now;
                 try
                 {
-                    this.FieldMax2Listener = (cFM2Listener)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("BFD85FB2-3589-4287-B5AD-D5A517F4084A")));
-                    this.ThisListener = (_IFM2Listener)this.FieldMax2Listener;
-                    this.ScanUSBForChange = (cFM2ScanUSBForChange)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("65D8524D-9DAB-41EE-A323-4A3086F246E3")));
+                    FieldMax2Listener = (cFM2Listener)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("BFD85FB2-3589-4287-B5AD-D5A517F4084A")));
+                    ThisListener = (_IFM2Listener)FieldMax2Listener;
+                    ScanUSBForChange = (cFM2ScanUSBForChange)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("65D8524D-9DAB-41EE-A323-4A3086F246E3")));
                     this.ScanForData = (cFM2ScanForData)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("A7A17FB7-0372-4AA3-966D-ACEFBF7266EF")));
                 }
                 catch (COMException comException)
@@ -77,7 +77,7 @@ namespace CommsLibrary
                     NotifyMe = new cFM2Notify();
 
                     //// Create the listener interface (Hook Our Listener into the FieldMaxII listener)
-                    this.FieldMax2Listener.DeviceEvents = NotifyMe;
+                    FieldMax2Listener.DeviceEvents = NotifyMe;
                     try
                     {
                         ScanUSBForChange.CheckTimer(ref ThisListener);
@@ -182,6 +182,8 @@ namespace CommsLibrary
                 return;
             }
 
+            if (ScanForData != null)
+                ScanForData.StopTimer();
             ScanForData = (cFM2ScanForData)Activator.CreateInstance(Type.GetTypeFromCLSID(new System.Guid("A7A17FB7-0372-4AA3-966D-ACEFBF7266EF")));
 
             try
@@ -194,12 +196,15 @@ namespace CommsLibrary
                 ScanForData.StopTimer();
                 FieldMax2Listener = null;
                 ScanForData = null;
+                IsOpen = false;
+                return;
             }
 
             ThisDevice = NotifyMe.selectedDevice;
-            ThisDevice.RestartBatch();
+            if (ThisDevice != null)
+                ThisDevice.RestartBatch();
 
-            IsOpen = true;
+            IsOpen = (ThisDevice != null);
         }
 
         ///
@@ -207,7 +212,12 @@ namespace CommsLibrary
         /// Closes the Fieldmax II communications driver
         /// </summary>
         ///
-        public override void Close() { IsOpen = false; }
+        public override void Close()
+        {
+            if (ScanForData != null)
+                ScanForData.StopTimer();
+            IsOpen = false;
+        }
 
         /// <summary>
         /// This function returns the integer parameter of the interface function call in the param argument
@@ -217,6 +227,7 @@ namespace CommsLibrary
         /// <param name="param">reads a 32-bit integer from the device command</param>
         public override bool GetParam(string function, out int param)
         {
+            bool success = false;
             float ftemp = Single.NaN;
 
             param = 0;
@@ -225,19 +236,19 @@ namespace CommsLibrary
             switch (function)
             {
                 case "ReadPower":
-                    this.ReadPower(out ftemp);
+                    success = this.ReadPower(out ftemp);
                     param = (int)ftemp;
                     LastReply = DateTime.Now;
                     break;
                 case "ReadWavelength":
-                    this.ReadWavelength(out ftemp);
+                    success = this.ReadWavelength(out ftemp);
                     param = (int)ftemp;
                     LastReply = DateTime.Now;
                     break;
                 default:
                     break;
             }
-            return true;
+            return success;
         }
 
         /// <summary>
@@ -276,6 +287,7 @@ namespace CommsLibrary
         /// <param name="param">reads the power of of the FieldMax power meter in W</param>
         public override bool GetParam(string function, out string param)
         {
+            bool success = false;
             float power = Single.NaN;
             param = "";
             LastQuery = DateTime.Now;
@@ -283,19 +295,19 @@ namespace CommsLibrary
             switch (function)
             {
                 case "ReadPower":
-                    this.ReadPower(out power);
+                    success = this.ReadPower(out power);
                     param = power.ToString();
                     LastReply = DateTime.Now;
                     break;
                 case "ReadWavelength":
-                    this.ReadWavelength(out power);
+                    success = this.ReadWavelength(out power);
                     param = power.ToString();
                     LastReply = DateTime.Now;
                     break;
                 default:
                     break;
             }
-            return true;
+            return success;
         }
 
         //************************************************************************//
@@ -404,7 +416,7 @@ namespace CommsLibrary
                     indexString = selectedDeviceIndex.ToString();
                     selectedDevice = m_DeviceList.Item(ref indexString);
 
-                    FieldMaxIIDevice.DeviceList.Add(CallbackData.SerialNumber, CallbackData.DeviceIndex);
+                    FieldMaxIIDevice.DeviceList[CallbackData.SerialNumber] = CallbackData.DeviceIndex;
                     this.aDeviceWasFound = true;
                 }
 

@@ -92,6 +92,7 @@ namespace CommsLibrary
 
                 baseDevice.Open();
                 base.IsOpen = baseDevice.IsOpen;
+                Connected = baseDevice.Connected;
                 if (DriverPresent)
                     baseDevice.ConnectedChanged += new BP209Function.ConnectedChangedSignature(baseDevice_ConnectedChanged);
                 if(DriverPresent)
@@ -109,7 +110,7 @@ namespace CommsLibrary
 
         public override void Close()
         {
-            if (DriverPresent)
+            if (DriverPresent && baseDevice != null)
             {
                 baseDevice.Close();
             }
@@ -192,7 +193,7 @@ namespace CommsLibrary
 
         private bool ReadXCentroid(out float centroid)
         {
-            if (DriverPresent)
+            if (DriverPresent && baseDevice != null)
                 centroid = baseDevice.XCentroid;
             else
                 centroid = 0f;
@@ -201,7 +202,7 @@ namespace CommsLibrary
 
         private bool ReadYCentroid(out float centroid)
         {
-            if (DriverPresent)
+            if (DriverPresent && baseDevice != null)
                 centroid = baseDevice.YCentroid;
             else
                 centroid = 0f;
@@ -279,10 +280,11 @@ namespace CommsLibrary
         {
             deviceList.Clear();
             deviceInfo.Clear();
+            TLBP2 tempBP2 = null;
             try
             {
                 int result;
-                TLBP2 tempBP2 = new TLBP2(IntPtr.Zero);
+                tempBP2 = new TLBP2(IntPtr.Zero);
                 if (tempBP2 != null)
                 {
                     // find connected devices
@@ -304,6 +306,8 @@ namespace CommsLibrary
                                     deviceList.Add(items[3], i);
                                 }
                             }
+                            tempBP2.Dispose();
+                            tempBP2 = null;
                         }
                         else
                         {
@@ -318,7 +322,11 @@ namespace CommsLibrary
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                if (tempBP2 != null)
+                    tempBP2.Dispose();
+            }
         }
 
 
@@ -335,7 +343,7 @@ namespace CommsLibrary
 
                     foreach (bp2_device deviceRescourceName in deviceInfo)
                     {
-                        if (deviceRescourceName.ResourceString.Contains(deviceName))
+                        if (deviceName.Length > 0 && deviceRescourceName.ResourceString.Contains(deviceName))
                         {
                             try
                             {
@@ -385,6 +393,8 @@ namespace CommsLibrary
                                     Thread.Sleep(100);
                                     bp2Device.set_reference_position(3, 4, -100.0);
 
+                                    Connected = true;
+                                    IsOpen = true;
                                     ThreadRunning = true;
                                     ThreadPool.QueueUserWorkItem(new WaitCallback(ScanThread));
                                 }
@@ -393,9 +403,6 @@ namespace CommsLibrary
                                     Connected = true;
                                     IsOpen = false;
                                 }
-
-                                Connected = true;
-                                IsOpen = true;
                             }
                             else
                             {
