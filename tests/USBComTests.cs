@@ -91,6 +91,35 @@ namespace Tests
         }
 
         [Fact]
+        public void AQueryFromAnotherThreadWhileOpenRunsWaitsForOpen()
+        {
+            VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C9);
+            USBCom usb = new USBCom();
+            bool other = false;
+            Thread query = new Thread(() => { string reply; other = usb.Transaction("?P", out reply); }) { IsBackground = true };
+            // Raised inside Open, after the device is found and before its prompt commands.
+            usb.SpecifiedDeviceArrived += (s, e) =>
+            {
+                query.Start();
+                SpinWait.SpinUntil(() => (query.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0, 2000);
+            };
+            Thread open = new Thread(usb.Open) { IsBackground = true };
+            try
+            {
+                open.Start();
+                Assert.True(open.Join(15000));
+                Assert.True(query.Join(15000));
+                Assert.True(usb.IsOpen && other);
+                Assert.Equal(new[] { "PROMPT=1", "", "PROMPT=0", "?P" }, laser.Commands);
+                usb.Close();
+            }
+            finally
+            {
+                laser.Unplug();
+            }
+        }
+
+        [Fact]
         public void HeartbeatAsksUptimeOnlyAfterASecondWithoutQueriesAndStopsOnClose()
         {
             VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C8);

@@ -110,74 +110,78 @@ namespace CommsLibrary
         /// </summary>
         public override void Open()
         {
-            // The shared mutex is a Mutex, which can be re-entered by the thread that owns it.
-            // That is why SendCommand and GetParam below can take it again inside Open without
-            // deadlock.
-            if (GetMutex())
+            // Takes the shared lock before the mutex, in the same order as Transaction, so a
+            // query from another thread waits for Open instead of holding the lock while it
+            // waits for the mutex. Both can be re-entered by the thread that owns them, which
+            // is why SendCommand and GetParam below can take them again inside Open.
+            lock (locker)
             {
-                if (Connected == false)
+                if (GetMutex())
                 {
-                    try
-                    {
-                        usb.ProductId = 0x00c8;
-                        usb.VendorId = 0x0d4d;
-                        // If this throws, SpecifiedDevice is read right after, so the result of
-                        // this probe is judged by SpecifiedDevice, not by the exception.
-                        usb.CheckDevicePresent();
-                    }
-                    catch (Exception)
-                    {
-                        Connected = false;
-                    }
-                    if (usb.SpecifiedDevice != null)
-                    {
-                        Connected = IsOpen = true;
-                    }
-                    else // try the virtual com port USB
+                    if (Connected == false)
                     {
                         try
                         {
-                            usb.ProductId = 0x00c9;
+                            usb.ProductId = 0x00c8;
                             usb.VendorId = 0x0d4d;
+                            // If this throws, SpecifiedDevice is read right after, so the result of
+                            // this probe is judged by SpecifiedDevice, not by the exception.
                             usb.CheckDevicePresent();
                         }
                         catch (Exception)
                         {
-                            Connected = IsOpen = false;
+                            Connected = false;
                         }
                         if (usb.SpecifiedDevice != null)
                         {
-                            // Connected has to be true before SendCommand, because Transaction
-                            // returns false at once while disconnected.
-                            Connected = true;
-                            SendCommand("PROMPT=1");
-                            string prompt = "";
-                            // An empty query with the prompt turned on makes the reply carry the
-                            // prompt text that is checked below.
-                            GetParam("", out prompt);
-                            if (prompt.Contains("CHAMELEON"))
+                            Connected = IsOpen = true;
+                        }
+                        else // try the virtual com port USB
+                        {
+                            try
                             {
-                                promptText = "Chameleon>";
-                                IsOpen = true;
+                                usb.ProductId = 0x00c9;
+                                usb.VendorId = 0x0d4d;
+                                usb.CheckDevicePresent();
                             }
-                            else
+                            catch (Exception)
                             {
-                                IsOpen = false;
+                                Connected = IsOpen = false;
                             }
-                            // The prompt is turned off again even when the device was rejected, so
-                            // later replies carry no prompt.
-                            SendCommand("PROMPT=0");
+                            if (usb.SpecifiedDevice != null)
+                            {
+                                // Connected has to be true before SendCommand, because Transaction
+                                // returns false at once while disconnected.
+                                Connected = true;
+                                SendCommand("PROMPT=1");
+                                string prompt = "";
+                                // An empty query with the prompt turned on makes the reply carry the
+                                // prompt text that is checked below.
+                                GetParam("", out prompt);
+                                if (prompt.Contains("CHAMELEON"))
+                                {
+                                    promptText = "Chameleon>";
+                                    IsOpen = true;
+                                }
+                                else
+                                {
+                                    IsOpen = false;
+                                }
+                                // The prompt is turned off again even when the device was rejected, so
+                                // later replies carry no prompt.
+                                SendCommand("PROMPT=0");
+                            }
+                        }
+                        if (IsOpen && Connected)
+                        {   //Set up heartbeat timer to check the responsiveness of the USB device
+                            TimerCallback callback = SendHeartbeat;
+                            // Polls every 1000 ms, first after 1000 ms. SendHeartbeat skips the poll
+                            // when a query went out within the last second.
+                            heartbeatTimer = new System.Threading.Timer(callback, null, 1000, 1000);
                         }
                     }
-                    if (IsOpen && Connected)
-                    {   //Set up heartbeat timer to check the responsiveness of the USB device
-                        TimerCallback callback = SendHeartbeat;
-                        // Polls every 1000 ms, first after 1000 ms. SendHeartbeat skips the poll
-                        // when a query went out within the last second.
-                        heartbeatTimer = new System.Threading.Timer(callback, null, 1000, 1000);
-                    }
+                    ReleaseMutex();
                 }
-                ReleaseMutex();
             }
         }
 
