@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using CommsLibrary;
 using Xunit;
 
@@ -107,6 +108,23 @@ namespace Tests
                 Assert.False(port.Transaction("?P", out reply));
                 Assert.InRange(wait.ElapsedMilliseconds, 4900, 7000);
                 Assert.Equal("", reply);
+                port.Close();
+            }
+        }
+
+        [Fact]
+        public void ACommandWithACharacterAbove255ThrowsAndLeavesTheMutexFree()
+        {
+            using (StandInProcess laser = new StandInProcess("ether 0"))
+            {
+                EtherPort port = Open(laser);
+                string reply;
+                Assert.Throws<OverflowException>(() => port.Transaction("WV=\u03bb", out reply));
+                bool other = false;
+                Thread query = new Thread(() => { string otherReply; other = port.Transaction("?P", out otherReply); }) { IsBackground = true };
+                query.Start();
+                Assert.True(query.Join(15000));
+                Assert.True(other);
                 port.Close();
             }
         }

@@ -120,6 +120,29 @@ namespace Tests
         }
 
         [Fact]
+        public void ACommandTooLongForAReportThrowsAndLeavesTheMutexFree()
+        {
+            VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C8);
+            USBCom usb = new USBCom();
+            try
+            {
+                usb.Open();
+                string reply;
+                Assert.Throws<IndexOutOfRangeException>(() => usb.Transaction(new string('A', 62), out reply));
+                bool other = false;
+                Thread query = new Thread(() => { string otherReply; other = usb.Transaction("?P", out otherReply); }) { IsBackground = true };
+                query.Start();
+                Assert.True(query.Join(15000));
+                Assert.True(other);
+                usb.Close();
+            }
+            finally
+            {
+                laser.Unplug();
+            }
+        }
+
+        [Fact]
         public void HeartbeatAsksUptimeOnlyAfterASecondWithoutQueriesAndStopsOnClose()
         {
             VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C8);

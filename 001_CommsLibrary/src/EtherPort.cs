@@ -191,63 +191,71 @@ namespace CommsLibrary
             }
             if (GetMutex())
             {
-                TimeSpan delta = System.DateTime.Now - LastReply;
-                int deltaMs = (int)delta.TotalMilliseconds;
-                if (deltaMs < minTimeBetweenQueries)
+                // The mutex is released in finally, so a command with a character that WriteLine
+                // cannot convert to a byte throws without leaving the mutex held.
+                try
                 {
-                    Thread.Sleep(minTimeBetweenQueries - deltaMs);
-                }
-
-
-                // Trim result is discarded, so trimming is left to WriteLine.
-                command.Trim();
-                WriteLine(command);
-
-                if (etherport != null && etherport.Connected)
-                {
-                    try
+                    TimeSpan delta = System.DateTime.Now - LastReply;
+                    int deltaMs = (int)delta.TotalMilliseconds;
+                    if (deltaMs < minTimeBetweenQueries)
                     {
-                        if (ReadPacket(out myReply))
+                        Thread.Sleep(minTimeBetweenQueries - deltaMs);
+                    }
+
+
+                    // Trim result is discarded, so trimming is left to WriteLine.
+                    command.Trim();
+                    WriteLine(command);
+
+                    if (etherport != null && etherport.Connected)
+                    {
+                        try
                         {
-                            LastReply = System.DateTime.Now;
-                            // Sequence check drops late replies to earlier queries. Old bytes were
-                            // also drained from the stream before sending.
-                            if (GetParamSeqNum == myReply.SeqNum)
+                            if (ReadPacket(out myReply))
                             {
-                                success = true;
+                                LastReply = System.DateTime.Now;
+                                // Sequence check drops late replies to earlier queries. Old bytes were
+                                // also drained from the stream before sending.
+                                if (GetParamSeqNum == myReply.SeqNum)
+                                {
+                                    success = true;
+                                }
+                                else
+                                {
+                                    success = false;
+                                }
                             }
                             else
                             {
                                 success = false;
                             }
                         }
-                        else
+                        catch (TimeoutException)
                         {
                             success = false;
                         }
+                        catch (Exception)
+                        {
+                            Close();
+                            success = false;
+                        }
+                        if (success)
+                        {
+                            string replyRaw = Encoding.ASCII.GetString(myReply.Data);
+                            // The reply buffer is the fixed 3000-byte payload array, so the unused
+                            // zero bytes are trimmed off here.
+                            reply = replyRaw.Trim('\0');
+                        }
                     }
-                    catch (TimeoutException)
+                    else
                     {
                         success = false;
-                    }
-                    catch (Exception)
-                    {
-                        Close();
-                        success = false;
-                    }
-                    if (success)
-                    {
-                        string replyRaw = Encoding.ASCII.GetString(myReply.Data);
-                        // The reply buffer is the fixed 3000-byte payload array, so the unused
-                        // zero bytes are trimmed off here.
-                        reply = replyRaw.Trim('\0');
                     }
                 }
-                else
+                finally
                 {
-                    success = false;
+                    ReleaseMutex();
                 }
-                ReleaseMutex();
             }
             return success;
         }

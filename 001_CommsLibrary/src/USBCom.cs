@@ -319,52 +319,60 @@ namespace CommsLibrary
                 }
                 if (GetMutex())
                 {
-                    LastQuery = System.DateTime.Now;
-                    // Trim returns a new string and the result is discarded, so the command is
-                    // sent untrimmed.
-                    querycommand.Trim();
-                    // Report layout: byte 0 is the report id, byte 1 holds the flags, and byte 2
-                    // is the total of text length plus 3. Text starts at byte 3. A command longer
-                    // than 61 characters after adding CR overflows the 65-byte buffer.
-                    byte[] buf = new byte[65];
-                    querycommand += '\r';
-                    buf[0] = 0;
-                    buf[1] = 0;
-                    // Example: "?UPTIME" plus CR is 8 characters, so byte 2 holds 11.
-                    buf[2] = (byte)(querycommand.Length + 3);
-                    for (int i = 3; i < querycommand.Length + 3; i++)
+                    // The mutex is released in finally, so a command that cannot be put into the
+                    // report throws without leaving the mutex held.
+                    try
                     {
-                        // Convert.ToByte throws for characters above 255.
-                        buf[i] = Convert.ToByte(querycommand[i - 3]);
-                    }
-                    if (usb.SpecifiedDevice != null)
-                    {
-                        // The handler is attached only for the duration of this exchange, so
-                        // packets that arrive outside a transaction are not parsed.
-                        usb.OnDataRecieved += new DataRecievedEventHandler(usb_OnDataRecieved_String);
-                        usb.SpecifiedDevice.SendData(buf);
-                        TimeSpan mytimer = System.DateTime.Now - sentTime;
-                        // Busy-waits on the CPU for up to 4 seconds. The handler runs on another
-                        // thread and sets gotReply.
-                        while (gotReply == false && (mytimer.TotalSeconds) < 4.0)
+                        LastQuery = System.DateTime.Now;
+                        // Trim returns a new string and the result is discarded, so the command is
+                        // sent untrimmed.
+                        querycommand.Trim();
+                        // Report layout: byte 0 is the report id, byte 1 holds the flags, and byte 2
+                        // is the total of text length plus 3. Text starts at byte 3. A command longer
+                        // than 61 characters after adding CR overflows the 65-byte buffer.
+                        byte[] buf = new byte[65];
+                        querycommand += '\r';
+                        buf[0] = 0;
+                        buf[1] = 0;
+                        // Example: "?UPTIME" plus CR is 8 characters, so byte 2 holds 11.
+                        buf[2] = (byte)(querycommand.Length + 3);
+                        for (int i = 3; i < querycommand.Length + 3; i++)
                         {
-                            mytimer = System.DateTime.Now - sentTime;
+                            // Convert.ToByte throws for characters above 255.
+                            buf[i] = Convert.ToByte(querycommand[i - 3]);
                         }
-                        if (gotReply)
+                        if (usb.SpecifiedDevice != null)
                         {
-                            LastReply = System.DateTime.Now;
+                            // The handler is attached only for the duration of this exchange, so
+                            // packets that arrive outside a transaction are not parsed.
+                            usb.OnDataRecieved += new DataRecievedEventHandler(usb_OnDataRecieved_String);
+                            usb.SpecifiedDevice.SendData(buf);
+                            TimeSpan mytimer = System.DateTime.Now - sentTime;
+                            // Busy-waits on the CPU for up to 4 seconds. The handler runs on another
+                            // thread and sets gotReply.
+                            while (gotReply == false && (mytimer.TotalSeconds) < 4.0)
+                            {
+                                mytimer = System.DateTime.Now - sentTime;
+                            }
+                            if (gotReply)
+                            {
+                                LastReply = System.DateTime.Now;
+                            }
+                            usb.OnDataRecieved -= new DataRecievedEventHandler(usb_OnDataRecieved_String);
+                            success = gotReply;
+                            gotReply = false;
                         }
-                        usb.OnDataRecieved -= new DataRecievedEventHandler(usb_OnDataRecieved_String);
-                        success = gotReply;
-                        gotReply = false;
+                        else
+                        {
+                            Connected = false;
+                            IsOpen = false;
+                            success = false;
+                        }
                     }
-                    else
+                    finally
                     {
-                        Connected = false;
-                        IsOpen = false;
-                        success = false;
+                        ReleaseMutex();
                     }
-                    ReleaseMutex();
                     // rec_data is returned even after a timeout, so it can hold text from an
                     // earlier reply or a partial one.
                     reply = rec_data;
