@@ -43,6 +43,15 @@ namespace Tests
                 Assert.Equal("?WAVELENGTH", laser.Commands[0]);
                 Assert.Equal(0, reply[1]);
                 Assert.Equal("800", Encoding.ASCII.GetString(reply, 3, reply[2] - 2));
+
+                // An array shorter than the report goes out padded with zeros.
+                got.Reset();
+                byte[] shortCommand = Command("?P");
+                Array.Resize(ref shortCommand, 6);
+                usb.SpecifiedDevice.SendData(shortCommand);
+                Assert.True(got.Wait(4000));
+                Assert.Equal("?P", laser.Commands[1]);
+                Assert.Equal("1.25", Encoding.ASCII.GetString(reply, 3, reply[2] - 2));
                 usb.SpecifiedDevice.Dispose();
             }
             finally

@@ -107,7 +107,7 @@ namespace CommsLibrary
         public bool SendData(byte[] data)
         {
             byte[] tmpBuffer = Buffer;
-            for (int i = 1; i < tmpBuffer.Length; i++)
+            for (int i = 1; i < tmpBuffer.Length && i < data.Length; i++)
             {
                 tmpBuffer[i] = data[i];
             }
