@@ -72,6 +72,8 @@ namespace Tests
                 Assert.Equal(800, wavelength);
                 Assert.True(port.GetParam("?XYZ", out reply));
                 Assert.Equal("COMMAND NOT RECOGNISED\r\n", reply);
+                Assert.False(port.GetParam("?XYZ", out wavelength));
+                Assert.False(port.GetParam("?XYZ", out power));
 
                 port.Packetized = true;
                 Assert.True(port.SendCommand("WV=1030"));
@@ -86,6 +88,7 @@ namespace Tests
                 port.Close();
                 Assert.False(port.Connected || port.IsOpen);
                 Assert.False(port.Transaction("?P", out reply));
+                Assert.False(port.GetParam("?WV", out wavelength));
             }
         }
 

@@ -41,6 +41,9 @@ namespace Tests
                 string reply;
                 Assert.True(usb.GetParam("?STATUS", out reply));
                 Assert.Equal("OK", reply);
+                Assert.False(usb.GetParam("?STATUS", out wavelength));
+                Assert.Equal(0, wavelength);
+                Assert.False(usb.GetParam("?STATUS", out power));
 
                 // 75 characters: a first packet of 62 and a last one.
                 Assert.True(usb.Transaction("?HELP", out reply));

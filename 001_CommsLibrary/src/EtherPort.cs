@@ -341,17 +341,15 @@ namespace CommsLibrary
         public override bool GetParam(string query, out int param)
         {
             string text;
-            GetParam(query, out text);
-            int.TryParse(text, out param);
-            return true;
+            param = 0;
+            return GetParam(query, out text) && int.TryParse(text, out param);
         }
 
         public override bool GetParam(string query, out float param)
         {
             string text;
-            GetParam(query, out text);
-            float.TryParse(text, out param);
-            return true;
+            param = 0;
+            return GetParam(query, out text) && float.TryParse(text, out param);
         }
 
         private static byte[] PacketToByteArray(SocketPacket obj)

@@ -407,11 +407,10 @@ namespace CommsLibrary
         /// <returns>Boolean value to determine sucess of time out</returns>
         public override bool GetParam(string query, out int param)
         {
-            // Always returns true. When the query fails or the text does not parse, param is 0.
+            // Fails, with param 0, when the query fails or the text does not parse.
             string text;
-            GetParam(query, out text);
-            int.TryParse(text, out param);
-            return true;
+            param = 0;
+            return GetParam(query, out text) && int.TryParse(text, out param);
 
         }
 
@@ -423,11 +422,10 @@ namespace CommsLibrary
         /// <returns>Boolean value to determine sucess of time out</returns>
         public override bool GetParam(string query, out float param)
         {
-            // Always returns true. When the query fails or the text does not parse, param is 0.
+            // Fails, with param 0, when the query fails or the text does not parse.
             string text;
-            GetParam(query, out text);
-            float.TryParse(text, out param);
-            return true;
+            param = 0;
+            return GetParam(query, out text) && float.TryParse(text, out param);
 
         }
 
