@@ -174,6 +174,10 @@ namespace CommsLibrary
                         }
                         if (IsOpen && Connected)
                         {   //Set up heartbeat timer to check the responsiveness of the USB device
+                            if (heartbeatTimer != null)
+                            {
+                                heartbeatTimer.Dispose();
+                            }
                             TimerCallback callback = SendHeartbeat;
                             // Polls every 1000 ms, first after 1000 ms. SendHeartbeat skips the poll
                             // when a query went out within the last second.
