@@ -203,8 +203,7 @@ namespace CommsLibrary
                     }
 
 
-                    // Trim result is discarded, so trimming is left to WriteLine.
-                    command.Trim();
+                    command = command.Trim();
                     WriteLine(command);
 
                     if (etherport != null && etherport.Connected)

@@ -328,9 +328,7 @@ namespace CommsLibrary
                     try
                     {
                         LastQuery = System.DateTime.Now;
-                        // Trim returns a new string and the result is discarded, so the command is
-                        // sent untrimmed.
-                        querycommand.Trim();
+                        querycommand = querycommand.Trim();
                         // Report layout: byte 0 is the report id, byte 1 holds the flags, and byte 2
                         // is the total of text length plus 3. Text starts at byte 3. A command longer
                         // than 61 characters after adding CR overflows the 65-byte buffer.
