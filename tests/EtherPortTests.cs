@@ -93,6 +93,18 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenKeepsAPromptThatEndsTheReply()
+        {
+            using (StandInProcess laser = new StandInProcess("ether 0 --prompt LASER>"))
+            {
+                EtherPort port = Open(laser);
+                Assert.True(port.IsOpen);
+                Assert.Equal("LASER>", port.PromptText);
+                port.Close();
+            }
+        }
+
+        [Fact]
         public void AReplyWithAStaleSequenceNumberOrNoReplyFails()
         {
             // Command 1 is Open's prompt query; the reply to command 2 carries number 1, and from

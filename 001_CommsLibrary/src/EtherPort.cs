@@ -149,8 +149,8 @@ namespace CommsLibrary
                         if (PromptText != "")
                         {
                             // Keeps the text up to and including the first '>'. If there is no
-                            // '>', IndexOf gives -1, so Remove(0) leaves an empty string.
-                            promptText = PromptText.Remove(PromptText.IndexOf(">") + 1);
+                            // '>', IndexOf gives -1, so Substring(0, 0) leaves an empty string.
+                            promptText = PromptText.Substring(0, PromptText.IndexOf(">") + 1);
                         }
                     }
                 }

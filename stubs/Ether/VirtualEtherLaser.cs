@@ -5,10 +5,11 @@
 // answered in one packet carrying the command's sequence number, from the laser's state: the
 // prompt switch (on at power-up), the parameter table and the spot position of its display, which
 // goes out in a SystemInfo packet.
-//   mono Stubs.exe ether [PORT] [--stale N] [--silent N]
+//   mono Stubs.exe ether [PORT] [--stale N] [--silent N] [--prompt TEXT]
 // PORT (default 55000; 0 takes a free one) is printed once the server listens. Faults:
 // --stale N gives the reply to the Nth command the sequence number before its own (a late
-// reply); --silent N makes the laser answer nothing from the Nth command on.
+// reply); --silent N makes the laser answer nothing from the Nth command on. --prompt sets the
+// prompt text (default "LASER> ").
 using System;
 using System.Globalization;
 using System.IO;
@@ -21,9 +22,9 @@ namespace Stubs
     public class VirtualEtherLaser
     {
         private const byte SystemInfoTag = 1;
-        private const string Prompt = "LASER> ";
 
         private readonly ParameterTable table = new ParameterTable();
+        private string prompt = "LASER> ";
         private bool promptOn = true;
         private byte spotX = 64, spotY = 32;
         private int commands;
@@ -49,6 +50,10 @@ namespace Stubs
                 {
                     laser.silentFrom = int.Parse(args[i + 1], CultureInfo.InvariantCulture);
                 }
+                else if (args[i] == "--prompt")
+                {
+                    laser.prompt = args[i + 1];
+                }
                 else
                 {
                     break;
@@ -56,7 +61,7 @@ namespace Stubs
             }
             if (i < args.Length)
             {
-                Console.Error.WriteLine("usage: Stubs.exe ether [PORT] [--stale N] [--silent N]");
+                Console.Error.WriteLine("usage: Stubs.exe ether [PORT] [--stale N] [--silent N] [--prompt TEXT]");
                 return 2;
             }
 
@@ -166,7 +171,7 @@ namespace Stubs
             {
                 text += "\r\n";
             }
-            return Encoding.ASCII.GetBytes(promptOn ? text + Prompt : text);
+            return Encoding.ASCII.GetBytes(promptOn ? text + prompt : text);
         }
 
         private static bool ReadAll(Stream stream, byte[] buffer)
