@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using CommsLibrary;
 using Xunit;
 
@@ -71,6 +72,8 @@ namespace Tests
                 Assert.Equal(800, wavelength);
                 Assert.True(port.GetParam("?XYZ", out reply));
                 Assert.Equal("COMMAND NOT RECOGNISED\r\n", reply);
+                Assert.False(port.GetParam("?XYZ", out wavelength));
+                Assert.False(port.GetParam("?XYZ", out power));
 
                 port.Packetized = true;
                 Assert.True(port.SendCommand("WV=1030"));
@@ -85,6 +88,19 @@ namespace Tests
                 port.Close();
                 Assert.False(port.Connected || port.IsOpen);
                 Assert.False(port.Transaction("?P", out reply));
+                Assert.False(port.GetParam("?WV", out wavelength));
+            }
+        }
+
+        [Fact]
+        public void OpenKeepsAPromptThatEndsTheReply()
+        {
+            using (StandInProcess laser = new StandInProcess("ether 0 --prompt LASER>"))
+            {
+                EtherPort port = Open(laser);
+                Assert.True(port.IsOpen);
+                Assert.Equal("LASER>", port.PromptText);
+                port.Close();
             }
         }
 
@@ -107,6 +123,23 @@ namespace Tests
                 Assert.False(port.Transaction("?P", out reply));
                 Assert.InRange(wait.ElapsedMilliseconds, 4900, 7000);
                 Assert.Equal("", reply);
+                port.Close();
+            }
+        }
+
+        [Fact]
+        public void ACommandWithACharacterAbove255ThrowsAndLeavesTheMutexFree()
+        {
+            using (StandInProcess laser = new StandInProcess("ether 0"))
+            {
+                EtherPort port = Open(laser);
+                string reply;
+                Assert.Throws<OverflowException>(() => port.Transaction("WV=\u03bb", out reply));
+                bool other = false;
+                Thread query = new Thread(() => { string otherReply; other = port.Transaction("?P", out otherReply); }) { IsBackground = true };
+                query.Start();
+                Assert.True(query.Join(15000));
+                Assert.True(other);
                 port.Close();
             }
         }

@@ -41,6 +41,9 @@ namespace Tests
                 string reply;
                 Assert.True(usb.GetParam("?STATUS", out reply));
                 Assert.Equal("OK", reply);
+                Assert.False(usb.GetParam("?STATUS", out wavelength));
+                Assert.Equal(0, wavelength);
+                Assert.False(usb.GetParam("?STATUS", out power));
 
                 // 75 characters: a first packet of 62 and a last one.
                 Assert.True(usb.Transaction("?HELP", out reply));
@@ -86,6 +89,58 @@ namespace Tests
             finally
             {
                 usb.Close();
+                laser.Unplug();
+            }
+        }
+
+        [Fact]
+        public void AQueryFromAnotherThreadWhileOpenRunsWaitsForOpen()
+        {
+            VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C9);
+            USBCom usb = new USBCom();
+            bool other = false;
+            Thread query = new Thread(() => { string reply; other = usb.Transaction("?P", out reply); }) { IsBackground = true };
+            // Raised inside Open, after the device is found and before its prompt commands.
+            usb.SpecifiedDeviceArrived += (s, e) =>
+            {
+                query.Start();
+                SpinWait.SpinUntil(() => (query.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0, 2000);
+            };
+            Thread open = new Thread(usb.Open) { IsBackground = true };
+            try
+            {
+                open.Start();
+                Assert.True(open.Join(15000));
+                Assert.True(query.Join(15000));
+                Assert.True(usb.IsOpen && other);
+                Assert.Equal(new[] { "PROMPT=1", "", "PROMPT=0", "?P" }, laser.Commands);
+                usb.Close();
+            }
+            finally
+            {
+                laser.Unplug();
+            }
+        }
+
+        [Fact]
+        public void ACommandTooLongForAReportThrowsAndLeavesTheMutexFree()
+        {
+            VirtualUsbLaser laser = VirtualUsbLaser.Plug(0x00C8);
+            USBCom usb = new USBCom();
+            try
+            {
+                usb.Open();
+                string reply;
+                Assert.Throws<IndexOutOfRangeException>(() => usb.Transaction(new string('A', 62), out reply));
+                bool other = false;
+                Thread query = new Thread(() => { string otherReply; other = usb.Transaction("?P", out otherReply); }) { IsBackground = true };
+                query.Start();
+                Assert.True(query.Join(15000));
+                Assert.True(other);
+                usb.Close();
+            }
+            finally
+            {
                 laser.Unplug();
             }
         }

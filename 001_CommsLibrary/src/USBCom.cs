@@ -110,74 +110,82 @@ namespace CommsLibrary
         /// </summary>
         public override void Open()
         {
-            // The shared mutex is a Mutex, which can be re-entered by the thread that owns it.
-            // That is why SendCommand and GetParam below can take it again inside Open without
-            // deadlock.
-            if (GetMutex())
+            // Takes the shared lock before the mutex, in the same order as Transaction, so a
+            // query from another thread waits for Open instead of holding the lock while it
+            // waits for the mutex. Both can be re-entered by the thread that owns them, which
+            // is why SendCommand and GetParam below can take them again inside Open.
+            lock (locker)
             {
-                if (Connected == false)
+                if (GetMutex())
                 {
-                    try
-                    {
-                        usb.ProductId = 0x00c8;
-                        usb.VendorId = 0x0d4d;
-                        // If this throws, SpecifiedDevice is read right after, so the result of
-                        // this probe is judged by SpecifiedDevice, not by the exception.
-                        usb.CheckDevicePresent();
-                    }
-                    catch (Exception)
-                    {
-                        Connected = false;
-                    }
-                    if (usb.SpecifiedDevice != null)
-                    {
-                        Connected = IsOpen = true;
-                    }
-                    else // try the virtual com port USB
+                    if (Connected == false)
                     {
                         try
                         {
-                            usb.ProductId = 0x00c9;
+                            usb.ProductId = 0x00c8;
                             usb.VendorId = 0x0d4d;
+                            // If this throws, SpecifiedDevice is read right after, so the result of
+                            // this probe is judged by SpecifiedDevice, not by the exception.
                             usb.CheckDevicePresent();
                         }
                         catch (Exception)
                         {
-                            Connected = IsOpen = false;
+                            Connected = false;
                         }
                         if (usb.SpecifiedDevice != null)
                         {
-                            // Connected has to be true before SendCommand, because Transaction
-                            // returns false at once while disconnected.
-                            Connected = true;
-                            SendCommand("PROMPT=1");
-                            string prompt = "";
-                            // An empty query with the prompt turned on makes the reply carry the
-                            // prompt text that is checked below.
-                            GetParam("", out prompt);
-                            if (prompt.Contains("CHAMELEON"))
+                            Connected = IsOpen = true;
+                        }
+                        else // try the virtual com port USB
+                        {
+                            try
                             {
-                                promptText = "Chameleon>";
-                                IsOpen = true;
+                                usb.ProductId = 0x00c9;
+                                usb.VendorId = 0x0d4d;
+                                usb.CheckDevicePresent();
                             }
-                            else
+                            catch (Exception)
                             {
-                                IsOpen = false;
+                                Connected = IsOpen = false;
                             }
-                            // The prompt is turned off again even when the device was rejected, so
-                            // later replies carry no prompt.
-                            SendCommand("PROMPT=0");
+                            if (usb.SpecifiedDevice != null)
+                            {
+                                // Connected has to be true before SendCommand, because Transaction
+                                // returns false at once while disconnected.
+                                Connected = true;
+                                SendCommand("PROMPT=1");
+                                string prompt = "";
+                                // An empty query with the prompt turned on makes the reply carry the
+                                // prompt text that is checked below.
+                                GetParam("", out prompt);
+                                if (prompt.Contains("CHAMELEON"))
+                                {
+                                    promptText = "Chameleon>";
+                                    IsOpen = true;
+                                }
+                                else
+                                {
+                                    IsOpen = false;
+                                }
+                                // The prompt is turned off again even when the device was rejected, so
+                                // later replies carry no prompt.
+                                SendCommand("PROMPT=0");
+                            }
+                        }
+                        if (IsOpen && Connected)
+                        {   //Set up heartbeat timer to check the responsiveness of the USB device
+                            if (heartbeatTimer != null)
+                            {
+                                heartbeatTimer.Dispose();
+                            }
+                            TimerCallback callback = SendHeartbeat;
+                            // Polls every 1000 ms, first after 1000 ms. SendHeartbeat skips the poll
+                            // when a query went out within the last second.
+                            heartbeatTimer = new System.Threading.Timer(callback, null, 1000, 1000);
                         }
                     }
-                    if (IsOpen && Connected)
-                    {   //Set up heartbeat timer to check the responsiveness of the USB device
-                        TimerCallback callback = SendHeartbeat;
-                        // Polls every 1000 ms, first after 1000 ms. SendHeartbeat skips the poll
-                        // when a query went out within the last second.
-                        heartbeatTimer = new System.Threading.Timer(callback, null, 1000, 1000);
-                    }
+                    ReleaseMutex();
                 }
-                ReleaseMutex();
             }
         }
 
@@ -315,52 +323,58 @@ namespace CommsLibrary
                 }
                 if (GetMutex())
                 {
-                    LastQuery = System.DateTime.Now;
-                    // Trim returns a new string and the result is discarded, so the command is
-                    // sent untrimmed.
-                    querycommand.Trim();
-                    // Report layout: byte 0 is the report id, byte 1 holds the flags, and byte 2
-                    // is the total of text length plus 3. Text starts at byte 3. A command longer
-                    // than 61 characters after adding CR overflows the 65-byte buffer.
-                    byte[] buf = new byte[65];
-                    querycommand += '\r';
-                    buf[0] = 0;
-                    buf[1] = 0;
-                    // Example: "?UPTIME" plus CR is 8 characters, so byte 2 holds 11.
-                    buf[2] = (byte)(querycommand.Length + 3);
-                    for (int i = 3; i < querycommand.Length + 3; i++)
+                    // The mutex is released in finally, so a command that cannot be put into the
+                    // report throws without leaving the mutex held.
+                    try
                     {
-                        // Convert.ToByte throws for characters above 255.
-                        buf[i] = Convert.ToByte(querycommand[i - 3]);
-                    }
-                    if (usb.SpecifiedDevice != null)
-                    {
-                        // The handler is attached only for the duration of this exchange, so
-                        // packets that arrive outside a transaction are not parsed.
-                        usb.OnDataRecieved += new DataRecievedEventHandler(usb_OnDataRecieved_String);
-                        usb.SpecifiedDevice.SendData(buf);
-                        TimeSpan mytimer = System.DateTime.Now - sentTime;
-                        // Busy-waits on the CPU for up to 4 seconds. The handler runs on another
-                        // thread and sets gotReply.
-                        while (gotReply == false && (mytimer.TotalSeconds) < 4.0)
+                        LastQuery = System.DateTime.Now;
+                        querycommand = querycommand.Trim();
+                        // Report layout: byte 0 is the report id, byte 1 holds the flags, and byte 2
+                        // is the total of text length plus 3. Text starts at byte 3. A command longer
+                        // than 61 characters after adding CR overflows the 65-byte buffer.
+                        byte[] buf = new byte[65];
+                        querycommand += '\r';
+                        buf[0] = 0;
+                        buf[1] = 0;
+                        // Example: "?UPTIME" plus CR is 8 characters, so byte 2 holds 11.
+                        buf[2] = (byte)(querycommand.Length + 3);
+                        for (int i = 3; i < querycommand.Length + 3; i++)
                         {
-                            mytimer = System.DateTime.Now - sentTime;
+                            // Convert.ToByte throws for characters above 255.
+                            buf[i] = Convert.ToByte(querycommand[i - 3]);
                         }
-                        if (gotReply)
+                        if (usb.SpecifiedDevice != null)
                         {
-                            LastReply = System.DateTime.Now;
+                            // The handler is attached only for the duration of this exchange, so
+                            // packets that arrive outside a transaction are not parsed.
+                            usb.OnDataRecieved += new DataRecievedEventHandler(usb_OnDataRecieved_String);
+                            usb.SpecifiedDevice.SendData(buf);
+                            TimeSpan mytimer = System.DateTime.Now - sentTime;
+                            // Busy-waits on the CPU for up to 4 seconds. The handler runs on another
+                            // thread and sets gotReply.
+                            while (gotReply == false && (mytimer.TotalSeconds) < 4.0)
+                            {
+                                mytimer = System.DateTime.Now - sentTime;
+                            }
+                            if (gotReply)
+                            {
+                                LastReply = System.DateTime.Now;
+                            }
+                            usb.OnDataRecieved -= new DataRecievedEventHandler(usb_OnDataRecieved_String);
+                            success = gotReply;
+                            gotReply = false;
                         }
-                        usb.OnDataRecieved -= new DataRecievedEventHandler(usb_OnDataRecieved_String);
-                        success = gotReply;
-                        gotReply = false;
+                        else
+                        {
+                            Connected = false;
+                            IsOpen = false;
+                            success = false;
+                        }
                     }
-                    else
+                    finally
                     {
-                        Connected = false;
-                        IsOpen = false;
-                        success = false;
+                        ReleaseMutex();
                     }
-                    ReleaseMutex();
                     // rec_data is returned even after a timeout, so it can hold text from an
                     // earlier reply or a partial one.
                     reply = rec_data;
@@ -395,11 +409,10 @@ namespace CommsLibrary
         /// <returns>Boolean value to determine sucess of time out</returns>
         public override bool GetParam(string query, out int param)
         {
-            // Always returns true. When the query fails or the text does not parse, param is 0.
+            // Fails, with param 0, when the query fails or the text does not parse.
             string text;
-            GetParam(query, out text);
-            int.TryParse(text, out param);
-            return true;
+            param = 0;
+            return GetParam(query, out text) && int.TryParse(text, out param);
 
         }
 
@@ -411,11 +424,10 @@ namespace CommsLibrary
         /// <returns>Boolean value to determine sucess of time out</returns>
         public override bool GetParam(string query, out float param)
         {
-            // Always returns true. When the query fails or the text does not parse, param is 0.
+            // Fails, with param 0, when the query fails or the text does not parse.
             string text;
-            GetParam(query, out text);
-            float.TryParse(text, out param);
-            return true;
+            param = 0;
+            return GetParam(query, out text) && float.TryParse(text, out param);
 
         }
 
