@@ -31,6 +31,8 @@ namespace Tests
                 port.Open();
                 Assert.False(port.Connected);
                 Assert.False(port.IsOpen);
+                // Each failed try moves the port on to the next rate of the table.
+                Assert.Equal(38400, port.BaudRate);
             }
         }
 

@@ -242,6 +242,7 @@ namespace CommsLibrary
                         case 115200: newBaudRate = 1200; break;
                         default: break;
                     }
+                    laserPort.BaudRate = newBaudRate;
                 }
             }
             if (success)
