@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
+using System.Text;
 using System.Threading;
 using CommsLibrary;
 using Stubs;
@@ -82,6 +85,41 @@ namespace Tests
                 Assert.False(port.GetParam("OS:ECHO=1", out fault));
                 Assert.True(port.GetParam("?P", out power));
                 Assert.Equal(1.25f, power);
+                port.Close();
+            }
+        }
+
+        [Fact]
+        public void ARetryAfterAPartialReplyReturnsOnlyTheRetrysReply()
+        {
+            using (VirtualSerialLaser laser = new VirtualSerialLaser("fidelity"))
+            {
+                FidelityPort port = Open(laser);
+                // The test plays the laser: part of a reply, silence past the timeout, then the
+                // whole reply to the retry.
+                laser.StopDevice();
+                string device = Path.Combine(Path.GetDirectoryName(laser.PortName), "device");
+                using (FileStream input = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
+                using (FileStream output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+                {
+                    Action<string> answer = text =>
+                    {
+                        string line = "";
+                        while (!line.EndsWith("?P\r\n"))
+                        {
+                            line += (char)input.ReadByte();
+                        }
+                        output.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                        output.Flush();
+                    };
+                    Thread thread = new Thread(() => { answer("1."); answer("1.25\x03"); });
+                    thread.Start();
+                    string reply;
+                    Assert.True(port.GetParam("?P", out reply));
+                    Assert.Equal("1.25", reply);
+                    thread.Join();
+                }
+                laser.StartDevice("fidelity");
                 port.Close();
             }
         }

@@ -344,6 +344,7 @@ namespace CommsLibrary
                         Monitor.Enter(this, ref lockWasTaken);
                         {
                             laserPort.DiscardInBuffer();
+                            oneByte = string.Empty;
                             WriteLine(query);
                             LastQuery = DateTime.Now;
                             int incomingByte;
