@@ -451,11 +451,11 @@ namespace CommsLibrary
 
         public bool ReadByte(out int oneByte)
         {
+            System.Timers.Timer busyTmr = new System.Timers.Timer();
             try
             {
                 // The timer raises Elapsed on another thread, which sets busyTimerExpired. The
                 // loop spins until a byte is waiting or 200 ms have passed.
-                System.Timers.Timer busyTmr = new System.Timers.Timer();
                 busyTmr.Interval = 200;
                 busyTmr.Elapsed += new ElapsedEventHandler(busyTmr_Elapsed);
                 busyTimerExpired = false;
@@ -483,6 +483,10 @@ namespace CommsLibrary
                 // Added try block to prevent application crash due to read error.
                 oneByte = 0;
                 return true;
+            }
+            finally
+            {
+                busyTmr.Dispose();
             }
         }
         private bool busyTimerExpired;
