@@ -92,7 +92,7 @@ namespace CommsLibrary
             set
             {
                 // An open port is closed and reopened around the change, with a 200 ms pause. A
-                // failed reopen is ignored and leaves the port closed.
+                // failed reopen leaves the port closed and IsOpen false.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -103,6 +103,7 @@ namespace CommsLibrary
                         laserPort.Open();
                     }
                     catch (Exception) { }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {

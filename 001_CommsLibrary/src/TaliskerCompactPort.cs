@@ -184,8 +184,7 @@ namespace CommsLibrary
             set
             {
                 // SerialPort is closed, reconfigured and reopened here, with a 200 ms pause before
-                // reopening; a failed reopen is swallowed, so IsOpen can stay true while laserPort
-                // is closed.
+                // reopening; a failed reopen is swallowed and leaves IsOpen false.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -198,6 +197,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                     laserPort.BaudRate = value;
