@@ -428,8 +428,9 @@ namespace CommsLibrary
         public string ReadLine()
         {
             string result = "";
-            // NewLine stays ETX after this call. Later WriteLine calls end with ETX instead of CR
-            // LF until Open sets it back.
+            // The line is read up to ETX. NewLine is set back afterwards, so later WriteLine calls
+            // still end with CR LF.
+            string newLine = laserPort.NewLine;
             laserPort.NewLine = ETX;
             Boolean lockWasTaken = false;
             try
@@ -445,6 +446,7 @@ namespace CommsLibrary
             }
             finally
             {
+                laserPort.NewLine = newLine;
                 if (lockWasTaken) Monitor.Exit(this);
             }
             return result;
