@@ -273,7 +273,7 @@ namespace CommsLibrary
         public override void Open()
         {
             // Baud rate to try after a failed attempt; it steps through standard rates from 1200
-            // to 115200 and wraps round, but is never written back to the port.
+            // to 115200 and wraps round, and is set on the closed port for the next attempt.
             int testBaudrate = this.BaudRate;
             int i = 0;
             bool found = false;
@@ -410,6 +410,7 @@ namespace CommsLibrary
                         default:
                             break;
                     }
+                    laserPort.BaudRate = testBaudrate;
                 }
             }
 
