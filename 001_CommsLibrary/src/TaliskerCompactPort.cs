@@ -548,8 +548,8 @@ namespace CommsLibrary
                 // Have all three attempts load up the buffer
                 while (!bSuccess && (attempts < 3))
                 {
-                    // Up to three attempts; reading is not reset between them, so text from a
-                    // failed attempt stays at the start of the buffer.
+                    // Up to three attempts; each one starts from an empty reading, so no text of a
+                    // failed attempt is kept.
                     DateTime initial = DateTime.Now;
                     try
                     {
@@ -562,6 +562,7 @@ namespace CommsLibrary
                             // Drops stale bytes so the ETX search matches the reply to this query
                             // only.
                             laserPort.DiscardInBuffer();
+                            reading = string.Empty;
 
                             DateTime now = DateTime.Now;
 
