@@ -507,14 +507,15 @@ namespace CommsLibrary
             if (!bPass)
             {
                 // Recovery is throttled to once per 10 seconds: on failure, echo and prompt are
-                // resent so later replies keep the format this class parses.
+                // switched back on, as Open and Close leave them, so later replies keep the format
+                // this class parses.
                 TimeSpan t = DateTime.Now - lastEchoTime;
                 if (IsOpen && (t.TotalSeconds > 10))
                 {
                     lastEchoTime = DateTime.Now;
                     WriteLine("E=1");
                     Thread.Sleep(100);
-                    WriteLine("PROMPT=0");
+                    WriteLine("PROMPT=1");
                     Thread.Sleep(100);
                 }
             }
