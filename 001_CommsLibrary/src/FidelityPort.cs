@@ -92,7 +92,7 @@ namespace CommsLibrary
             set
             {
                 // An open port is closed and reopened around the change, with a 200 ms pause. A
-                // failed reopen is ignored and leaves the port closed.
+                // failed reopen leaves the port closed and IsOpen false.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -103,6 +103,7 @@ namespace CommsLibrary
                         laserPort.Open();
                     }
                     catch (Exception) { }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
@@ -242,6 +243,7 @@ namespace CommsLibrary
                         case 115200: newBaudRate = 1200; break;
                         default: break;
                     }
+                    laserPort.BaudRate = newBaudRate;
                 }
             }
             if (success)
@@ -343,6 +345,7 @@ namespace CommsLibrary
                         Monitor.Enter(this, ref lockWasTaken);
                         {
                             laserPort.DiscardInBuffer();
+                            oneByte = string.Empty;
                             WriteLine(query);
                             LastQuery = DateTime.Now;
                             int incomingByte;
@@ -425,8 +428,9 @@ namespace CommsLibrary
         public string ReadLine()
         {
             string result = "";
-            // NewLine stays ETX after this call. Later WriteLine calls end with ETX instead of CR
-            // LF until Open sets it back.
+            // The line is read up to ETX. NewLine is set back afterwards, so later WriteLine calls
+            // still end with CR LF.
+            string newLine = laserPort.NewLine;
             laserPort.NewLine = ETX;
             Boolean lockWasTaken = false;
             try
@@ -442,6 +446,7 @@ namespace CommsLibrary
             }
             finally
             {
+                laserPort.NewLine = newLine;
                 if (lockWasTaken) Monitor.Exit(this);
             }
             return result;
@@ -449,11 +454,11 @@ namespace CommsLibrary
 
         public bool ReadByte(out int oneByte)
         {
+            System.Timers.Timer busyTmr = new System.Timers.Timer();
             try
             {
                 // The timer raises Elapsed on another thread, which sets busyTimerExpired. The
                 // loop spins until a byte is waiting or 200 ms have passed.
-                System.Timers.Timer busyTmr = new System.Timers.Timer();
                 busyTmr.Interval = 200;
                 busyTmr.Elapsed += new ElapsedEventHandler(busyTmr_Elapsed);
                 busyTimerExpired = false;
@@ -481,6 +486,10 @@ namespace CommsLibrary
                 // Added try block to prevent application crash due to read error.
                 oneByte = 0;
                 return true;
+            }
+            finally
+            {
+                busyTmr.Dispose();
             }
         }
         private bool busyTimerExpired;

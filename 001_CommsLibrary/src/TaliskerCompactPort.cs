@@ -184,8 +184,7 @@ namespace CommsLibrary
             set
             {
                 // SerialPort is closed, reconfigured and reopened here, with a 200 ms pause before
-                // reopening; a failed reopen is swallowed, so IsOpen can stay true while laserPort
-                // is closed.
+                // reopening; a failed reopen is swallowed and leaves IsOpen false.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -198,6 +197,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                     laserPort.BaudRate = value;
@@ -273,7 +273,7 @@ namespace CommsLibrary
         public override void Open()
         {
             // Baud rate to try after a failed attempt; it steps through standard rates from 1200
-            // to 115200 and wraps round, but is never written back to the port.
+            // to 115200 and wraps round, and is set on the closed port for the next attempt.
             int testBaudrate = this.BaudRate;
             int i = 0;
             bool found = false;
@@ -410,6 +410,7 @@ namespace CommsLibrary
                         default:
                             break;
                     }
+                    laserPort.BaudRate = testBaudrate;
                 }
             }
 
@@ -506,14 +507,15 @@ namespace CommsLibrary
             if (!bPass)
             {
                 // Recovery is throttled to once per 10 seconds: on failure, echo and prompt are
-                // resent so later replies keep the format this class parses.
+                // switched back on, as Open and Close leave them, so later replies keep the format
+                // this class parses.
                 TimeSpan t = DateTime.Now - lastEchoTime;
                 if (IsOpen && (t.TotalSeconds > 10))
                 {
                     lastEchoTime = DateTime.Now;
                     WriteLine("E=1");
                     Thread.Sleep(100);
-                    WriteLine("PROMPT=0");
+                    WriteLine("PROMPT=1");
                     Thread.Sleep(100);
                 }
             }
@@ -547,8 +549,8 @@ namespace CommsLibrary
                 // Have all three attempts load up the buffer
                 while (!bSuccess && (attempts < 3))
                 {
-                    // Up to three attempts; reading is not reset between them, so text from a
-                    // failed attempt stays at the start of the buffer.
+                    // Up to three attempts; each one starts from an empty reading, so no text of a
+                    // failed attempt is kept.
                     DateTime initial = DateTime.Now;
                     try
                     {
@@ -561,6 +563,7 @@ namespace CommsLibrary
                             // Drops stale bytes so the ETX search matches the reply to this query
                             // only.
                             laserPort.DiscardInBuffer();
+                            reading = string.Empty;
 
                             DateTime now = DateTime.Now;
 
