@@ -602,7 +602,9 @@ namespace CommsLibrary
                 }
                 catch (System.IO.IOException)
                 {
-                    // An I/O failure closes the port and session instead of propagating.
+                    // An I/O failure closes the port and session instead of propagating. The session
+                    // ends first, so Close does not write its closing handshake to the failed port.
+                    Connected = false;
                     Close();
                 }
             }
