@@ -27,6 +27,8 @@ namespace Tests
                 port.Open();
                 Assert.False(port.Connected);
                 Assert.False(port.IsOpen);
+                // Each failed pass moves the port on to the next rate of the table.
+                Assert.Equal(38400, port.BaudRate);
             }
         }
 

@@ -261,8 +261,8 @@ namespace CommsLibrary
                     {
                         // don't worry about failure to close
                     }
-                    // Next rate in the cycle 1200, 2400 … 115200, then back to 1200. Any rate
-                    // outside this list leaves newBaudRate unchanged.
+                    // Next rate in the cycle 1200, 2400 … 115200, then back to 1200, which the next
+                    // pass opens the port at. Any rate outside this list leaves newBaudRate unchanged.
                     switch(newBaudRate)
                     {
                         case 1200:
@@ -290,6 +290,7 @@ namespace CommsLibrary
                             newBaudRate = 1200;
                             break;
                     }
+                    laserPort.BaudRate = newBaudRate;
                 }
             }
             if (identified)
