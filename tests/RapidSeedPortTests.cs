@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using CommsLibrary;
 using Stubs;
+using Xunit;
 
 namespace Tests
 {
@@ -39,6 +43,32 @@ namespace Tests
             bool ok = port.GetParam(EtxLaser.TableQuery, out rows);
             table = rows.ToDictionary(r => r.Key, r => new Row { ReadOnly = r.Value.ReadOnly, Range = r.Value.Range, Value = r.Value.ActualValue, Description = r.Value.Description });
             return ok;
+        }
+
+        [Fact]
+        public void ARetryReturnsOnlyItsOwnReply()
+        {
+            using (VirtualSerialLaser laser = new VirtualSerialLaser(Model))
+            {
+                RapidSeedPort port = Create(laser.PortName);
+                port.Open();
+                laser.StopDevice();
+                // The test answers in the laser's place: part of a reply to the first try, then
+                // nothing until it times out, then the whole reply to the retry.
+                using (SerialPort device = new SerialPort(Path.Combine(Path.GetDirectoryName(laser.PortName), "device")) { ReadTimeout = 10000 })
+                {
+                    device.Open();
+                    string text = null;
+                    Thread query = new Thread(() => port.RawTransaction("?P", out text));
+                    query.Start();
+                    device.ReadLine();
+                    device.Write("?P\t1.");
+                    device.ReadLine();
+                    device.Write("?P\t1.25\x03\r\nSEED>");
+                    query.Join();
+                    Assert.Equal("?P\t1.25", text);
+                }
+            }
         }
     }
 }

@@ -414,8 +414,9 @@ namespace CommsLibrary
                     {
                         try
                         {
-                            // Drops unread input so the collected text starts with this query's
-                            // echo.
+                            // Drops unread input and the text of a failed try so the collected
+                            // text starts with this query's echo.
+                            line = "";
                             laserPort.DiscardInBuffer();
                             this.WriteLine(query);
                             LastQuery = DateTime.Now;
