@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Ports;
 using System.Threading;
 using CommsLibrary;
 using Xunit;
@@ -148,6 +151,41 @@ namespace Tests
                 Assert.Equal(2, messages.Count);
                 Assert.False(port.Connected);
                 Assert.False(port.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void ARetryReturnsOnlyItsOwnReply()
+        {
+            using (VirtualSerialLaser laser = new VirtualSerialLaser("macallan"))
+            {
+                MacallanPort port = Open(laser);
+                string text = null;
+                // The first line of a reply to the first try, then nothing until it times out,
+                // then the whole reply to the retry.
+                AnswerInTurn(laser, () => port.GetParam("?P", out text), "?P\r\n", "?P\t1.25\x03\r\n");
+                Assert.Equal("1.25", text);
+            }
+        }
+
+        /// <summary>
+        /// Runs the query while the test answers in the laser's place: one reply to each line the
+        /// query sends.
+        /// </summary>
+        internal static void AnswerInTurn(VirtualSerialLaser laser, Action query, params string[] replies)
+        {
+            laser.StopDevice();
+            using (SerialPort device = new SerialPort(Path.Combine(Path.GetDirectoryName(laser.PortName), "device")) { ReadTimeout = 30000 })
+            {
+                device.Open();
+                Thread thread = new Thread(() => query());
+                thread.Start();
+                foreach (string reply in replies)
+                {
+                    device.ReadLine();
+                    device.Write(reply);
+                }
+                thread.Join();
             }
         }
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Ports;
 using System.Linq;
-using System.Threading;
 using CommsLibrary;
 using Stubs;
 using Xunit;
@@ -52,22 +49,11 @@ namespace Tests
             {
                 RapidSeedPort port = Create(laser.PortName);
                 port.Open();
-                laser.StopDevice();
-                // The test answers in the laser's place: part of a reply to the first try, then
-                // nothing until it times out, then the whole reply to the retry.
-                using (SerialPort device = new SerialPort(Path.Combine(Path.GetDirectoryName(laser.PortName), "device")) { ReadTimeout = 10000 })
-                {
-                    device.Open();
-                    string text = null;
-                    Thread query = new Thread(() => port.RawTransaction("?P", out text));
-                    query.Start();
-                    device.ReadLine();
-                    device.Write("?P\t1.");
-                    device.ReadLine();
-                    device.Write("?P\t1.25\x03\r\nSEED>");
-                    query.Join();
-                    Assert.Equal("?P\t1.25", text);
-                }
+                string text = null;
+                // Part of a reply to the first try, then nothing until it times out, then the
+                // whole reply to the retry.
+                MacallanPortTests.AnswerInTurn(laser, () => port.RawTransaction("?P", out text), "?P\t1.", "?P\t1.25\x03\r\nSEED>");
+                Assert.Equal("?P\t1.25", text);
             }
         }
     }

@@ -429,8 +429,9 @@ namespace CommsLibrary
                         Monitor.Enter(readOnlyObject, ref lockTaken);
                         try
                         {
-                            // Leftover input is dropped so that the reply is matched only to this
-                            // query.
+                            // Leftover input and the text of a failed try are dropped so that the
+                            // reply is matched only to this query.
+                            rawBuffer = string.Empty;
                             laserPort.DiscardInBuffer();
 
                             startTime = DateTime.Now;
@@ -562,8 +563,8 @@ namespace CommsLibrary
                     }
                 }// end while
             }// end if (this.IsOpen && this.Connected)
-            // After a failure, lines holds whatever raw text had built up, with the echo not
-            // stripped.
+            // After a failure, lines holds whatever raw text the last try had built up, with the
+            // echo not stripped.
             lines = rawBuffer;
             return success;
         }// end RawTransaction()
