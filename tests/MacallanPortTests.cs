@@ -78,6 +78,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AQueryWaitsForTheLaserToFinishTuning()
+        {
+            using (VirtualSerialLaser laser = new VirtualSerialLaser("macallan"))
+            {
+                MacallanPort port = Open(laser);
+                string text;
+                int progress;
+                Assert.True(port.GetParam("WV=1000", out text));
+                Assert.True(port.GetParam("&TUNP?", out progress));
+                Assert.Equal(100, progress);
+                port.Close();
+            }
+        }
+
+        [Fact]
         public void ParameterTableHoldsValuesRangesAndReadOnlyMarks()
         {
             using (VirtualSerialLaser laser = new VirtualSerialLaser("macallan"))

@@ -23,7 +23,7 @@ namespace CommsLibrary
         private const string ETX = "\x03";
 
         // basicSerialTimeout is used to the set the port's ReadTimeout and WriteTimeout properties
-        // these determine the maximum time to wait for a response to a query or a write transaction to the Laser.
+        // these determine the maximum time to wait for a write transaction to the Laser and for a response outside RawTransaction.
         private const int basicSerialTimeout = 2000;
 
         // rawTransactionTimeout is used for making queries.  
@@ -440,10 +440,14 @@ namespace CommsLibrary
                             sw.Restart();
 
                             // no terminating char - loop until timeout - ETX char is usually included on the last line from the laser
+                            // Each line may take the rest of the query's time, which can be longer than
+                            // the port's own read timeout.
                             while (!rawBuffer.Contains(ETX) && sw.ElapsedMilliseconds < rawTransactionTimeout)
                             {
+                                laserPort.ReadTimeout = rawTransactionTimeout - (int)sw.ElapsedMilliseconds;
                                 rawBuffer += laserPort.ReadLine() + "\r\n";
                             }
+                            laserPort.ReadTimeout = basicSerialTimeout;
                             // This holds the number of characters, not lines, and is used only in
                             // the log message.
                             lineCount = rawBuffer.Length;
@@ -489,6 +493,7 @@ namespace CommsLibrary
                         }
                         catch (Exception ex)
                         {
+                            laserPort.ReadTimeout = basicSerialTimeout;
                             // after 3 tries, try to reset the port
                             TimeSpan deltaT = (DateTime.Now - startTime);
                             // Only the last failed try (retryCount 3) attempts to recover the

@@ -5,9 +5,12 @@
 // Service access (ACCESS=SERVICE and the password on the next line, or ACCESS=password) allows
 // BTLMODE=1 / BOOT=1 into the bootloader (prompt BTL>, left with RUN=1). PUMP:DIRECT=1 and
 // SEED:DIRECT=1 pass the lines through to the pump or seed controller, which has its own service
-// access and bootloader, until PUMP:DIRECT=0 / SEED:DIRECT=0.
+// access and bootloader, until PUMP:DIRECT=0 / SEED:DIRECT=0. A new wavelength (WV=) takes
+// TuningMilliseconds to tune to; &TUNP? (tuning progress) answers 100 only once tuning has finished.
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace Stubs
 {
@@ -19,6 +22,8 @@ namespace Stubs
         }
 
         private const string Password = "SERVICE_PASSWORD";
+        public const int TuningMilliseconds = 10000;
+        private DateTime tuned;
         private bool service;
         private bool askingPassword;
         private bool bootloader;
@@ -110,8 +115,16 @@ namespace Stubs
                 case "?PARAMS":
                     return "PARAMETERS\r\n" + string.Join("\r\n", Table.Rows.Select(p =>
                         p.Name + "\t" + p.Value + "\t" + (p.ReadOnly ? "READ ONLY" : p.Range) + "\t" + p.Description));
+                case "&TUNP?":
+                    Thread.Sleep(Math.Max(0, (int)(tuned - DateTime.Now).TotalMilliseconds));
+                    return "100";
             }
-            return base.Answer(command);
+            string answer = base.Answer(command);
+            if (upper.StartsWith("WV=") && answer == "")
+            {
+                tuned = DateTime.Now.AddMilliseconds(TuningMilliseconds);
+            }
+            return answer;
         }
 
         /// <summary>The pump or seed controller reached through direct mode.</summary>
