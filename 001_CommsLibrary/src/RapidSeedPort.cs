@@ -227,6 +227,8 @@ namespace CommsLibrary
                         default:
                             break;
                     }
+                    // The next attempt opens the port at the next rate.
+                    laserPort.BaudRate = baud;
                 }
             }
             if (okToProceed)
