@@ -307,7 +307,8 @@ namespace CommsLibrary
             set
             {
                 // Changing the rate of an open port means closing and reopening it. An error from
-                // reopening is swallowed, so no exception reaches the caller.
+                // reopening is swallowed, so no exception reaches the caller; IsOpen then shows
+                // that the port is closed.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -320,6 +321,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
