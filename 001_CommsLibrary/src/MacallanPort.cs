@@ -130,7 +130,7 @@ namespace CommsLibrary
             set
             {
                 // An open port is closed, given the new rate and reopened after a 200 ms pause. A
-                // failed reopen is swallowed, so the port can be left closed.
+                // failed reopen is swallowed, so the port can be left closed, as IsOpen then shows.
                 if (this.IsOpen)
                 {
                     laserPort.Close();
@@ -143,6 +143,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
