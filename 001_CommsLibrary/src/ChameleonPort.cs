@@ -111,7 +111,7 @@ namespace CommsLibrary
             set
             {
                 // While open, the port is closed, given the new rate, left 200 ms, then reopened.
-                // A failed reopen is swallowed, so the caller only finds out when later I/O fails.
+                // A failed reopen is swallowed; IsOpen then shows that the port is closed.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -125,6 +125,7 @@ namespace CommsLibrary
                     {
                         // don't pass up exception
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                     laserPort.BaudRate = value;
