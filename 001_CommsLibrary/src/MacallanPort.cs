@@ -865,11 +865,15 @@ namespace CommsLibrary
                 Monitor.Enter(readOnlyObject, ref lockTaken);
                 try
                 {
-                    // When the port is not open and connected, nothing is written but true is
-                    // still returned.
+                    // When the port is not open and connected, nothing is written and false is
+                    // returned.
                     if (this.IsOpen && this.Connected)
                     {
                         laserPort.WriteLine(command);
+                    }
+                    else
+                    {
+                        writeSucceeded = false;
                     }
                 }
                 catch (Exception)
