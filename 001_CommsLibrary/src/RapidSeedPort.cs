@@ -653,9 +653,9 @@ namespace CommsLibrary
 
         public override bool SendCommand(string command)
         {
-            // No reply is read. True is also returned when the port is closed, because WriteLine
+            // No reply is read. False is returned when the port is closed, because WriteLine
             // then writes nothing.
-            bool result = true;
+            bool result = IsOpen;
             try
             {
                 WriteLine(command);
