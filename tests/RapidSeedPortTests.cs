@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CommsLibrary;
 using Stubs;
+using Xunit;
 
 namespace Tests
 {
@@ -39,6 +40,21 @@ namespace Tests
             bool ok = port.GetParam(EtxLaser.TableQuery, out rows);
             table = rows.ToDictionary(r => r.Key, r => new Row { ReadOnly = r.Value.ReadOnly, Range = r.Value.Range, Value = r.Value.ActualValue, Description = r.Value.Description });
             return ok;
+        }
+
+        [Fact]
+        public void ARetryReturnsOnlyItsOwnReply()
+        {
+            using (VirtualSerialLaser laser = new VirtualSerialLaser(Model))
+            {
+                RapidSeedPort port = Create(laser.PortName);
+                port.Open();
+                string text = null;
+                // Part of a reply to the first try, then nothing until it times out, then the
+                // whole reply to the retry.
+                MacallanPortTests.AnswerInTurn(laser, () => port.RawTransaction("?P", out text), "?P\t1.", "?P\t1.25\x03\r\nSEED>");
+                Assert.Equal("?P\t1.25", text);
+            }
         }
     }
 }

@@ -111,7 +111,7 @@ namespace CommsLibrary
             set
             {
                 // While open, the port is closed, given the new rate, left 200 ms, then reopened.
-                // A failed reopen is swallowed, so the caller only finds out when later I/O fails.
+                // A failed reopen is swallowed; IsOpen then shows that the port is closed.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -125,6 +125,7 @@ namespace CommsLibrary
                     {
                         // don't pass up exception
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                     laserPort.BaudRate = value;
@@ -261,8 +262,8 @@ namespace CommsLibrary
                     {
                         // don't worry about failure to close
                     }
-                    // Next rate in the cycle 1200, 2400 … 115200, then back to 1200. Any rate
-                    // outside this list leaves newBaudRate unchanged.
+                    // Next rate in the cycle 1200, 2400 … 115200, then back to 1200, which the next
+                    // pass opens the port at. Any rate outside this list leaves newBaudRate unchanged.
                     switch(newBaudRate)
                     {
                         case 1200:
@@ -290,6 +291,7 @@ namespace CommsLibrary
                             newBaudRate = 1200;
                             break;
                     }
+                    laserPort.BaudRate = newBaudRate;
                 }
             }
             if (identified)
@@ -602,7 +604,9 @@ namespace CommsLibrary
                 }
                 catch (System.IO.IOException)
                 {
-                    // An I/O failure closes the port and session instead of propagating.
+                    // An I/O failure closes the port and session instead of propagating. The session
+                    // ends first, so Close does not write its closing handshake to the failed port.
+                    Connected = false;
                     Close();
                 }
             }

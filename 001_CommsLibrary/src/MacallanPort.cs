@@ -23,7 +23,7 @@ namespace CommsLibrary
         private const string ETX = "\x03";
 
         // basicSerialTimeout is used to the set the port's ReadTimeout and WriteTimeout properties
-        // these determine the maximum time to wait for a response to a query or a write transaction to the Laser.
+        // these determine the maximum time to wait for a write transaction to the Laser and for a response outside RawTransaction.
         private const int basicSerialTimeout = 2000;
 
         // rawTransactionTimeout is used for making queries.  
@@ -130,7 +130,7 @@ namespace CommsLibrary
             set
             {
                 // An open port is closed, given the new rate and reopened after a 200 ms pause. A
-                // failed reopen is swallowed, so the port can be left closed.
+                // failed reopen is swallowed, so the port can be left closed, as IsOpen then shows.
                 if (this.IsOpen)
                 {
                     laserPort.Close();
@@ -143,6 +143,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
@@ -429,8 +430,9 @@ namespace CommsLibrary
                         Monitor.Enter(readOnlyObject, ref lockTaken);
                         try
                         {
-                            // Leftover input is dropped so that the reply is matched only to this
-                            // query.
+                            // Leftover input and the text of a failed try are dropped so that the
+                            // reply is matched only to this query.
+                            rawBuffer = string.Empty;
                             laserPort.DiscardInBuffer();
 
                             startTime = DateTime.Now;
@@ -439,10 +441,14 @@ namespace CommsLibrary
                             sw.Restart();
 
                             // no terminating char - loop until timeout - ETX char is usually included on the last line from the laser
+                            // Each line may take the rest of the query's time, which can be longer than
+                            // the port's own read timeout.
                             while (!rawBuffer.Contains(ETX) && sw.ElapsedMilliseconds < rawTransactionTimeout)
                             {
+                                laserPort.ReadTimeout = rawTransactionTimeout - (int)sw.ElapsedMilliseconds;
                                 rawBuffer += laserPort.ReadLine() + "\r\n";
                             }
+                            laserPort.ReadTimeout = basicSerialTimeout;
                             // This holds the number of characters, not lines, and is used only in
                             // the log message.
                             lineCount = rawBuffer.Length;
@@ -488,6 +494,7 @@ namespace CommsLibrary
                         }
                         catch (Exception ex)
                         {
+                            laserPort.ReadTimeout = basicSerialTimeout;
                             // after 3 tries, try to reset the port
                             TimeSpan deltaT = (DateTime.Now - startTime);
                             // Only the last failed try (retryCount 3) attempts to recover the
@@ -562,8 +569,8 @@ namespace CommsLibrary
                     }
                 }// end while
             }// end if (this.IsOpen && this.Connected)
-            // After a failure, lines holds whatever raw text had built up, with the echo not
-            // stripped.
+            // After a failure, lines holds whatever raw text the last try had built up, with the
+            // echo not stripped.
             lines = rawBuffer;
             return success;
         }// end RawTransaction()
@@ -858,11 +865,15 @@ namespace CommsLibrary
                 Monitor.Enter(readOnlyObject, ref lockTaken);
                 try
                 {
-                    // When the port is not open and connected, nothing is written but true is
-                    // still returned.
+                    // When the port is not open and connected, nothing is written and false is
+                    // returned.
                     if (this.IsOpen && this.Connected)
                     {
                         laserPort.WriteLine(command);
+                    }
+                    else
+                    {
+                        writeSucceeded = false;
                     }
                 }
                 catch (Exception)

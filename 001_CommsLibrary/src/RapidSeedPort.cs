@@ -227,6 +227,8 @@ namespace CommsLibrary
                         default:
                             break;
                     }
+                    // The next attempt opens the port at the next rate.
+                    laserPort.BaudRate = baud;
                 }
             }
             if (okToProceed)
@@ -305,7 +307,8 @@ namespace CommsLibrary
             set
             {
                 // Changing the rate of an open port means closing and reopening it. An error from
-                // reopening is swallowed, so no exception reaches the caller.
+                // reopening is swallowed, so no exception reaches the caller; IsOpen then shows
+                // that the port is closed.
                 if (IsOpen)
                 {
                     laserPort.Close();
@@ -318,6 +321,7 @@ namespace CommsLibrary
                     catch (Exception)
                     {
                     }
+                    IsOpen = laserPort.IsOpen;
                 }
                 else
                 {
@@ -414,8 +418,9 @@ namespace CommsLibrary
                     {
                         try
                         {
-                            // Drops unread input so the collected text starts with this query's
-                            // echo.
+                            // Drops unread input and the text of a failed try so the collected
+                            // text starts with this query's echo.
+                            line = "";
                             laserPort.DiscardInBuffer();
                             this.WriteLine(query);
                             LastQuery = DateTime.Now;
@@ -648,9 +653,9 @@ namespace CommsLibrary
 
         public override bool SendCommand(string command)
         {
-            // No reply is read. True is also returned when the port is closed, because WriteLine
+            // No reply is read. False is returned when the port is closed, because WriteLine
             // then writes nothing.
-            bool result = true;
+            bool result = IsOpen;
             try
             {
                 WriteLine(command);
