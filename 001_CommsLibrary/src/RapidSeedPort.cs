@@ -378,16 +378,16 @@ namespace CommsLibrary
             }
             if (!result)
             {
-                // After a failed query, re-sends the echo and prompt settings at most once every
-                // 10 seconds. lastEchoTime starts at construction, so this can't fire in the first
-                // 10 s of the object's life.
+                // After a failed query, switches echo and prompt back on, as Open and Close leave
+                // them, at most once every 10 seconds. lastEchoTime starts at construction, so
+                // this can't fire in the first 10 s of the object's life.
                 span = DateTime.Now - lastEchoTime;
                 if (this.IsOpen && span.TotalSeconds > 10)
                 {
                     lastEchoTime = DateTime.Now;
                     WriteLine("E=1");
                     Thread.Sleep(100);
-                    WriteLine("PROMPT=0");
+                    WriteLine("PROMPT=1");
                     Thread.Sleep(100);
                 }
             }
