@@ -660,9 +660,8 @@ namespace CommsLibrary
         };
         public override bool SendCommand(string command)
         {
-            // Returns true without sending anything when the port is not open, because WriteLine
-            // skips closed ports.
-            bool success = true;
+            // Returns false when the port is not open, because WriteLine then sends nothing.
+            bool success = IsOpen;
             try
             {
                 WriteLine(command);

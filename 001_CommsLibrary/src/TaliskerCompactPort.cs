@@ -901,9 +901,9 @@ namespace CommsLibrary
         /// <returns>Boolean value is returned indicating if the command was sent or not.</returns>
         public override bool SendCommand(string command)
         {
-            // True only means WriteLine did not throw; nothing is sent when the port is not open,
-            // and no reply is checked.
-            bool bRtn = true;
+            // True only means WriteLine did not throw; nothing is sent, and false is returned,
+            // when the port is not open. No reply is checked.
+            bool bRtn = IsOpen;
             try
             {
                 WriteLine(command);
