@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
 using CommsLibrary;
 using Stubs;
@@ -97,28 +94,11 @@ namespace Tests
                 FidelityPort port = Open(laser);
                 // The test plays the laser: part of a reply, silence past the timeout, then the
                 // whole reply to the retry.
-                laser.StopDevice();
-                string device = Path.Combine(Path.GetDirectoryName(laser.PortName), "device");
-                using (FileStream input = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
-                using (FileStream output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
-                {
-                    Action<string> answer = text =>
-                    {
-                        string line = "";
-                        while (!line.EndsWith("?P\r\n"))
-                        {
-                            line += (char)input.ReadByte();
-                        }
-                        output.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
-                        output.Flush();
-                    };
-                    Thread thread = new Thread(() => { answer("1."); answer("1.25\x03"); });
-                    thread.Start();
-                    string reply;
-                    Assert.True(port.GetParam("?P", out reply));
-                    Assert.Equal("1.25", reply);
-                    thread.Join();
-                }
+                string reply = null;
+                bool ok = false;
+                MacallanPortTests.AnswerInTurn(laser, () => ok = port.GetParam("?P", out reply), "1.", "1.25\x03");
+                Assert.True(ok);
+                Assert.Equal("1.25", reply);
                 laser.StartDevice("fidelity");
                 port.Close();
             }
