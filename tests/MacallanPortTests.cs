@@ -193,6 +193,9 @@ namespace Tests
             using (SerialPort device = new SerialPort(Path.Combine(Path.GetDirectoryName(laser.PortName), "device")) { ReadTimeout = 30000 })
             {
                 device.Open();
+                // Lines the stopped laser left unread, such as the last command of Open, are no query.
+                Thread.Sleep(100);
+                device.DiscardInBuffer();
                 Thread thread = new Thread(() => query());
                 thread.Start();
                 foreach (string reply in replies)
