@@ -84,7 +84,7 @@ namespace Tests
                 ChameleonPort port = Open(laser);
                 port.Close();
                 Assert.False(port.Connected);
-                Assert.Equal("?PROMPT 1\r\nCHAMELEON>", LaserSerialPortTests.Ask(laser.PortName, "?PROMPT"));
+                Assert.Equal("?PROMPT 1\r\nCHAMELEON>", RawLaser.Ask(laser.PortName, "?PROMPT"));
 
                 port.Open();
                 string message = null;

@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 using System.Threading;
 using CommsLibrary;
 using Xunit;
@@ -8,20 +7,6 @@ namespace Tests
 {
     public class LaserSerialPortTests
     {
-        /// <summary>Sends one line straight to the laser and returns what it says back.</summary>
-        internal static string Ask(string portName, string line)
-        {
-            using (SerialPort port = new SerialPort(portName))
-            {
-                port.Open();
-                Thread.Sleep(100);
-                port.ReadExisting();
-                port.Write(line + "\r\n");
-                Thread.Sleep(200);
-                return port.ReadExisting();
-            }
-        }
-
         /// <summary>The mutex is held by the thread that got it until that thread releases it.</summary>
         internal static void CheckMutex(Func<bool> getMutex, Action releaseMutex)
         {
@@ -126,8 +111,8 @@ namespace Tests
                 Assert.Equal("0", echo);
                 port.Close();
                 Assert.False(port.Connected);
-                Assert.Equal("?PROMPT 1\r\nLASER>", Ask(laser.PortName, "?PROMPT"));
-                Assert.StartsWith("?E 1", Ask(laser.PortName, "?E"));
+                Assert.Equal("?PROMPT 1\r\nLASER>", RawLaser.Ask(laser.PortName, "?PROMPT"));
+                Assert.StartsWith("?E 1", RawLaser.Ask(laser.PortName, "?E"));
 
                 port.Open();
                 int disconnections = 0;

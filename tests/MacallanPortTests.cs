@@ -157,7 +157,7 @@ namespace Tests
                 port.DisconnectionEvent += (sender, args) => messages.Add(args.DisconnectionMessage);
                 port.Close();
                 Assert.Equal(new[] { "Port closed" }, messages);
-                Assert.Equal("?PROMPT\t1\x03\r\nCHAMELEON>", LaserSerialPortTests.Ask(laser.PortName, "?PROMPT"));
+                Assert.Equal("?PROMPT\t1\x03\r\nCHAMELEON>", RawLaser.Ask(laser.PortName, "?PROMPT"));
 
                 port.Open();
                 laser.StopDevice();
