@@ -414,11 +414,11 @@ namespace CommsLibrary
             {
                 DateTime enterTimeStamp = DateTime.Now;
                 ts = DateTime.Now - LastQuery;
-                int sts = (int)ts.TotalMilliseconds;
+                int elapsedMs = (int)ts.TotalMilliseconds;
                 // Sleeps out the rest of the minimum gap since LastQuery. A negative elapsed time,
                 // from a clock step, skips the wait.
-                if ((sts < minTimeBetweenQueries) && (sts >= 0))
-                    Thread.Sleep(minTimeBetweenQueries - sts);
+                if ((elapsedMs < minTimeBetweenQueries) && (elapsedMs >= 0))
+                    Thread.Sleep(minTimeBetweenQueries - elapsedMs);
 
                 lock (readOnlyObject)
                 {

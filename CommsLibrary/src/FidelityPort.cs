@@ -303,8 +303,8 @@ namespace CommsLibrary
             // "12".
             if (reply.Contains("\t"))
             {
-                string[] lines = reply.Split('\t');
-                reply = lines[lines.Length - 1];
+                string[] fields = reply.Split('\t');
+                reply = fields[fields.Length - 1];
                 value = true;
             }
             if (!value)
@@ -328,7 +328,7 @@ namespace CommsLibrary
         {
 
             int tryNumber = 0;
-            string oneByte = string.Empty;
+            string reply = string.Empty;
             bool transactionIsOK = false;
             Stopwatch elapsedTimer = new Stopwatch();
 
@@ -345,7 +345,7 @@ namespace CommsLibrary
                         Monitor.Enter(this, ref lockWasTaken);
                         {
                             laserPort.DiscardInBuffer();
-                            oneByte = string.Empty;
+                            reply = string.Empty;
                             WriteLine(query);
                             LastQuery = DateTime.Now;
                             int incomingByte;
@@ -360,7 +360,7 @@ namespace CommsLibrary
                                 PortBusy = ReadByte(out incomingByte);
                                 if ((incomingByte != 0x03) && !PortBusy)
                                 {
-                                    oneByte += (char)incomingByte;
+                                    reply += (char)incomingByte;
                                 }
                             }
                             elapsedTimer.Stop();
@@ -389,7 +389,7 @@ namespace CommsLibrary
                     tryNumber++;
                 }
             }
-            lines = oneByte;
+            lines = reply;
             return transactionIsOK;
         }
         public void WriteByte(char ch)
@@ -635,13 +635,13 @@ namespace CommsLibrary
                                 // wins.
                                 if (!param.ContainsKey(split[0]) && split[0] != string.Empty)
                                 {
-                                    ParamLineSplit ParamLineSplit;
-                                    ParamLineSplit.ReadOnly = (split[1] == "") ? true : false;
-                                    ParamLineSplit.Description = split[2];
-                                    ParamLineSplit.Range = split[3];
-                                    ParamLineSplit.ActualValue = split[4];
+                                    ParamLineSplit paramLineSplit;
+                                    paramLineSplit.ReadOnly = (split[1] == "") ? true : false;
+                                    paramLineSplit.Description = split[2];
+                                    paramLineSplit.Range = split[3];
+                                    paramLineSplit.ActualValue = split[4];
 
-                                    param.Add(split[0], ParamLineSplit);
+                                    param.Add(split[0], paramLineSplit);
                                 }
                             }
                         }

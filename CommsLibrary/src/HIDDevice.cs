@@ -106,12 +106,12 @@ namespace CommsLibrary
 
         public bool SendData(byte[] data)
         {
-            byte[] tmpBuffer = Buffer;
-            for (int i = 1; i < tmpBuffer.Length && i < data.Length; i++)
+            byte[] reportBuffer = Buffer;
+            for (int i = 1; i < reportBuffer.Length && i < data.Length; i++)
             {
-                tmpBuffer[i] = data[i];
+                reportBuffer[i] = data[i];
             }
-            if (tmpBuffer.Length < data.Length)
+            if (reportBuffer.Length < data.Length)
             {
                 return false;
             }

@@ -296,8 +296,8 @@ namespace CommsLibrary
             bool answer = baseTransaction(command, out reply);
             if (!answer)
             {
-                TimeSpan response = DateTime.Now - lastEchoTime;
-                if (IsOpen && response.TotalSeconds > 10)
+                TimeSpan elapsedTime = DateTime.Now - lastEchoTime;
+                if (IsOpen && elapsedTime.TotalSeconds > 10)
                 {
                     lastEchoTime = DateTime.Now;
                     WriteLine("E=1");

@@ -421,7 +421,7 @@ namespace CommsLibrary
                 while (!success && retryCount <= 3)
                 {
                     startTime = DateTime.Now;
-                    int lineCount = 0;
+                    int replyLength = 0;
                     bool lockTaken = false;
                     try
                     {
@@ -449,9 +449,8 @@ namespace CommsLibrary
                                 rawBuffer += laserPort.ReadLine() + "\r\n";
                             }
                             laserPort.ReadTimeout = basicSerialTimeout;
-                            // This holds the number of characters, not lines, and is used only in
-                            // the log message.
-                            lineCount = rawBuffer.Length;
+                            // Used only in the log message.
+                            replyLength = rawBuffer.Length;
                             sw.Stop();
                             // When ETX never arrives, the loop ends on elapsed time and the try is
                             // treated as failed.
@@ -517,7 +516,7 @@ namespace CommsLibrary
                                         laserPort.WriteLine("SERVICE_PASSWORD");
                                     }
                                 }
-                                catch (Exception deltaTe)
+                                catch (Exception recoveryEx)
                                 {
                                     deltaT = (DateTime.Now - startTime);
                                     if (eventLogOK)
@@ -533,7 +532,7 @@ namespace CommsLibrary
                                                              + "\r\n Reply="
                                                              + rawBuffer
                                                              + "\r\n OriginalReplyLength="
-                                                             + lineCount
+                                                             + replyLength
                                                              + "\r\n time="
                                                              + deltaT.TotalMilliseconds.ToString("F0")
                                                              + "ms\r\n Exception message= \r\n\r\n"
@@ -545,7 +544,7 @@ namespace CommsLibrary
                                     // The event is raised here only for InvalidOperationException,
                                     // which the port throws when it is closed. Close then raises
                                     // "Port closed" again if the port was still open.
-                                    if (deltaTe is System.InvalidOperationException)
+                                    if (recoveryEx is System.InvalidOperationException)
                                     {
                                         if (this.DisconnectionEvent != null)
                                         {
@@ -893,10 +892,10 @@ namespace CommsLibrary
 
         public bool SwitchBootLoader(bool BootLoaderOn)
         {
-            // L is the settle delay in ms after each command. LL is the wait for the laser to
-            // restart: 4000 ms, or 9000 ms after BOOT=1.
-            int L = 300;
-            int LL = 4000;
+            // shortWait is the settle delay in ms after each command. longWait is the wait for the
+            // laser to restart: 4000 ms, or 9000 ms after BOOT=1.
+            int shortWait = 300;
+            int longWait = 4000;
             string replyData = string.Empty;
             bool success = false;
             if (eventLogOK)
@@ -911,13 +910,13 @@ namespace CommsLibrary
                     // DL=0 and SEED:DIRECT=0 come first, then the prompt is enabled so that the
                     // ?SV reply shows which prompt is active.
                     laserPort.WriteLine("DL=0");
-                    Thread.Sleep(L);
+                    Thread.Sleep(shortWait);
                     laserPort.WriteLine("SEED:DIRECT=0");
-                    Thread.Sleep(L);
+                    Thread.Sleep(shortWait);
                     laserPort.WriteLine("PROMPT=1");
-                    Thread.Sleep(L);
+                    Thread.Sleep(shortWait);
                     laserPort.WriteLine("?SV");
-                    Thread.Sleep(L);
+                    Thread.Sleep(shortWait);
                     replyData = laserPort.ReadExisting();
                     // A BTL> prompt means the laser is already in the bootloader. Switching off
                     // sends RUN=1 and then confirms a normal prompt.
@@ -930,13 +929,13 @@ namespace CommsLibrary
                         else
                         {
                             laserPort.WriteLine("RUN=1");
-                            Thread.Sleep(LL);
+                            Thread.Sleep(longWait);
                             laserPort.WriteLine("");
-                            Thread.Sleep(L);
+                            Thread.Sleep(shortWait);
                             replyData = laserPort.ReadExisting();
                             //check prompt
                             laserPort.WriteLine("");
-                            Thread.Sleep(L);
+                            Thread.Sleep(shortWait);
                             promptText = laserPort.ReadExisting();
                             if (promptText.Contains(MACALLAN_PROMPT))
                             {
@@ -960,22 +959,22 @@ namespace CommsLibrary
                             if (replyData.Contains(GROUSE_PROMPT))
                             {
                                 laserPort.WriteLine("ACCESS=SERVICE_PASSWORD");
-                                Thread.Sleep(L);
+                                Thread.Sleep(shortWait);
                                 laserPort.WriteLine("BOOT=1");
-                                Thread.Sleep(LL + 5000);
+                                Thread.Sleep(longWait + 5000);
                             }
                             else
                             {
                                 laserPort.WriteLine("ACCESS=SERVICE");
-                                Thread.Sleep(L);
+                                Thread.Sleep(shortWait);
                                 laserPort.WriteLine("SERVICE_PASSWORD");
                             }
                             laserPort.WriteLine("");
-                            Thread.Sleep(L);
+                            Thread.Sleep(shortWait);
                             laserPort.WriteLine("BTLMODE=1");
-                            Thread.Sleep(L);
+                            Thread.Sleep(shortWait);
                             laserPort.WriteLine("?SV");
-                            Thread.Sleep(L);
+                            Thread.Sleep(shortWait);
                             replyData = laserPort.ReadExisting();
                             // Success depends on the BTL> prompt, but ERASE=1 is sent whatever the
                             // result.
@@ -1008,7 +1007,7 @@ namespace CommsLibrary
 
         public bool SwitchSeedBootLoader(bool SeedBootloaderOn)
         {
-            int L = 250;
+            int shortWait = 250;
 
             string replyData = string.Empty;
             bool success = false;
@@ -1029,7 +1028,7 @@ namespace CommsLibrary
                 else  // enable Pump direct mode
                 {
                     laserPort.WriteLine("PUMP:DIRECT=1");
-                    Thread.Sleep(L);
+                    Thread.Sleep(shortWait);
                     replyData = laserPort.ReadExisting();
                     // The case-insensitive match lets the laser's casing of the confirmation vary.
                     if (replyData.ToUpper().Contains("PUMP DIRECT MODE START"))

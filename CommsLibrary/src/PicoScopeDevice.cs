@@ -219,9 +219,9 @@ namespace CommsLibrary
 
                 // Reads up to 20 bytes of batch and serial info; the returned length is used to
                 // cut the string, so the trailing buffer bytes are dropped.
-                int s = GetInfo(handle, out Reply[0], (Int16)20, (Int16)4);
+                int length = GetInfo(handle, out Reply[0], (Int16)20, (Int16)4);
                 string sn = Encoding.UTF8.GetString(Reply);
-                sn = sn.Remove(s);
+                sn = sn.Remove(length);
                 deviceList.Add(sn, 0);
             }
             // Closes the unit even when no handle was returned.
@@ -245,9 +245,9 @@ namespace CommsLibrary
                         deviceList.Clear();
                         byte[] Reply = new byte[20];
 
-                        int s = GetInfo(handle, out Reply[0], (Int16)20, (Int16)4);
+                        int length = GetInfo(handle, out Reply[0], (Int16)20, (Int16)4);
                         string sn = Encoding.UTF8.GetString(Reply);
-                        sn = sn.Remove(s);
+                        sn = sn.Remove(length);
                         deviceList.Add(sn, 0);
                     }
                     else
@@ -377,14 +377,14 @@ namespace CommsLibrary
             int no_of_samples = BUFFER_SIZE;
             int max_samples = 0;
             int time_indisposed_ms;
-            int maxTime = 0;
+            int time_interval = 0;
 
             GenerateSignal(handle, 0, 1000000, (int)1, (float)1000, (float)1000, (float)0, (float)0, (int)2, (int)0);
             SetTrigger(handle, 5, 0, 0, 0, 0);
 
             // Moves to the next timebase until the driver accepts one for 1024 samples, stopping
             // at 1000.
-            while (GetTimebase(handle, timebase, no_of_samples, out maxTime, out time_units, oversample, out max_samples) == 0 && timebase < 1000)
+            while (GetTimebase(handle, timebase, no_of_samples, out time_interval, out time_units, oversample, out max_samples) == 0 && timebase < 1000)
 
                 timebase++;
 

@@ -848,7 +848,7 @@ namespace CommsLibrary
                     for (int i = 0; i < arr.Length; i++)
                         arr[i] = arr[i].TrimStart('\n');
                     int count = 0;
-                    string[] arr2;
+                    string[] fields;
 
                     foreach (string paramAll in arr)
                     {
@@ -857,29 +857,29 @@ namespace CommsLibrary
                         if ((count++ > 3) && (count < arr.Length - 2))
                         {
 
-                            arr2 = (paramAll.Split('\t'));
+                            fields = (paramAll.Split('\t'));
 
                             // Rows need at least five tab fields: name, writable marker,
                             // description, range and value.
-                            if (arr2.Length >= 5)
+                            if (fields.Length >= 5)
                             {
-                                arr2[0] = arr2[0].TrimEnd(' ');
-                                arr2[1] = arr2[1].TrimEnd(' ');
+                                fields[0] = fields[0].TrimEnd(' ');
+                                fields[1] = fields[1].TrimEnd(' ');
                                 // The first row seen for a name is kept; later duplicates and rows
                                 // with an empty name are dropped.
-                                if ((!param.ContainsKey(arr2[0])) && (arr2[0] != string.Empty))
+                                if ((!param.ContainsKey(fields[0])) && (fields[0] != string.Empty))
                                 {
 
                                     // only add if there is no duplicate. sometimes there are duplicates, for instance with read only and 
                                     // read and write lines
-                                    ParamLineSplit param2 = new ParamLineSplit();
+                                    ParamLineSplit paramLineSplit = new ParamLineSplit();
                                     // An empty second field means the parameter is read-only.
-                                    param2.ReadOnly = (arr2[1] == "") ? true : false;
-                                    param2.Description = arr2[2];
-                                    param2.Range = arr2[3];
-                                    param2.ActualValue = arr2[4];
+                                    paramLineSplit.ReadOnly = (fields[1] == "") ? true : false;
+                                    paramLineSplit.Description = fields[2];
+                                    paramLineSplit.Range = fields[3];
+                                    paramLineSplit.ActualValue = fields[4];
 
-                                    param.Add(arr2[0], param2);
+                                    param.Add(fields[0], paramLineSplit);
                                 }
                             }
                         }

@@ -124,22 +124,22 @@ namespace CommsLibrary
         public override bool GetParam(string function, out int param)
         {
             bool success = false;
-            float xtemp = Single.NaN;
+            float centroid = Single.NaN;
             param = 0;
             LastQuery = DateTime.Now;
 
             if (function.Contains("GetXCentroid"))
             {
-                success = ReadXCentroid(out xtemp);
-                param = (int)xtemp;
+                success = ReadXCentroid(out centroid);
+                param = (int)centroid;
                 LastReply = DateTime.Now;
             }
 
 
             if (function.Contains("GetYCentroid"))
             {
-                success = ReadYCentroid(out xtemp);
-                param = (int)xtemp;
+                success = ReadYCentroid(out centroid);
+                param = (int)centroid;
                 LastReply = DateTime.Now;
             }
 
@@ -171,21 +171,21 @@ namespace CommsLibrary
         public override bool GetParam(string function, out string param)
         {
             bool success = false;
-            float xtemp = Single.NaN;
+            float centroid = Single.NaN;
             param = "";
             LastQuery = DateTime.Now;
 
             if (function.Contains("GetXCentroid"))
             {
-                success = ReadXCentroid(out xtemp);
-                param = xtemp.ToString();
+                success = ReadXCentroid(out centroid);
+                param = centroid.ToString();
                 LastReply = DateTime.Now;
             }
 
             if (function.Contains("GetYCentroid"))
             {
-                success = ReadYCentroid(out xtemp);
-                param = xtemp.ToString();
+                success = ReadYCentroid(out centroid);
+                param = centroid.ToString();
                 LastReply = DateTime.Now;
             }
             return success;
@@ -339,15 +339,15 @@ namespace CommsLibrary
                     boundXSlitdata = new XyDataSeries<double, double>(0);
                     boundYSlitdata = new XyDataSeries<double, double>(0);
 
-                    ushort periphState; double actualSpeed; double ActualSpeed; int tries;
+                    ushort periphState; double actualSpeed; double drumSpeed; int tries;
 
-                    foreach (bp2_device deviceRescourceName in deviceInfo)
+                    foreach (bp2_device device in deviceInfo)
                     {
-                        if (deviceName.Length > 0 && deviceRescourceName.ResourceString.Contains(deviceName))
+                        if (deviceName.Length > 0 && device.ResourceString.Contains(deviceName))
                         {
                             try
                             {
-                                bp2Device = new TLBP2(deviceRescourceName.ResourceString, false, false);
+                                bp2Device = new TLBP2(device.ResourceString, false, false);
                             }
                             catch
                             {
@@ -359,14 +359,14 @@ namespace CommsLibrary
                             {
                                 try
                                 {
-                                    ActualSpeed = 0d;
+                                    drumSpeed = 0d;
                                     tries = 0;
                                     bp2Device.set_drum_speed_ex(10d, out periphState, out actualSpeed);
-                                    while (ActualSpeed != 10 && tries < 20)
+                                    while (drumSpeed != 10 && tries < 20)
                                     {
                                         try
                                         {
-                                            bp2Device.get_drum_speed(out ActualSpeed);
+                                            bp2Device.get_drum_speed(out drumSpeed);
                                         }
                                         catch (ExternalException ex)
                                         {

@@ -80,10 +80,10 @@ namespace FidelityHPGUI
         {
             if (PortComboBox.Items.Count > 0)
             {
-                ComboBoxItem typeItem = (ComboBoxItem)PortComboBox.SelectedItem;
+                ComboBoxItem portItem = (ComboBoxItem)PortComboBox.SelectedItem;
                 // The tag holds the bare port name, while the content also carries the
                 // description.
-                string portName = typeItem.Tag.ToString();
+                string portName = portItem.Tag.ToString();
                 // Filling the list in the constructor fires this handler before the port settings
                 // are ready, so the port is only pushed to the laser once construction has
                 // finished.

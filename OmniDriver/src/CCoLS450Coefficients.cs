@@ -258,11 +258,11 @@ namespace OmniDriver{
         /// Releases the native object only on an explicit Dispose. When called with false, as from
         /// a finalizer, it does nothing, so an undisposed instance keeps its native memory.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
             // The UnmanagedType.U1 marshalling keeps the flag a one-byte bool to match the native
             // signature.
-            if(c){
+            if(disposing){
                 ReleaseUnmanagedObject();
             }
         }

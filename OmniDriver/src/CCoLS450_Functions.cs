@@ -86,9 +86,9 @@ namespace OmniDriver{
         _pLS450_Functions->loadLS450CoefficientsFromEEPROM();
         }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pLS450_Functions);
                 _pLS450_Functions = null;
             }

@@ -88,9 +88,9 @@ namespace OmniDriver{
         return _pLightSource->getLightSourceIntensity(param0, param1);
         }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pLightSource);
                 _pLightSource = null;
             }

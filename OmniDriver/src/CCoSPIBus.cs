@@ -51,9 +51,9 @@ namespace OmniDriver{
         }
 
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pSPIBus);
                 _pSPIBus = null;
             }

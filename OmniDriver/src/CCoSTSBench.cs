@@ -69,9 +69,9 @@ namespace OmniDriver{
         return _pSTSBench->hasShutter();
         }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pSTSBench);
                 _pSTSBench = null;
             }

@@ -97,9 +97,9 @@ namespace OmniDriver{
         return _pSingleStrobe->getSingleStrobeCountsToMicros(param0);
         }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pSingleStrobe);
                 _pSingleStrobe = null;
             }

@@ -67,9 +67,9 @@ namespace OmniDriver{
         _pStrayLightCorrection->setStrayLight(param0, param1);
         }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pStrayLightCorrection);
                 _pStrayLightCorrection = null;
             }

@@ -129,9 +129,9 @@ namespace OmniDriver{
         return _pUV_VIS_LightSource->getLampIntensityIncrement();
         }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pUV_VIS_LightSource);
                 _pUV_VIS_LightSource = null;
             }

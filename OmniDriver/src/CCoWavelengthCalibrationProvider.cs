@@ -52,9 +52,9 @@ namespace OmniDriver{
         }
 
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 NativeMethods.OperatorDelete(_pWavelengthCalibrationProvider);
                 _pWavelengthCalibrationProvider = null;
             }

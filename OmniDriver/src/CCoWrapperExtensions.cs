@@ -125,9 +125,9 @@ namespace OmniDriver{
         /// <summary>
         /// Releases the native object only on an explicit Dispose. The finalizer path does nothing.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool c) 
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 {
-            if(c){
+            if(disposing){
                 ReleaseUnmanagedObject();
             }
         }

@@ -21,9 +21,9 @@ namespace OmniDriver
         public unsafe OmniDriver.BitSet* getPointerToUnmanagedObject() { return _pBitSet; }
 
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (c)
+            if (disposing)
             {
                 Marshal.FreeHGlobal(new IntPtr(_pBitSet));
                 _pBitSet = null;

@@ -56,9 +56,9 @@ namespace OmniDriver
         }
 
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (c)
+            if (disposing)
             {
                 Marshal.FreeHGlobal(new IntPtr(_pExternalTriggerDelay));
                 _pExternalTriggerDelay = null;

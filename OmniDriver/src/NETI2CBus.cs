@@ -24,9 +24,9 @@ namespace OmniDriver
 
         public unsafe OmniDriver.I2CBus* getPointerToUnmanagedObject() { return _pI2CBus; }
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (c)
+            if (disposing)
             {
                 Marshal.FreeHGlobal(new IntPtr(_pI2CBus));
                 _pI2CBus = null;

@@ -63,9 +63,9 @@ namespace OmniDriver
         }
 
 
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool c)
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (c)
+            if (disposing)
             {
                 Marshal.FreeHGlobal(new IntPtr(_pLightSource));
                 _pLightSource = null;
