@@ -569,8 +569,7 @@ namespace CommsLibrary
                 // don't overflow the receive buffer by sending too fast
                 foreach(char c in text)
                 {
-                    string s = String.Format("{0}", c);
-                    laserPort.Write(s);
+                    laserPort.Write(String.Format("{0}", c));
                     Thread.Sleep(delayBetweenBytes);
                 }
             }
@@ -582,11 +581,8 @@ namespace CommsLibrary
 		/// <param name="text">Value to write</param>
 		public void WriteLine(String text) // specific to Ti Saph        
 		{
-            TimeSpan ts;
             lock(readOnlyObject)
             {
-                DateTime dt = DateTime.Now;
-                ts = DateTime.Now - dt;
                 try
                 {
                     // The write is skipped when not open, but the read below still runs.

@@ -240,10 +240,9 @@ namespace CommsLibrary
                         }
                         if (success)
                         {
-                            string replyRaw = Encoding.ASCII.GetString(myReply.Data);
                             // The reply buffer is the fixed 3000-byte payload array, so the unused
                             // zero bytes are trimmed off here.
-                            reply = replyRaw.Trim('\0');
+                            reply = Encoding.ASCII.GetString(myReply.Data).Trim('\0');
                         }
                     }
                     else

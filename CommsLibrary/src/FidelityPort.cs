@@ -404,8 +404,7 @@ namespace CommsLibrary
             {
                 foreach (char byt in oneChar)
                 {
-                    string buffer = "" + byt;
-                    laserPort.Write(buffer);
+                    laserPort.Write("" + byt);
                     Thread.Sleep(delayBetweenBytes);
                 }
             }

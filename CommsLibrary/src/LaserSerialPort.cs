@@ -395,8 +395,7 @@ namespace CommsLibrary
             {
                 foreach (char c in ca)
                 {
-                    string s = String.Format("{0}", c);
-                    laserPort.Write(s);
+                    laserPort.Write(String.Format("{0}", c));
                     System.Threading.Thread.Sleep(delayBetweenBytes);
                 }
             }

@@ -196,8 +196,6 @@ namespace CommsLibrary
         // Opens and configures the serial port object which communicates with the Laser using RS232 serial data
         public override void Open()
         {
-            // b is never read after this line.
-            int b = BaudRate;
             int retryCount = 0;
             bool ok = false;
             // IsOpen is refreshed from the real port so the retry loop knows whether it must close
@@ -587,8 +585,7 @@ namespace CommsLibrary
             {
                 foreach ( char c in bytes )
                 {
-                    string s = c + string.Empty;
-                    laserPort.Write( s );
+                    laserPort.Write( c + string.Empty );
                     System.Threading.Thread.Sleep( delayBetweenBytes );
                 }
             }
@@ -600,7 +597,6 @@ namespace CommsLibrary
             try
             {
                 Monitor.Enter( readOnlyObject, ref lockTaken );
-                DateTime timeStamp = DateTime.Now;
                 if ( this.IsOpen )
                 {
                     // Both branches send the same text followed by NewLine. The non-zero branch

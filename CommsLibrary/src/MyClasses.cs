@@ -18,8 +18,7 @@ namespace CommsLibrary
     public class MyFloat
     {
         /// <summary>
-        /// "0" is handled before float.TryParse. On failure, TryParse sets the result to 0, so the
-        /// 1.2f seed never reaches the caller.
+        /// "0" is handled before float.TryParse. On failure, TryParse sets the result to 0.
         /// </summary>
         public static bool TryParse(string text, out float result)
         {
@@ -30,10 +29,7 @@ namespace CommsLibrary
             }
             else
             {
-                float tmpResult = 1.2f;
-                bool boolResult = float.TryParse(text, out tmpResult);
-                result = tmpResult;
-                return boolResult;
+                return float.TryParse(text, out result);
             }
         }
     }

@@ -297,7 +297,6 @@ namespace CommsLibrary
             if (IsOpen)
             {
                 LastQuery = DateTime.Now;
-                DateTime start = DateTime.Now;
 
                 thePort.WriteLine("V");
                 Thread.Sleep(10);
@@ -353,7 +352,6 @@ namespace CommsLibrary
             {
 
                 LastQuery = DateTime.Now;
-                DateTime start = DateTime.Now;
 
                 thePort.WriteLine("A");
                 Thread.Sleep(10);

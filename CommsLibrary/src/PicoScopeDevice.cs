@@ -219,7 +219,7 @@ namespace CommsLibrary
 
                 // Reads up to 20 bytes of batch and serial info; the returned length is used to
                 // cut the string, so the trailing buffer bytes are dropped.
-                int length = GetInfo(handle, out Reply[0], (Int16)20, (Int16)4);
+                int length = GetInfo(handle, out Reply[0], 20, (Int16)4);
                 string sn = Encoding.UTF8.GetString(Reply);
                 sn = sn.Remove(length);
                 deviceList.Add(sn, 0);
@@ -245,7 +245,7 @@ namespace CommsLibrary
                         deviceList.Clear();
                         byte[] Reply = new byte[20];
 
-                        int length = GetInfo(handle, out Reply[0], (Int16)20, (Int16)4);
+                        int length = GetInfo(handle, out Reply[0], 20, (Int16)4);
                         string sn = Encoding.UTF8.GetString(Reply);
                         sn = sn.Remove(length);
                         deviceList.Add(sn, 0);
@@ -379,7 +379,7 @@ namespace CommsLibrary
             int time_indisposed_ms;
             int time_interval = 0;
 
-            GenerateSignal(handle, 0, 1000000, (int)1, (float)1000, (float)1000, (float)0, (float)0, (int)2, (int)0);
+            GenerateSignal(handle, 0, 1000000, 1, 1000, 1000, 0, 0, 2, 0);
             SetTrigger(handle, 5, 0, 0, 0, 0);
 
             // Moves to the next timebase until the driver accepts one for 1024 samples, stopping

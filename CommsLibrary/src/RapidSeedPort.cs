@@ -481,8 +481,7 @@ namespace CommsLibrary
                 // delayBetweenBytes ms.
                 foreach (char outch in chars)
                 {
-                    string s = outch.ToString();
-                    laserPort.Write(s);
+                    laserPort.Write(outch.ToString());
                     Thread.Sleep(delayBetweenBytes);
                 }
             }

@@ -551,7 +551,6 @@ namespace CommsLibrary
                 {
                     // Up to three attempts; each one starts from an empty reading, so no text of a
                     // failed attempt is kept.
-                    DateTime initial = DateTime.Now;
                     try
                     {
                         // Locks this object rather than the Mutex below, so GetMutex/ReleaseMutex
@@ -564,8 +563,6 @@ namespace CommsLibrary
                             // only.
                             laserPort.DiscardInBuffer();
                             reading = string.Empty;
-
-                            DateTime now = DateTime.Now;
 
                             WriteLine(query);
                             LastQuery = DateTime.Now;
@@ -644,12 +641,9 @@ namespace CommsLibrary
             chArray[0] = ch;
             if (delayBetweenBytes != 0)
             {
-                string chstr;
-
                 foreach (char chsend in chArray)
                 {
-                    chstr = chsend.ToString();
-                    laserPort.Write(chstr);
+                    laserPort.Write(chsend.ToString());
                     Thread.Sleep(delayBetweenBytes);
 
                 }
@@ -671,8 +665,7 @@ namespace CommsLibrary
                 {
                     // With a per-byte delay set, text and terminator are written in one Write
                     // call; the delay itself is not applied here.
-                    string sendstring = text + this.laserPort.NewLine;
-                    laserPort.Write(sendstring);
+                    laserPort.Write(text + this.laserPort.NewLine);
                 }
                 else
                     laserPort.WriteLine(text);
@@ -686,11 +679,9 @@ namespace CommsLibrary
         /// <returns></returns>
         public string ReadLine()
         {
-            string s;
             // Blocks until NewLine arrives or ReadTimeout elapses, and then throws
             // TimeoutException.
-            s = laserPort.ReadLine();
-            return s;
+            return laserPort.ReadLine();
         }
 
         /// <summary>
@@ -699,9 +690,7 @@ namespace CommsLibrary
         /// <returns></returns>
         public int ReadByte()
         {
-            int i;
-            i = laserPort.ReadByte();
-            return i;
+            return laserPort.ReadByte();
 
         }
 
@@ -719,8 +708,7 @@ namespace CommsLibrary
         /// </returns>
         public override bool GetParam(string function, out string param)
         {
-            bool b = Transaction(function, out param);
-            return b;
+            return Transaction(function, out param);
         }
 
         /// <summary>

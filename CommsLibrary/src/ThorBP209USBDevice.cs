@@ -466,13 +466,13 @@ namespace CommsLibrary
                             boundXSlitdata.Clear();
                             for (int m = 0; m < bp2SlitData[0].SlitSampleCount; m++)
                             {
-                                boundXSlitdata.Append((double)(float)bp2SlitData[0].SlitSamplesPositions[m], (double)(float)bp2SlitData[0].SlitSamplesIntensities[m]);
+                                boundXSlitdata.Append(bp2SlitData[0].SlitSamplesPositions[m], bp2SlitData[0].SlitSamplesIntensities[m]);
                             }
 
                             boundYSlitdata.Clear();
                             for (int m = 0; m < bp2SlitData[1].SlitSampleCount; m++)
                             {
-                                boundYSlitdata.Append((double)(float)bp2SlitData[1].SlitSamplesPositions[m], (double)(float)bp2SlitData[1].SlitSamplesIntensities[m]);
+                                boundYSlitdata.Append(bp2SlitData[1].SlitSamplesPositions[m], bp2SlitData[1].SlitSamplesIntensities[m]);
                             }
                         }
                     }

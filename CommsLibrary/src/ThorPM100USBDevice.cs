@@ -307,7 +307,6 @@ namespace CommsLibrary
             if (IsOpen)
             {
                 LastQuery = DateTime.Now;
-                DateTime now = DateTime.Now;
                 try
                 {
                     // The query sends its own "\n" terminator; any VISA failure is reported as

@@ -178,10 +178,9 @@ namespace CommsLibrary
                             {
                                 heartbeatTimer.Dispose();
                             }
-                            TimerCallback callback = SendHeartbeat;
                             // Polls every 1000 ms, first after 1000 ms. SendHeartbeat skips the poll
                             // when a query went out within the last second.
-                            heartbeatTimer = new System.Threading.Timer(callback, null, 1000, 1000);
+                            heartbeatTimer = new System.Threading.Timer(SendHeartbeat, null, 1000, 1000);
                         }
                     }
                     ReleaseMutex();

@@ -341,7 +341,6 @@ namespace CommsLibrary
             if (IsOpen)
             {
                 LastQuery = DateTime.Now;
-                DateTime now = DateTime.Now;
                 try
                 {
                     clientStreamWriter.WriteLine("spectrum:peak?");
@@ -414,7 +413,6 @@ namespace CommsLibrary
             if (IsOpen)
             {
                 LastQuery = DateTime.Now;
-                DateTime now = DateTime.Now;
                 try
                 {
                     clientStreamWriter.WriteLine("spectrum:FWHM?");

@@ -41,26 +41,22 @@ namespace OmniDriver
         /// </summary>
         public unsafe double getNanoTimeDeltaSince(NETHighResTimeStamp then)
         {
-            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
-            return _pHighResTimeStamp->getNanoTimeDeltaSince(*param0);
+            return _pHighResTimeStamp->getNanoTimeDeltaSince(*then._pHighResTimeStamp);
         }
 
         public unsafe double getMicroTimeDeltaSince(NETHighResTimeStamp then)
         {
-            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
-            return _pHighResTimeStamp->getMicroTimeDeltaSince(*param0);
+            return _pHighResTimeStamp->getMicroTimeDeltaSince(*then._pHighResTimeStamp);
         }
 
         public unsafe double getMilliTimeDeltaSince(NETHighResTimeStamp then)
         {
-            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
-            return _pHighResTimeStamp->getMilliTimeDeltaSince(*param0);
+            return _pHighResTimeStamp->getMilliTimeDeltaSince(*then._pHighResTimeStamp);
         }
 
         public unsafe double getSecondsTimeDeltaSince(NETHighResTimeStamp then)
         {
-            OmniDriver.HighResTimeStamp* param0 = then._pHighResTimeStamp;
-            return _pHighResTimeStamp->getSecondsTimeDeltaSince(*param0);
+            return _pHighResTimeStamp->getSecondsTimeDeltaSince(*then._pHighResTimeStamp);
         }
 
         /// <summary>
@@ -69,30 +65,22 @@ namespace OmniDriver
         /// </summary>
         public unsafe double getNanoTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
         {
-            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
-            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
-            return _pHighResTimeStamp->getNanoTimeDelta(*param0, *param1);
+            return _pHighResTimeStamp->getNanoTimeDelta(*before._pHighResTimeStamp, *after._pHighResTimeStamp);
         }
 
         public unsafe double getMicroTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
         {
-            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
-            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
-            return _pHighResTimeStamp->getMicroTimeDelta(*param0, *param1);
+            return _pHighResTimeStamp->getMicroTimeDelta(*before._pHighResTimeStamp, *after._pHighResTimeStamp);
         }
 
         public unsafe double getMilliTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
         {
-            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
-            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
-            return _pHighResTimeStamp->getMilliTimeDelta(*param0, *param1);
+            return _pHighResTimeStamp->getMilliTimeDelta(*before._pHighResTimeStamp, *after._pHighResTimeStamp);
         }
 
         public unsafe double getSecondsTimeDelta(NETHighResTimeStamp before, NETHighResTimeStamp after)
         {
-            OmniDriver.HighResTimeStamp* param0 = before._pHighResTimeStamp;
-            OmniDriver.HighResTimeStamp* param1 = after._pHighResTimeStamp;
-            return _pHighResTimeStamp->getSecondsTimeDelta(*param0, *param1);
+            return _pHighResTimeStamp->getSecondsTimeDelta(*before._pHighResTimeStamp, *after._pHighResTimeStamp);
         }
 
 
