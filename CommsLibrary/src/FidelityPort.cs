@@ -768,7 +768,7 @@ namespace CommsLibrary
                     // Writes go straight to the SerialPort here, bypassing the IsOpen check in
                     // WriteLine, so a closed port throws.
                     laserPort.WriteLine("SEEDER:DIRECT=0");
-                    Thread.Sleep(250);
+                    Thread.Sleep(standardDelay);
                     ok = true;
                 }
                 else
@@ -786,7 +786,7 @@ namespace CommsLibrary
                         if (lastReply.ToUpper().Contains("SEED DIRECT MODE START"))
                         {
                             laserPort.WriteLine("");
-                            Thread.Sleep(250);
+                            Thread.Sleep(standardDelay);
                             lastReply = laserPort.ReadExisting();
                             // Any non-empty reply to the blank line counts as success. The
                             // commands that follow run either way, and their replies are not
@@ -798,9 +798,9 @@ namespace CommsLibrary
                             WriteLine("COMPACTSERVICE");
                             Thread.Sleep(standardDelay);
                             laserPort.WriteLine("\r\n");
-                            Thread.Sleep(250);
+                            Thread.Sleep(standardDelay);
                             laserPort.WriteLine("SYS:BTLMODE=1");
-                            Thread.Sleep(250);
+                            Thread.Sleep(standardDelay);
                         }
                     }
                 }

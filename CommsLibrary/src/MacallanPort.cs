@@ -1018,7 +1018,7 @@ namespace CommsLibrary
                 if (!SeedBootloaderOn)  // disable Pump Direct mode (restart the laser)
                 {
                     laserPort.WriteLine("PUMP:DIRECT=0");
-                    Thread.Sleep(250);
+                    Thread.Sleep(shortWait);
                     success = true;
                 }
                 else  // enable Pump direct mode
@@ -1030,16 +1030,16 @@ namespace CommsLibrary
                     if (replyData.ToUpper().Contains("PUMP DIRECT MODE START"))
                     {
                         laserPort.WriteLine("ACCESS=SERVICE_PASSWORD");
-                        Thread.Sleep(250);
+                        Thread.Sleep(shortWait);
                         laserPort.WriteLine("\r\n");
-                        Thread.Sleep(250);
+                        Thread.Sleep(shortWait);
                         laserPort.WriteLine("BOOT=1");
                         Thread.Sleep(4000);
 
                         laserPort.WriteLine("BTLMODE=1");
-                        Thread.Sleep(250);
+                        Thread.Sleep(shortWait);
                         laserPort.WriteLine("?HELP");
-                        Thread.Sleep(250);
+                        Thread.Sleep(shortWait);
                         replyData = laserPort.ReadExisting();
                         // The erase is sent only after the help text confirms the seed is in its
                         // bootloader.

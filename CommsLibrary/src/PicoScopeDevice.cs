@@ -219,7 +219,7 @@ namespace CommsLibrary
 
                 // Reads up to 20 bytes of batch and serial info; the returned length is used to
                 // cut the string, so the trailing buffer bytes are dropped.
-                int length = GetInfo(handle, out Reply[0], 20, (Int16)4);
+                int length = GetInfo(handle, out Reply[0], 20, (Int16)PS2000_INFO.PS2000_BATCH_AND_SERIAL);
                 string sn = Encoding.UTF8.GetString(Reply);
                 sn = sn.Remove(length);
                 deviceList.Add(sn, 0);
@@ -245,7 +245,7 @@ namespace CommsLibrary
                         deviceList.Clear();
                         byte[] Reply = new byte[20];
 
-                        int length = GetInfo(handle, out Reply[0], 20, (Int16)4);
+                        int length = GetInfo(handle, out Reply[0], 20, (Int16)PS2000_INFO.PS2000_BATCH_AND_SERIAL);
                         string sn = Encoding.UTF8.GetString(Reply);
                         sn = sn.Remove(length);
                         deviceList.Add(sn, 0);
@@ -380,7 +380,7 @@ namespace CommsLibrary
             int time_interval = 0;
 
             GenerateSignal(handle, 0, 1000000, 1, 1000, 1000, 0, 0, 2, 0);
-            SetTrigger(handle, 5, 0, 0, 0, 0);
+            SetTrigger(handle, (Int16)enPS2000Channel.PS2000_NONE, 0, (Int16)enPS2000TriggerDirection.PS2000_RISING, 0, 0);
 
             // Moves to the next timebase until the driver accepts one for 1024 samples, stopping
             // at 1000.
@@ -388,7 +388,7 @@ namespace CommsLibrary
 
                 timebase++;
 
-            SetChannel(handle, 0, 1, 1, 8);
+            SetChannel(handle, (Int16)enPS2000Channel.PS2000_CHANNEL_A, 1, 1, 8);
             RunBlock(handle, no_of_samples, timebase, oversample, out time_indisposed_ms);
 
             System.Timers.Timer tmr = new System.Timers.Timer();

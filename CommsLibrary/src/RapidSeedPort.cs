@@ -776,7 +776,7 @@ namespace CommsLibrary
                     // Writes to laserPort directly, bypassing the IsOpen check in WriteLine.
                     // Turning this mode off is reported as success without reading any reply.
                     laserPort.WriteLine("SEEDER:DIRECT=0");
-                    Thread.Sleep(250);
+                    Thread.Sleep(shortWait);
                     result = true;
                 }
                 else
@@ -794,7 +794,7 @@ namespace CommsLibrary
                         if (line.ToUpper().Contains("SEED DIRECT MODE START"))
                         {
                             laserPort.WriteLine("");
-                            Thread.Sleep(250);
+                            Thread.Sleep(shortWait);
                             line = laserPort.ReadExisting();
                             // Any non-empty reply to the blank line counts as success; the
                             // commands after it are sent without checking their replies.
@@ -805,9 +805,9 @@ namespace CommsLibrary
                             WriteLine("COMPACTSERVICE");
                             Thread.Sleep(shortWait);
                             laserPort.WriteLine("\r\n");
-                            Thread.Sleep(250);
+                            Thread.Sleep(shortWait);
                             laserPort.WriteLine("SYS:BTLMODE=1");
-                            Thread.Sleep(250);
+                            Thread.Sleep(shortWait);
                         }
                     }
                 }

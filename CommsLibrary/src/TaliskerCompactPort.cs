@@ -1033,7 +1033,7 @@ namespace CommsLibrary
                 {
                     // Just revert back to direct seeder mode
                     laserPort.WriteLine("SEEDER:DIRECT=0");
-                    Thread.Sleep(250);
+                    Thread.Sleep(Timeout);
                     result = true;
                 }
                 else
@@ -1059,7 +1059,7 @@ namespace CommsLibrary
                             // An empty line checks that the seeder answers; success depends only
                             // on getting some reply, before the boot-loader commands below.
                             laserPort.WriteLine("");
-                            Thread.Sleep(250);
+                            Thread.Sleep(Timeout);
                             outcome = laserPort.ReadExisting();
                             // success when there is a reply
                             if (outcome != "")
@@ -1073,10 +1073,10 @@ namespace CommsLibrary
                             Thread.Sleep(Timeout);
 
                             laserPort.WriteLine("\r\n");
-                            Thread.Sleep(250);
+                            Thread.Sleep(Timeout);
 
                             laserPort.WriteLine("SYS:BTLMODE=1");
-                            Thread.Sleep(250);
+                            Thread.Sleep(Timeout);
                         }
                     }
 
